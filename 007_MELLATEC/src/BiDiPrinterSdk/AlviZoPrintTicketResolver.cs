@@ -1,0 +1,68 @@
+using System;
+using System.Text;
+using System.IO;
+using System.Threading.Tasks;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Forms;
+using System.Windows.Markup;
+
+namespace BiDiPrinterSdk
+{
+	public class AlviZoPrintTicketResolver
+	{
+		public AlviZoPrintTicketResolver (PrintTicketHelper.PrintTicket a_printTicket)
+		{
+			m_printTicket = a_printTicket;
+		}
+
+		public async Task<Stream> resolvePrintTicket (Uri a_uri, FW5SDK.UrlResolver.ResolveOptions a_opt)
+		{
+			var hash = a_uri.AbsoluteUri.Replace ("element://PrintTicket/", "");
+			return new ExtraSettingStream (m_printTicket, hash, a_opt);
+		}
+		
+		PrintTicketHelper.PrintTicket m_printTicket;
+
+		
+		class ExtraSettingStream : MemoryStream
+		{
+			PrintTicketHelper.PrintTicket m_printTicket;
+			string m_hash;
+			bool m_flushed;
+			
+			public ExtraSettingStream (PrintTicketHelper.PrintTicket a_printTicket, string a_hash, FW5SDK.UrlResolver.ResolveOptions a_opt)
+			{
+				m_printTicket = a_printTicket;
+				m_hash = a_hash;
+				// Starts true so the first Flush writes the buffer back; later Flush calls do
+				// nothing.
+				m_flushed = true;
+				
+				// initialize cache
+				try {
+					var json = m_printTicket.GetExtraSetting (m_hash);
+					var encoding = new UTF8Encoding(false);
+					byte[] bytes = encoding.GetBytes (json);
+					Write (bytes, 0, bytes.Length);
+				} catch (Exception) {
+				}
+			}
+
+			[MethodImpl (MethodImplOptions.NoInlining)]
+			public override void Flush()
+			{
+				// Only the first Flush saves; writes after it are never stored.
+				if ( m_flushed ) {
+					m_flushed = false;
+					
+					// ToArray copies the whole buffer whatever the current position.
+					byte[] bytes = ToArray ();
+					var encoding = new UTF8Encoding (false);
+					var json = encoding.GetString (bytes, 0, bytes.Length);
+					m_printTicket.SetExtraSetting (m_hash, json);
+				}
+			}
+		}
+	}
+}

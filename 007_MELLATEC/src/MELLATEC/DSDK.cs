@@ -1,0 +1,274 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.Foundation;
+using FW5SDK;
+using RenneRa;
+using System.IO;
+using Microsoft.Win32;
+using Microsoft.Samples.Printing.PrinterExtension;
+using Microsoft.Samples.Printing.PrinterExtension.Types;
+
+namespace MELLATEC
+{
+    public class PrinterSdkService : JsonRpcService 
+    {
+        PrintSpooler m_spooler;
+    
+    public PrintTicketHelper.PrintTicket m_pthelper;
+        AlviZoPrintTicketResolver ptResolver;
+        PrintTicketHelper.PrintTicketRpcService printTicketHelper;
+        AlviZoBiDiResolver bidiResolver;
+        string sessionId;
+        Handler h;
+        UrlResolver m_resolver;
+        List<object> m_listObjRef = new List<object>();
+
+        public string PrinterName { get; set; }
+
+        public PrinterSdkService(string a_sessionId = "", string a_ns = "DSDK")
+            : base(a_sessionId, a_ns, true, false)
+        {
+            sessionId = a_sessionId;
+            h = Handler.GetSessionHandler(sessionId);
+            // With no configured printer the name stays empty rather than null.
+            if (AppConfig.exists(NlsString.DriverInfo_dll_functions_Printers))
+            {
+                this.PrinterName = (string) AppConfig.get(NlsString.DriverInfo_dll_functions_Printers);
+            }
+            else
+            {
+                this.PrinterName = "";
+            }
+        }
+
+        public async Task initDSDK(PrinterExtensionEventArgs a_info, UrlResolver a_resolver)
+        {
+            m_resolver = a_resolver;
+            m_listObjRef.Add(new DriverInfo(sessionId, this, NlsString.DSDK_initDSDK_something_went_wrong_));
+            // The property-bag scheme is added first and in every case, ahead of the print-ticket
+            // and BiDi schemes.
+            a_resolver.AddScheme(new PropertyBagResolver(m_resolver, (string)h.JCall(NlsString.DriverInfo_dll_functions_InternalName), a_info, sessionId));
+            // The print-ticket scheme is registered only when a print-ticket helper was set before
+            // this call; otherwise the spooler is built from the printer name alone.
+            if (m_pthelper == null)
+            {
+                m_spooler = new PrintSpooler(this.PrinterName, sessionId, NlsString.PrintSpooler_ns);
+            }
+            else
+            {
+                // The helper is loaded before the spooler and resolver are given it.
+                m_pthelper.doload();
+                m_spooler = new PrintSpooler(m_pthelper, sessionId, NlsString.PrintSpooler_ns);
+
+                printTicketHelper = new PrintTicketHelper.PrintTicketRpcService(m_pthelper, sessionId, NlsString.PrintTicketRpcService_ns);
+                ptResolver = new AlviZoPrintTicketResolver(m_pthelper);
+                a_resolver.AddScheme(NlsString.Spooler_OPEN_m_printer_queue, ptResolver.resolvePrintTicket);
+            }
+            bidiResolver = new AlviZoBiDiResolver(a_info);
+            a_resolver.AddScheme(NlsString.ID_dev_ids_0, bidiResolver.resolveBiDi);
+        }
+
+        [JsonRpcMethodAttribute] 
+        public string GetPrinters()
+        {
+            return "";
+        }
+
+        [JsonRpcMethodAttribute] 
+        public string GetMfpURL(string name)
+        {
+            return "";
+        }
+    }
+
+    public class AlviZoBiDiResolver
+    {
+        PrinterExtensionEventArgs _printerContext;
+        public AlviZoBiDiResolver(PrinterExtensionEventArgs a_printerContext)
+        {
+            _printerContext = a_printerContext;
+        }
+
+        public async Task<Stream> resolveBiDi(Uri a_uri, UrlResolver.ResolveOptions a_opt)
+        {
+            string bidiResponse;
+            // The three replacements map these text fragments in the full URI to spaces before the
+            // text is sent as the query.
+            string queryString = a_uri.AbsoluteUri.Replace(NlsString.__void__," ");
+            queryString = queryString.Replace(NlsString._b_for_by_byte__void_, " ");
+            queryString = queryString.Replace(NlsString.B_void__void__void, " ");
+            // Without a printer context no query can be sent, so an empty stream is returned
+            // instead of failing.
+            if (_printerContext != null)
+            {
+                Stream s = new BidiQueryStream(_printerContext.Queue, queryString, a_opt);
+                await ((BidiQueryStream)s).ExecuteAsync();
+                return s;
+            }
+            else
+            {
+                // A UTF-8 writer over an empty string still writes no bytes, so the stream length
+                // is zero.
+                bidiResponse = "";
+                MemoryStream bidiResponseStream = new MemoryStream();
+                StreamWriter sw = new StreamWriter(bidiResponseStream);
+                sw.Write(bidiResponse);
+                sw.Flush();
+                bidiResponseStream.Position = 0;
+                return bidiResponseStream;
+            }
+        }
+
+        public sealed class BidiResponseParser
+        {
+            Windows.Data.Xml.Dom.XmlDocument doc;
+            public BidiResponseParser()
+            {
+                doc = new Windows.Data.Xml.Dom.XmlDocument();
+            }
+
+            public string iFeelLucky()
+            {
+                var docxcnm = doc.GetElementsByTagName(NlsString.value_pair);
+                foreach (var oneNode in docxcnm)
+                {
+                    foreach (var onerattr in oneNode.Attributes)
+                    {
+                        var attr = onerattr.NodeValue;
+                        // Returns the inner text of the first value pair that has at least one
+                        // attribute; the attribute value itself is not used.
+                        return oneNode.FirstChild.FirstChild.NodeValue as string;
+                    }
+                }
+                return "";
+            }
+        
+            public Object getValuebyID (String id)
+            {
+                var doclst = doc.GetElementsByTagName(NlsString.value_pair);
+                foreach (var oneNode in doclst)
+                {
+                    foreach (var onerattr in oneNode.Attributes)
+                    {
+                        var attr = onerattr.NodeValue as string;
+                        // Matches by substring, so an id that is part of a longer attribute value
+                        // also matches; the first match in document order wins.
+                        if (attr.Contains((String)id))
+                        {
+                            return (Object)oneNode.FirstChild.FirstChild.NodeValue;
+                        }
+                    }
+                }
+                // A new empty object means nothing matched, so callers cannot test this result
+                // against null.
+                return new Object();
+            }
+            public void loadXml(String bidiResponse)
+            {
+                doc.LoadXml(bidiResponse);
+            }
+        }
+
+
+        // Tempory class to wrap up the BIDI response
+        class BidiQueryStream : MemoryStream
+        {
+            IPrinterQueue queue;
+            String responseValue;
+            String queryString;
+            public BidiQueryStream(IPrinterQueue queue, string queryString, UrlResolver.ResolveOptions ro)
+            {
+                this.queue = queue;
+                this.queryString = queryString;
+            }
+            
+            public async Task<bool> ExecuteAsync()
+            {
+                // Stores the reply, which is either the printer's response or an error message
+                // from handleHResultError, so the stream content is always a string.
+                responseValue = await SendQueryAsync(queryString);
+
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
+                Byte[] byteArray = encoding.GetBytes(this.responseValue);
+                this.Write(byteArray, 0, byteArray.Length);
+                // Rewinds to the start so the caller reads the UTF-8 response from the first byte
+                // rather than getting an empty read at the end.
+                this.Seek(0, SeekOrigin.Begin);
+                return true;
+            }
+            /// <summary>
+            /// Empty so that a writer flushing into this stream has no further effect.
+            /// </summary>
+            public override void Flush()
+            {
+            }
+            public IAsyncOperation <string> SendQueryAsync(string queryString)
+            {
+                return AsyncInfo.Run<String>(async (cancelationToken) =>
+                {
+                    string response;
+                    AutoResetEvent waiting = new AutoResetEvent(false);
+                    // Subscribes on every query and never unsubscribes, so a later response also
+                    // runs earlier handlers; each handler writes the same responseValue field.
+                    queue.OnBidiResponseReceived += (printerObj, queueArgs) =>
+                    {
+                        responseValue = getBidiResponse(queueArgs);
+                        
+                        waiting.Set();
+                    };
+                    // The handler is attached before the query is sent so a response raised
+                    // immediately is not missed.
+                    queue.SendBidiQuery(queryString);
+                    // Blocks a thread-pool thread, not the caller, until the response event fires;
+                    // with no response the wait never ends and the cancellation token is not
+                    // observed.
+                    await Task.Run(() => waiting.WaitOne());
+                    response = responseValue;
+                    return response;
+                }
+                );
+            }
+            private string getBidiResponse(PrinterQueueEventArgs e)
+            {
+                if (e.StatusHResult == 0)
+                {
+                    return e.Response;
+                } 
+                  
+                // Any nonzero status is turned into readable text instead of throwing, so callers
+                // always receive a stream.
+                return handleHResultError(e.StatusHResult);
+            }
+
+            private string handleHResultError(int hResult)
+
+            {
+                switch (hResult)
+                {
+                    case -2147024809:  // E_INVALIDARG
+                        return NlsString.Invalid_parameter;
+                    case -2147024882: //  E_OUTOFMEMORY
+                        return NlsString.Out_of_memory;
+                    case -2147023728:
+                        return NlsString.BIdi_response_is_not_supported_by_this_driver;
+                    // Positive status values are not failures in the HRESULT sense, yet they reach
+                    // here because only zero counts as success.
+                    case 1:
+                        return NlsString.Error_E_FAIL___No_native_and_Bidi_support_;
+                    case 262145:
+                        return NlsString.BiDi_processing_is_still_pending__try_again_later_;
+                    default:
+                        // Unknown codes are appended as signed decimal numbers after the generic
+                        // message.
+                        return NlsString.BidiQueryGenericError + hResult;
+                }
+            }
+        }
+
+    }
+}

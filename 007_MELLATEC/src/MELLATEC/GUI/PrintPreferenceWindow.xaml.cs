@@ -1,0 +1,176 @@
+using FW5SDK;
+using FW5SDK.Print;
+using MELLATEC.GUI;
+using Microsoft.Samples.Printing.PrinterExtension;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Management;
+
+using System.ComponentModel;
+using FW5JBusCore;
+
+
+
+
+
+using JsonRpcCS;
+using JBusType;
+using System.Windows.Threading;
+
+using FW5SDK.MCSData;
+
+using Microsoft.Samples.Printing.PrinterExtension.Types;
+using System.Runtime.CompilerServices;
+using FW5SDK.Print.Desktop;
+
+namespace MELLATEC.GUI
+{
+    /// <summary>
+    /// PrintPreferenceWindow.xaml の相互作用ロジック
+    /// </summary>
+    public partial class PrintPreferenceWindow : Window
+    {
+        private PrintPreferences preferences;
+        public PrinterExtensionEventArgs printerExtensionEventArgs;
+        public IPrintSchemaTicket displayedPrintTicket;
+
+        public PrintPreferenceWindow()
+        {
+            InitializeComponent();
+            if (AppConfig.exists(LocalizedText.StringTable.PgZGFWgMEx(0)))
+            {
+                PreferenceWindow.Title = (string)AppConfig.get(LocalizedText.StringTable.PgZGFWgMEx(0)) + LocalizedText.StringTable.PgZGFWgMEx(3972);
+            }
+            if (AppConfig.exists(LocalizedText.StringTable.PgZGFWgMEx(4012)))
+            {
+                PreferenceMainGrid.Background = (Brush)new BrushConverter().ConvertFrom((string)AppConfig.get(LocalizedText.StringTable.PgZGFWgMEx(4012)));
+            }
+            if (AppConfig.exists(LocalizedText.StringTable.PgZGFWgMEx(4048)))
+            {
+                PreferencesSplash.Source = new BitmapImage(new Uri((string)AppConfig.get(LocalizedText.StringTable.PgZGFWgMEx(4048))));
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void setPreference(PrintPreferences a_pref)
+        {
+            this.preferences = a_pref;
+            // CanClose is forced to true each time preferences are attached.
+            this.preferences.CanClose = true;
+            this.preferences.initUI(this);
+        }
+
+        public IPrinterQueue PrinterQueue { get; set; }
+
+        private void PreferenceWindow_Initialized(object sender, EventArgs e)
+        {
+        }
+
+        private void Window_KeyUp(object sender, KeyEventArgs e)
+        {
+            // Marking Alt/F10 (Key.System) as handled stops the default activation of window menu
+            // keys.
+            if (e.Key == Key.System)
+            {
+                e.Handled = true;
+            }
+        }
+
+        private void PreferenceWindow_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Escape)
+            {
+                preferences.CancelButton_Click();
+            }
+            else if (e.Key == Key.Down || e.Key == Key.Up)
+            {
+                // Up/Down are swallowed here so the window does not move focus on arrow keys.
+                e.Handled = true;
+            }
+        }
+
+        private void PreferenceWindow_Closing(object sender, CancelEventArgs e)
+        {
+            this.preferences.ClosingWindow(sender, e);
+            // ClosingWindow runs first because it decides requestCompleted. A request left
+            // incomplete is cancelled instead of returning focus to the caller.
+            if (this.preferences.requestCompleted)
+            {
+                // printerExtensionEventArgs must be set before the window closes, or this branch
+                // and the cancel path both fail.
+                WindowHelper.SetForegroundWindow(printerExtensionEventArgs.WindowParent);
+            }
+            else
+            {
+                printerExtensionEventArgs.Request.Cancel(1, LocalizedText.StringTable.PgZGFWgMEx(4074));
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool isHeadless()
+        {
+            JsonList json = AppConfig.loadAppMode();
+            if (json.ContainsKey(LocalizedText.StringTable.PgZGFWgMEx(4142)))
+            {
+                var timestamp = json[LocalizedText.StringTable.PgZGFWgMEx(4142)].asObject();
+                var ltimestamp = Convert.ToInt64(timestamp.ToString());
+                // Milliseconds elapsed since the stored Unix-epoch timestamp (both in UTC), e.g.
+                // stored 1000 ms before now gives 1000.
+                var sub = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds) - ltimestamp;
+                // The headless flag counts only while the timestamp is under 30 seconds old. A
+                // stale or missing timestamp means not headless, and so does a timestamp in the
+                // future (negative difference passes).
+                if (sub < 30000)
+                {
+                    if (json.ContainsKey(LocalizedText.StringTable.PgZGFWgMEx(4154)))
+                    {
+                        if ((bool)json[LocalizedText.StringTable.PgZGFWgMEx(4154)].asObject())
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public async void Initialize(PrinterExtensionEventArgs eventArgs)
+        {
+            bool result = await this.preferences.Initialize(eventArgs);
+            if (!result)
+            {
+                eventArgs.Request.Cancel(-2147023728, LocalizedText.StringTable.PgZGFWgMEx(8694));
+                // When preference initialization fails, the request is cancelled and the whole
+                // application exits with code 1, not just this window.
+                Application.Current.Shutdown(1);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void CloseWindow()
+        {
+            // Closing is queued on the dispatcher rather than done inline, so it can be requested
+            // from any thread or from inside a preference callback.
+            this.Dispatcher.BeginInvoke(new Action(CloseThis), new object[0]);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ShowWindow()
+        {
+            this.Show();
+
+            preferences.focusWindow();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void CloseThis()
+        {
+            this.Close();
+        }
+    }
+}
