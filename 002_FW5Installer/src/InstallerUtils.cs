@@ -70,9 +70,9 @@ namespace FW5Installer
             m_eventClient.Listen("INSTALLER.SetProperty", onInstallerEvent);
         }
 
-        private bool onInstallerEvent(json resultstr)
+        private bool onInstallerEvent(JsonValue resultstr)
         {
-            json dict = json.parse((string)resultstr);
+            JsonValue dict = JsonValue.parse((string)resultstr);
             String timestamp = String.Empty;
             if(dict.ContainsKey("Time"))
                 timestamp = (string)dict["Time"];
@@ -98,7 +98,7 @@ namespace FW5Installer
         public string getPrinterList()
         {
             JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-            string str = (string)(json)bridge.JCall("JBUSPRINTINSTALLER.getPrinterList", new List<JSON>() { new JSON(m_driverName)});
+            string str = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getPrinterList", new List<JSON>() { new JSON(m_driverName)});
             return str;
         }
 
@@ -120,7 +120,7 @@ namespace FW5Installer
             Version fileVersion = getVersionFromINF(infPath);
             m_logger.Log("Installed driver version: " + fileVersion.ToString(), String.Empty);
             JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-            string driverStoreInfPath = (string)(json)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
+            string driverStoreInfPath = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
             Version driverVersion = getVersionFromINF(driverStoreInfPath);
             m_logger.Log("Existing driver version: " + driverVersion.ToString(), String.Empty);
             if(driverVersion.ToString() == "0.0.0.0")
@@ -148,7 +148,7 @@ namespace FW5Installer
             } 
             m_logger.Log("Driver State: " + driverState, String.Empty); 
     
-            json printerNames = json.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PrinterName"));
+            JsonValue printerNames = JsonValue.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PrinterName"));
             bool printerState = true;
             // printerState stays true only if every configured printer name is already installed;
             // an empty name list leaves it true.
@@ -156,7 +156,7 @@ namespace FW5Installer
             {
                 printerState = isPrinterInstalled((string)printerNames[i]) && printerState;
             }
-            string packageState = (string)json.parse((string)JSON.JCall("INSTALLER.GetPackageState"))["Driver"];
+            string packageState = (string)JsonValue.parse((string)JSON.JCall("INSTALLER.GetPackageState"))["Driver"];
             string launchAction = (string)JSON.JCall("INSTALLER.GetLaunchAction");
             m_logger.Log("Package state: " + packageState, string.Empty);  
             m_logger.Log("Launch state: " + launchAction, string.Empty); 
@@ -237,7 +237,7 @@ namespace FW5Installer
             {
                 Version fileVersion = getVersionFromINF(infPath);
                 JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-                string driverStoreInfPath = (string)(json)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
+                string driverStoreInfPath = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
                 Version driverVersion = getVersionFromINF(driverStoreInfPath);
                 if(fileVersion.ToString() == driverVersion.ToString() && isDriverInstalled())
                     return true;
@@ -260,14 +260,14 @@ namespace FW5Installer
             if(!(bool)JSON.JCall("RESOLVER.exists", "file://" + infPath))
                 return false;
             bool state = true;
-            json printerNames = json.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PrinterName"));
-            json ports = json.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PortName"));
+            JsonValue printerNames = JsonValue.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PrinterName"));
+            JsonValue ports = JsonValue.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PortName"));
             // The first port is the fallback; printers beyond the number of ports reuse the last
             // port assigned.
             string portName = (string)ports[0];
             
 			JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-            string defaultPrinterName = (string)(json)bridge.JCall("JBUSPRINTINSTALLER.getDefaultPrinter", new List<JSON>() {});
+            string defaultPrinterName = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getDefaultPrinter", new List<JSON>() {});
             
             for(int i=0;i<printerNames.Count();i++)
             {
@@ -297,7 +297,7 @@ namespace FW5Installer
 
             // Runs even when no printer was added, re-applying the previous default; its failure
             // also fails the whole call.
-            state = (bool)(json)bridge.JCall("JBUSPRINTINSTALLER.setDefaultPrinter", new List<JSON>() { new JSON(defaultPrinterName) }) && state;
+            state = (bool)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.setDefaultPrinter", new List<JSON>() { new JSON(defaultPrinterName) }) && state;
           
             return state;
         }
@@ -321,16 +321,16 @@ namespace FW5Installer
         [JsonRpcMethod]
         public bool removePrinter()
         {
-            json printers = json.parse(getPrinterList());
+            JsonValue printers = JsonValue.parse(getPrinterList());
             // No printers to remove is reported as failure.
             if(printers.Count() == 0)
                 return false;
             bool state = true;
-            foreach(json printerName in printers)
+            foreach(JsonValue printerName in printers)
             {
                 JSON.JCall("EVENT.Emit", "INSTALLERUTILS.removingPrinter", printerName);
                 JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-                state = (bool)(json)bridge.JCall("JBUSPRINTINSTALLER.removePrinter", new List<JSON>() { new JSON((string)printerName) }) && state;
+                state = (bool)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.removePrinter", new List<JSON>() { new JSON((string)printerName) }) && state;
             }
             return state;
 		}
@@ -359,7 +359,7 @@ namespace FW5Installer
             }
             if (isDriverInstalled())
             {
-                json printers = json.parse(getPrinterList());
+                JsonValue printers = JsonValue.parse(getPrinterList());
                 // The driver is only removed when no printer uses it; with printers remaining the
                 // method returns true without removing it.
                 if(printers.Count() == 0)
@@ -368,7 +368,7 @@ namespace FW5Installer
                     bool state = true;
 
                     JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-                    state = (bool)(json)bridge.JCall("JBUSPRINTINSTALLER.removeDriver", new List<JSON>() { new JSON(m_driverName) });
+                    state = (bool)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.removeDriver", new List<JSON>() { new JSON(m_driverName) });
                     // If the driver still shows as installed, removal counts as done only when
                     // every printer on it has a name containing a backslash (connection-style
                     // names); any local printer on it makes the result false.
@@ -434,7 +434,7 @@ namespace FW5Installer
             // installed.
             if (printersJSON.Length == 0)
                 return false;
-            json printers = json.parse(printersJSON);
+            JsonValue printers = JsonValue.parse(printersJSON);
             if (printers.Count() > 0 && printers.Exists(printerName))
                 return true;
             return false;

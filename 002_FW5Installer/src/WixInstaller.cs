@@ -32,7 +32,7 @@ namespace FW5Installer
 
         public BootstrapperApplication Bootstrapper { get; private set; }
 
-        json m_packageState = new json(json_t.Object);
+        JsonValue m_packageState = new JsonValue(json_t.Object);
         int m_planResult = -1;
         int m_applyResult = -1;
 
@@ -80,7 +80,7 @@ namespace FW5Installer
             if (Bootstrapper.Engine.StringVariables.Contains(key))
             {
                 Bootstrapper.Engine.StringVariables[key] = val;
-                json j = new json(json_t.Object);
+                JsonValue j = new JsonValue(json_t.Object);
                 j["Event"] = "SetProperty";
                 j["Time"] = DateTime.Now.ToString();
                 j[key] = val;
@@ -232,7 +232,7 @@ namespace FW5Installer
         #region event implemetations
         private void DetectRelatedBundle(object sender, DetectRelatedBundleEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "DetectRelatedBundle";
             j["Time"] = DateTime.Now.ToString();
             j["BundleTag"] = e.BundleTag;
@@ -244,7 +244,7 @@ namespace FW5Installer
 
         private void DetectPackageComplete(object sender, DetectPackageCompleteEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "DetectPackageComplete";
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
@@ -258,7 +258,7 @@ namespace FW5Installer
 
         private void DetectRelatedMsiPackage(object sender, DetectRelatedMsiPackageEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "DetectRelatedMsiPackage";
             j["Time"] = DateTime.Now.ToString();
             j["Operation"] = e.Operation.ToString();
@@ -271,7 +271,7 @@ namespace FW5Installer
 
         private void DetectMsiFeature(object sender, DetectMsiFeatureEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "DetectMsiFeature";
             j["Time"] = DateTime.Now.ToString();
             j["FeatureId"] = e.FeatureId;
@@ -283,7 +283,7 @@ namespace FW5Installer
 
         private void DetectComplete(object sender, DetectCompleteEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "DetectComplete";
             j["Time"] = DateTime.Now.ToString();
             j["Status"] = e.Status;
@@ -302,7 +302,7 @@ namespace FW5Installer
             // shows Cancel.
             if (m_cancel)
                 e.Result = Result.Cancel;
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ExecuteMsiMessage";
             j["Time"] = DateTime.Now.ToString();
             j["Message"] = e.Message;
@@ -313,7 +313,7 @@ namespace FW5Installer
 
         private void ExecuteComplete(object sender, ExecuteCompleteEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ExecuteComplete";
             j["Time"] = DateTime.Now.ToString();
             j["Status"] = e.Status;
@@ -326,7 +326,7 @@ namespace FW5Installer
             if (m_cancel)
                 e.Result = Result.Cancel;
 
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ExecuteFilesInUse";
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
@@ -340,7 +340,7 @@ namespace FW5Installer
             if (m_cancel)
                 e.Result = Result.Cancel;
 
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ExecutePackageBegin";
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
@@ -353,7 +353,7 @@ namespace FW5Installer
             if (m_cancel)
                 e.Result = Result.Cancel;
 
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ExecutePackageComplete";
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
@@ -364,7 +364,7 @@ namespace FW5Installer
 
         private void ExecuteProgress(object sender, ExecuteProgressEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ExecuteProgress";
             j["Time"] = DateTime.Now.ToString();
             j["OverallPercentage"] = e.OverallPercentage;
@@ -384,7 +384,7 @@ namespace FW5Installer
 
         private void Progress(object sender, ProgressEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "Progress";
             j["Time"] = DateTime.Now.ToString();
             j["OverallPercentage"] = e.OverallPercentage;
@@ -400,7 +400,7 @@ namespace FW5Installer
 
         private void ApplyBegin(object sender, ApplyBeginEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ApplyBegin";
             j["Time"] = DateTime.Now.ToString();
             j["Result"] = e.Result.ToString();
@@ -412,7 +412,7 @@ namespace FW5Installer
             // Stored before emitting, so a client calling GetResult in response to this event sees
             // the new status.
             m_applyResult = e.Status;
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "ApplyComplete";
             j["Time"] = DateTime.Now.ToString();
             j["Result"] = e.Result.ToString();
@@ -422,7 +422,7 @@ namespace FW5Installer
 
         private void PlanBegin(object sender, PlanBeginEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "PlanBegin";
             j["Time"] = DateTime.Now.ToString();
             j["PackageCount"] = e.PackageCount;
@@ -432,7 +432,7 @@ namespace FW5Installer
 
         private void PlanPackageBegin(object sender, PlanPackageBeginEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "PlanPackageBegin";
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
@@ -443,7 +443,7 @@ namespace FW5Installer
 
         private void PlanPackageComplete(object sender, PlanPackageCompleteEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "PlanPackageComplete";
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
@@ -455,7 +455,7 @@ namespace FW5Installer
 
         private void PlanMsiFeature(object sender, PlanMsiFeatureEventArgs e)
         {
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "PlanMsiFeature";
             j["Time"] = DateTime.Now.ToString();
             j["FeatureId"] = e.FeatureId;
@@ -470,7 +470,7 @@ namespace FW5Installer
             // Stored before emitting, so a client calling Apply in response to this event is
             // accepted or refused based on this status.
             m_planResult = e.Status;
-            json j = new json(json_t.Object);
+            JsonValue j = new JsonValue(json_t.Object);
             j["Event"] = "PlanComplete";
             j["Time"] = DateTime.Now.ToString();
             j["Status"] = e.Status;

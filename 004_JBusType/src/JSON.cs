@@ -24,12 +24,12 @@ namespace JBusType
                 { typeof(IDictionary<string, JSON>), (int)json_t.Object },
                 { typeof(JSON), (int)json_t.Object },
                 { typeof(string), (int)json_t.String },
-                { typeof(bool), (int)json_t.Bool },
+                { typeof(bool), (int)json_t.Boolean },
                 { typeof(long), (int)json_t.Number },
                 { typeof(ulong), (int)json_t.Number },
                 { typeof(int), (int)json_t.Number },
                 { typeof(uint), (int)json_t.Number },
-                { typeof(double), (int)json_t.Real },
+                { typeof(double), (int)json_t.NumberFloat },
                 { typeof(byte[]), (int)json_t.Binary },
                 { typeof(byte), (int)json_t.Number }
             };
@@ -47,12 +47,12 @@ namespace JBusType
                 { typeof(IDictionary<string, JSON>), (int)json_t.Object },
                 { typeof(JSON), (int)json_t.Object },
                 { typeof(string), (int)json_t.String },
-                { typeof(bool), (int)json_t.Bool },
+                { typeof(bool), (int)json_t.Boolean },
                 { typeof(long), (int)json_t.Number },
                 { typeof(ulong), (int)json_t.Number },
                 { typeof(int), (int)json_t.Number },
                 { typeof(uint), (int)json_t.Number },
-                { typeof(double), (int)json_t.Real },
+                { typeof(double), (int)json_t.NumberFloat },
                 { typeof(byte[]), (int)json_t.Binary },
                 { typeof(byte), (int)json_t.Number }
             };
@@ -150,6 +150,9 @@ namespace JBusType
                 throw new Exception("Type is not valid [" + a_val.GetType().ToString() + "]");
             }
         }
+
+        public static implicit operator JSON(string a_val) { return new JSON(a_val); }
+        public static implicit operator JSON(List<JSON> a_val) { return new JSON(a_val); }
 
         public json_t getType() { return NwfF1kmqp; }
         /// <summary>

@@ -64,7 +64,7 @@ namespace TAP.Installer
 		
 		string					pAction;
 		
-		JBusType.json			installHash;
+		JBusType.JsonValue			installHash;
 		
 		Dictionary<string, string>	actionLabels;
 		
@@ -100,7 +100,7 @@ namespace TAP.Installer
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public App ()
 		{
-			installHash = new JBusType.json (JBusType.json_t.OBJECT);
+			installHash = new JBusType.JsonValue (JBusType.json_t.Object);
 			// Maps an action name to a label resource. Lookups elsewhere index this directly, so
 			// an action string that is not a key throws KeyNotFoundException.
 			actionLabels = new Dictionary<string, string> () {
@@ -119,7 +119,7 @@ namespace TAP.Installer
 		/// <param name="o"></param>
 		/// <returns></returns>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private bool install_clicked (JBusType.json o)
+		private bool install_clicked (JBusType.JsonValue o)
 		{
 			// The previous registration is always dropped first, so each click leaves exactly one
 			// registration in place.
@@ -142,7 +142,7 @@ namespace TAP.Installer
 		}
 	
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		private bool installFromCommandLine(JBusType.json o) {
+		private bool installFromCommandLine(JBusType.JsonValue o) {
 			// The returned string is used as a key into actionLabels, so it must match one of the
 			// keys built in the constructor.
 			string	readLicense = (string)mHandler.JCall ("installer.unregisterInstallProduct");
@@ -211,7 +211,7 @@ namespace TAP.Installer
 			// For example, key "Dir" gives "installPropertiesDir". Non-string values are passed as
 			// their JSON text, and strings are passed as they are.
 			foreach (JBusType.jsonPair		p in installHash) {
-				if (p.value.getType () != JBusType.json_t.STRING)
+				if (p.value.getType () != JBusType.json_t.String)
 					handler.JCall ("jvar.setVariable", "installProperties" + p.key, p.value.stringify (false));
 				else
 					handler.JCall ("jvar.setVariable", "installProperties" + p.key, p.value);
@@ -230,22 +230,22 @@ namespace TAP.Installer
 			// Captured on the STA thread before any window exists. The Closed handlers shut this
 			// dispatcher down to end the loop started at the bottom of Run.
 			BootstrapperDispatcher = Dispatcher.CurrentDispatcher;
-			AppConfig.set (StringLookup.Get (578), (JBusType.json)StringLookup.Get (602));
-			AppConfig.set (StringLookup.Get (624), (JBusType.json)StringLookup.Get (646));
-			AppConfig.set (StringLookup.Get (686), (JBusType.json)StringLookup.Get (704));
-			AppConfig.set (StringLookup.Get (714), (JBusType.json)StringLookup.Get (756));
-			AppConfig.set (StringLookup.Get (796), (JBusType.json)StringLookup.Get (812));
+			AppConfig.set (StringLookup.Get (578), (JBusType.JsonValue)StringLookup.Get (602));
+			AppConfig.set (StringLookup.Get (624), (JBusType.JsonValue)StringLookup.Get (646));
+			AppConfig.set (StringLookup.Get (686), (JBusType.JsonValue)StringLookup.Get (704));
+			AppConfig.set (StringLookup.Get (714), (JBusType.JsonValue)StringLookup.Get (756));
+			AppConfig.set (StringLookup.Get (796), (JBusType.JsonValue)StringLookup.Get (812));
 			if (FWJsonRpcService.getUIThemeName () == StringLookup.Get (852)) {
-				AppConfig.set (StringLookup.Get (894), (JBusType.json)StringLookup.Get (930));
-				AppConfig.set (StringLookup.Get (948), (JBusType.json)StringLookup.Get (974));
+				AppConfig.set (StringLookup.Get (894), (JBusType.JsonValue)StringLookup.Get (930));
+				AppConfig.set (StringLookup.Get (948), (JBusType.JsonValue)StringLookup.Get (974));
 			} else if (FWJsonRpcService.getUIThemeName () == StringLookup.Get (1140)) {
-				AppConfig.set (StringLookup.Get (894), (JBusType.json)StringLookup.Get (1182));
-				AppConfig.set (StringLookup.Get (948), (JBusType.json)StringLookup.Get (1200));
+				AppConfig.set (StringLookup.Get (894), (JBusType.JsonValue)StringLookup.Get (1182));
+				AppConfig.set (StringLookup.Get (948), (JBusType.JsonValue)StringLookup.Get (1200));
 			} else {
-				AppConfig.set (StringLookup.Get (894), (JBusType.json)StringLookup.Get (1366));
-				AppConfig.set (StringLookup.Get (948), (JBusType.json)StringLookup.Get (1384));
+				AppConfig.set (StringLookup.Get (894), (JBusType.JsonValue)StringLookup.Get (1366));
+				AppConfig.set (StringLookup.Get (948), (JBusType.JsonValue)StringLookup.Get (1384));
 			}
-			AppConfig.set ("resourcesUri", (JBusType.json)StringLookup.Get (1544));
+			AppConfig.set ("resourcesUri", (JBusType.JsonValue)StringLookup.Get (1544));
 			var installer = new FW5Installer.GUI.Installer (this);
 			// App initialisation runs on the thread pool and is not awaited, so it can still be
 			// running while the window is built.
@@ -261,9 +261,9 @@ namespace TAP.Installer
 			// stays the empty object created in the constructor.
 			var uri = "/../runtime/" + (string)AppConfig.get ("resourcesUri");
 			if (resolver.exists (uri + "/installHash.hson"))
-				installHash = JBusType.json.parse (resolver.getResourceFilter (uri + "/installHash.hson", "hson:"));
+				installHash = JBusType.JsonValue.parse (resolver.getResourceFilter (uri + "/installHash.hson", "hson:"));
 			else if (resolver.exists (uri + "/installHash.json"))
-				installHash = JBusType.json.parse (resolver.getResource (uri + "/installHash.json"));
+				installHash = JBusType.JsonValue.parse (resolver.getResource (uri + "/installHash.json"));
 
 			// Should we show a Windows dialog? Or the Window UI
 			if ((Command.Display == Display.Embedded) || (Command.Display == Display.None)) {

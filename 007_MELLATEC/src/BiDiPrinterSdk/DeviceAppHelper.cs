@@ -43,7 +43,7 @@ namespace BiDiPrinterSdk
             const string DEVINFOID_PRINTERID = "{783C557D-00A5-48F2-85F0-7027B78A5AAD} 2";
 
             // Matching printer names are gathered into one JSON array, serialized at the end.
-            JsonList list = new JsonList(json_t.JSON_ARRAY);
+            JsonValue list = new JsonValue(json_t.Array);
 
             var deviceInfoCollection =
                 await DeviceInformation.FindAllAsync(PrinterDeviceInterfaceId,

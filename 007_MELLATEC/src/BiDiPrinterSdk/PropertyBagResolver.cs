@@ -73,7 +73,7 @@ namespace BiDiPrinterSdk
             /// <summary>
             /// Json object which stores loaded property
             /// </summary>
-            public JsonList m_cache;
+            public JsonValue m_cache;
 
             /// <summary>
             /// Return a list of path extracted from a_uri's path.
@@ -102,7 +102,7 @@ namespace BiDiPrinterSdk
             /// <summary>
             /// Return Json object contains property
             /// </summary>
-            public virtual JsonList getCache()
+            public virtual JsonValue getCache()
             {
                 return m_cache;
             }
@@ -112,7 +112,7 @@ namespace BiDiPrinterSdk
             /// </summary>
             public PropertyLoader()
             {
-                this.m_cache = new JsonList(json_t.t_object);
+                this.m_cache = new JsonValue(json_t.Object);
             }
         }
 
@@ -129,7 +129,7 @@ namespace BiDiPrinterSdk
             /// <summary>
             /// Constructor
             /// </summary>
-            public PrintSpoolerQPBLoader(string a_printerName, string a_sessionId, JsonList a_cache)
+            public PrintSpoolerQPBLoader(string a_printerName, string a_sessionId, JsonValue a_cache)
                 : base()
             {
                 this.m_cache = a_cache;
@@ -153,8 +153,8 @@ namespace BiDiPrinterSdk
                 }
 
                 Handler handler = RenneRa.Handler.GetSessionHandler(sessionId);
-                JsonList tmpJson = new JsonList(json_t.t_object); 
-                JsonList tmpSystemCache = new JsonList(json_t.t_object); 
+                JsonValue tmpJson = new JsonValue(json_t.Object); 
+                JsonValue tmpSystemCache = new JsonValue(json_t.Object); 
 
                 //try read private property from printer
                 try
@@ -162,7 +162,7 @@ namespace BiDiPrinterSdk
                     //stored config property to cache object
                     if (this.m_cache.Count() == 0) 
                     {
-                        tmpSystemCache = JsonList.parse((string)m_bridge.JCall("CUPS_ServiceApplication", new List<JSON>() { m_printerName }));
+                        tmpSystemCache = JsonValue.parse((string)m_bridge.JCall("CUPS_ServiceApplication", new List<JSON>() { m_printerName }));
 
                         foreach (jsonPair pair in tmpSystemCache)
                         {
@@ -176,7 +176,7 @@ namespace BiDiPrinterSdk
                             }
                         }
                     }
-                    tmpJson = JsonList.parse((string)m_bridge.JCall("CUPS_InquirePrinterProperty", new List<JSON>() { m_printerName, parts[0]}));
+                    tmpJson = JsonValue.parse((string)m_bridge.JCall("CUPS_InquirePrinterProperty", new List<JSON>() { m_printerName, parts[0]}));
                     // The inquired value is stored under the first segment even if it came back
                     // empty, so the same segment is not inquired again.
                     this.m_cache[parts[0]] = tmpJson;
@@ -184,7 +184,7 @@ namespace BiDiPrinterSdk
                     //Read UPB
                     if (this.m_cache.Count() == 0)
                     {
-                        JsonList tmpUpb = new JsonList(json_t.t_object);
+                        JsonValue tmpUpb = new JsonValue(json_t.Object);
                         string pipefileUPB = @"\\pipe\print\upb_" + m_printerName + @"_query";
                         try
                         {
@@ -231,7 +231,7 @@ namespace BiDiPrinterSdk
             /// </summary>
             /// <param name="a_bag">Job template property</param>
             /// <param name="a_cache">Json object to store loaded property</param>
-            public QueuePropertyBagLoader(IPrinterPropertyBag a_bag, JsonList a_cache):
+            public QueuePropertyBagLoader(IPrinterPropertyBag a_bag, JsonValue a_cache):
                 base() 
             {
                 this.m_cache = a_cache;
@@ -256,9 +256,9 @@ namespace BiDiPrinterSdk
                         // Values that look like JSON objects or arrays are parsed so that deeper
                         // path segments can reach into them. If parsing fails, the raw string is
                         // stored instead, so a key is always added.
-                        if (JsonList.isEnumerable(propVal))
+                        if (JsonValue.isEnumerable(propVal))
                         {
-                            this.m_cache.Add(parts[0], JsonList.parse(propVal));
+                            this.m_cache.Add(parts[0], JsonValue.parse(propVal));
                         }
                         else
                         {
@@ -322,7 +322,7 @@ namespace BiDiPrinterSdk
 
                 m_loader.loadPropertiesToCache(a_uriPath);
 
-                JsonList curNode = m_loader.getCache();
+                JsonValue curNode = m_loader.getCache();
 
                 //Found out matching prefix 
                 int matchCount = 0;
@@ -332,7 +332,7 @@ namespace BiDiPrinterSdk
                 // got.
                 for (int i = 0; i < parts.Count; i++)
                 {
-                    if (curNode.getType() == json_t.t_object && curNode.ContainsKey(parts[i]))
+                    if (curNode.getType() == json_t.Object && curNode.ContainsKey(parts[i]))
                     {
                         ++matchCount;
                         curNode = curNode[parts[i]];
@@ -346,7 +346,7 @@ namespace BiDiPrinterSdk
                 //Found match item 
                 if (matchCount == parts.Count)
                 {
-                    if (curNode.getType() == json_t.t_string)
+                    if (curNode.getType() == json_t.String)
                     {
                         retVal = (string)curNode;
                     }
@@ -367,8 +367,8 @@ namespace BiDiPrinterSdk
             /// <param name="val">predefined value</param>
             public override void setString(string a_uriPath, string val)
             {
-                JsonList rootNode = m_loader.getCache();
-                JsonList curNode = rootNode;
+                JsonValue rootNode = m_loader.getCache();
+                JsonValue curNode = rootNode;
                 bool exist = true;
 
                 List<string> parts = m_loader.getParts(a_uriPath);
@@ -386,7 +386,7 @@ namespace BiDiPrinterSdk
                     else
                     {
                         exist = false;
-                        rootNode.Add(parts[i], new JsonList(json_t.t_object));
+                        rootNode.Add(parts[i], new JsonValue(json_t.Object));
                         rootNode = rootNode[parts[i]];
                     }
                 }
@@ -399,7 +399,7 @@ namespace BiDiPrinterSdk
             /// <summary>
             /// Return the cache json object
             /// </summary>
-            public JsonList getCache()
+            public JsonValue getCache()
             {
                 return m_loader.getCache();
             }
@@ -482,7 +482,7 @@ namespace BiDiPrinterSdk
         /// </summary>
         public class QueuePropertyBagResolver : UrlResolverHost
         {
-            private JsonList m_cacheJson;
+            private JsonValue m_cacheJson;
             private PropertyLoader m_loader;
             private PropertyBagProxy m_propFactory;
             private QueuePropertyBagWriter m_propWriter;
@@ -498,7 +498,7 @@ namespace BiDiPrinterSdk
             {
                 this.printerContext = a_printerContext;
 
-                this.m_cacheJson = new JsonList(json_t.t_object);
+                this.m_cacheJson = new JsonValue(json_t.Object);
                 // With no printer context, settings come from the spooler bridge. Otherwise they
                 // come from the queue's property bag. Both loaders fill the same m_cacheJson,
                 // which write() reads.
@@ -610,7 +610,7 @@ namespace BiDiPrinterSdk
                     JBusBridge bus = new JBusBridge();
                     string wmiClass = "";
 
-                    JsonList queue = new JsonList(json_t.t_object);
+                    JsonValue queue = new JsonValue(json_t.Object);
 
                     //import cache Json to driver or file
                     foreach (jsonPair pair in this.m_qpbr.m_cacheJson)
@@ -620,7 +620,7 @@ namespace BiDiPrinterSdk
                         if (pair.key.IndexOf("PrinterProperty") == -1 && pair.key.IndexOf(prefix) == -1)
                         {
                             string val = "";
-                            if (pair.value.getType() == json_t.t_string)
+                            if (pair.value.getType() == json_t.String)
                             {
                                 val = (string)pair.value;
                             }
@@ -649,7 +649,7 @@ namespace BiDiPrinterSdk
                         else if (pair.key.IndexOf(prefix) == 0)
                         {
                             string val = "";
-                            if (pair.value.getType() == json_t.t_string)
+                            if (pair.value.getType() == json_t.String)
                             {
                                 val = (string)pair.value;
                             }
@@ -745,7 +745,7 @@ namespace BiDiPrinterSdk
             /// <summary>
             /// Constructor
             /// </summary>
-            public FileUPBLoader(string a_sessionId, JsonList a_cache)
+            public FileUPBLoader(string a_sessionId, JsonValue a_cache)
                 : base()
             {
                 this.m_cache = a_cache;
@@ -759,7 +759,7 @@ namespace BiDiPrinterSdk
             {
                 List<string> parts = this.getParts(a_uriPath);
                 // The file is loaded once per loader, even if it was empty. Replacing m_cache
-                // swaps in a new object, so the caller's original JsonList is not the one that
+                // swaps in a new object, so the caller's original JsonValue is not the one that
                 // gets filled.
                 if (!isLoaded)
                 {
@@ -769,7 +769,7 @@ namespace BiDiPrinterSdk
                     // An empty file leaves the cache as an empty object.
                     if (_userPropertyBag != "")
                     {
-                        m_cache = JsonList.parse(_userPropertyBag);
+                        m_cache = JsonValue.parse(_userPropertyBag);
                     }
                     isLoaded = true;
                 }
@@ -796,7 +796,7 @@ namespace BiDiPrinterSdk
                 sessionId = a_sessionId;
                 if (a_printerContext == null)
                 {
-                    PropertyLoader loader = new FileUPBLoader(sessionId, new JsonList(json_t.t_object));
+                    PropertyLoader loader = new FileUPBLoader(sessionId, new JsonValue(json_t.Object));
                     m_proxy = new LoadedPropertyBagProxy(loader);
                 }
                 else
@@ -901,7 +901,7 @@ namespace BiDiPrinterSdk
                 sessionId = a_sessionId;
                 if (a_printerContext == null)
                 {
-                    PropertyLoader loader = new FileUPBLoader(sessionId, new JsonList(json_t.t_object));
+                    PropertyLoader loader = new FileUPBLoader(sessionId, new JsonValue(json_t.Object));
                     m_proxy = new LoadedPropertyBagProxy(loader);
                 }
                 else

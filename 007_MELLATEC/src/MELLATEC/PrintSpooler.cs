@@ -27,7 +27,7 @@ namespace MELLATEC
 	public class PrintSpooler : JsonRpcService
 	{
         private readonly JBusCore.JBusBridge mBus;
-        private JsonList customSize;
+        private JsonValue customSize;
         private PrintTicketHelper.PrintTicket mPT;
         private string mRpcSessionId;
         private string mPortName;
@@ -71,7 +71,7 @@ namespace MELLATEC
 		[JsonRpcMethod("", "")]
 		public string GetCustomPaperSizes()
 		{
-            customSize = new JsonList(json_t.array);
+            customSize = new JsonValue(json_t.Array);
 			bool need_update = true;
 
 			// A named printer gets a fresh ticket from its current capabilities. Without a match
@@ -154,12 +154,12 @@ namespace MELLATEC
 						continue;
 					}
 
-                    JsonList cs = new JsonList(json_t.@object);
-                    cs[ LocalizedText.StringTable.Get(278) ] = (JsonList)name;
-                    cs[ LocalizedText.StringTable.Get(446) ] = (JsonList)psk;
-                    cs[ LocalizedText.StringTable.Get(466) ] = (JsonList)width.ToString();
-                    cs[ LocalizedText.StringTable.Get(480) ] = (JsonList)height.ToString();
-                    cs[ LocalizedText.StringTable.Get(496) ] = (JsonList)units;
+                    JsonValue cs = new JsonValue(json_t.Object);
+                    cs[ LocalizedText.StringTable.Get(278) ] = (JsonValue)name;
+                    cs[ LocalizedText.StringTable.Get(446) ] = (JsonValue)psk;
+                    cs[ LocalizedText.StringTable.Get(466) ] = (JsonValue)width.ToString();
+                    cs[ LocalizedText.StringTable.Get(480) ] = (JsonValue)height.ToString();
+                    cs[ LocalizedText.StringTable.Get(496) ] = (JsonValue)units;
                     customSize.push_back(cs);
 				}
 			}
@@ -172,7 +172,7 @@ namespace MELLATEC
 		{
             // The duplicate check compares the name as passed, before trimming and before any unit
             // suffix is added.
-            foreach (JsonList s in customSize)
+            foreach (JsonValue s in customSize)
             {
                 if ((string)s[ LocalizedText.StringTable.Get(278) ] == a_name)
                 {
@@ -193,7 +193,7 @@ namespace MELLATEC
 			string width = a_width.ToString();
 			string height = a_height.ToString();
 
-            JsonList result = (JsonList)mBus.JCall( LocalizedText.StringTable.Get(548), new List<JSON>() { new JSON((object)a_name), new JSON((object)width), new JSON((object)height) } );
+            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(548), new List<JSON>() { new JSON((object)a_name), new JSON((object)width), new JSON((object)height) } );
             if( (bool)result )
             {
                 // Refreshes customSize so that later add or delete calls see the change.
@@ -211,7 +211,7 @@ namespace MELLATEC
 		{
             // Only names present in the last listing can be deleted; anything else gets the
             // failure result without calling the bus.
-            foreach (JsonList s in customSize)
+            foreach (JsonValue s in customSize)
             {
                 if ((string)s[ LocalizedText.StringTable.Get(278) ] == a_name)
                 {
@@ -221,7 +221,7 @@ namespace MELLATEC
                         unit = LocalizedText.StringTable.Get(542);
                     }
 
-                    JsonList result = (JsonList)mBus.JCall( LocalizedText.StringTable.Get(620), new List<JSON>() { new JSON((object)(a_name + unit)) } );
+                    JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(620), new List<JSON>() { new JSON((object)(a_name + unit)) } );
                     if( (bool)result )
                     {
                         GetCustomPaperSizes();
@@ -237,7 +237,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string EnumForms(string formType="all")
 		{
-            JsonList result = (JsonList)mBus.JCall( LocalizedText.StringTable.Get(666), new List<JSON>() { new JSON((object)formType) } );
+            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(666), new List<JSON>() { new JSON((object)formType) } );
             return (string)result;
         }
 
@@ -257,7 +257,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string EnumPorts()
 		{
-            JsonList result = (JsonList)mBus.JCall( LocalizedText.StringTable.Get(772), new List<JSON>() );
+            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(772), new List<JSON>() );
             return (string)result;
         }
 
@@ -268,11 +268,11 @@ namespace MELLATEC
             // The existence check uses a fresh port listing, not a cached one.
             string portsStr =  EnumPorts();
 
-            JsonList obj = JsonList.parse(portInfo);
+            JsonValue obj = JsonValue.parse(portInfo);
             string portName = (string)obj[ LocalizedText.StringTable.Get(816) ];
             // An existing port returns the same result as a successful creation, so callers cannot
             // tell the two apart.
-            if (JsonList.parse(portsStr).Exists(portName))
+            if (JsonValue.parse(portsStr).Exists(portName))
             {
                 // すでに存在するので作成しない
                 return LocalizedText.StringTable.Get(836);
@@ -280,7 +280,7 @@ namespace MELLATEC
 
             else
             {
-                JsonList bRc = (JsonList)mBus.JCall( LocalizedText.StringTable.Get(848), new List<JSON>() { new JSON((object)portInfo) } );
+                JsonValue bRc = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(848), new List<JSON>() { new JSON((object)portInfo) } );
                 if (!(bool)bRc)
                 {
                     // 作成に失敗
@@ -295,7 +295,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string DeletePort(string portName)
 		{
-            JsonList bRc = (JsonList)mBus.JCall( LocalizedText.StringTable.Get(894), new List<JSON>() { new JSON((object)portName) } );
+            JsonValue bRc = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(894), new List<JSON>() { new JSON((object)portName) } );
             if (!(bool)bRc)
             {
                 // 削除に失敗
@@ -309,7 +309,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string GetPortInfo(string portName)
 		{
-            JsonList result = (JsonList)mBus.JCall( LocalizedText.StringTable.Get(940), new List<JSON>() { new JSON((object)portName) } );
+            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(940), new List<JSON>() { new JSON((object)portName) } );
             return (string)result;
         }
 
@@ -578,7 +578,7 @@ namespace MELLATEC
         public bool openedFromCPanel( string handle )
         {
 			bool ret = false;
-            ret = (bool)(JsonList)mBus.JCall( LocalizedText.StringTable.Get( 1704 ), new List<JSON>() { new JSON((object)handle) } );
+            ret = (bool)(JsonValue)mBus.JCall( LocalizedText.StringTable.Get( 1704 ), new List<JSON>() { new JSON((object)handle) } );
 			return ret;
         }
 	}

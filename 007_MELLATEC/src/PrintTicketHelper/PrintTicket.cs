@@ -30,7 +30,7 @@ namespace PrintTicketHelper
 		IPrintSchemaCapabilities _cap = null;
 		XElement cap = null;
 		XElement _printTicket = null;
-		JsonList extra = new JsonList(json_t.JSON_OBJECT);
+		JsonValue extra = new JsonValue(json_t.Object);
 		object _lock = new object();
 		bool isCapabilityLoaded = false;
 		RenneRa.Handler hd = null;
@@ -102,7 +102,7 @@ namespace PrintTicketHelper
 		{
 			// Reset first, so a ticket with no usable __extra leaves an empty JSON object rather
 			// than the previous ticket's settings.
-			extra = new JsonList(json_t.JSON_OBJECT);
+			extra = new JsonValue(json_t.Object);
 			try
 			{
 				// GetParameterValue throws PrintTicketException when the parameter is absent. The
@@ -122,7 +122,7 @@ namespace PrintTicketHelper
 					string sret = uTF8.GetString(bs, 0, bs.Length);
 					// Bad Base64, UTF-8 or JSON is swallowed by the catch below, and extra keeps
 					// the empty object set above.
-					extra = JsonList.parse(sret);
+					extra = JsonValue.parse(sret);
 				}
 				catch (Exception)
 				{
@@ -366,7 +366,7 @@ namespace PrintTicketHelper
 			} // end of lock
 		}
 
-		public void SetNestedPropertyValue(JBusType.JsonList features, string property, string value)
+		public void SetNestedPropertyValue(JBusType.JsonValue features, string property, string value)
 		{
 			lock (_lock)
 			{
@@ -426,7 +426,7 @@ namespace PrintTicketHelper
 			} // end of lock
 		}
 
-		public void SetSelectedOption(JsonList features, string option)
+		public void SetSelectedOption(JsonValue features, string option)
 		{
 			lock (_lock)
 			{
@@ -485,7 +485,7 @@ namespace PrintTicketHelper
 		/// </summary>
 		public void SetSelectedOption(string feature, string option)
 		{
-			JsonList feature_level1 = new JsonList(json_t.JSON_ARRAY);
+			JsonValue feature_level1 = new JsonValue(json_t.Array);
 			feature_level1.push(feature);
 			SetSelectedOption(feature_level1, option);
 		}
@@ -576,7 +576,7 @@ namespace PrintTicketHelper
 		/// </summary>
 		public void SetExtraSetting(string key, string val)
 		{
-			extra[key] = (JsonList)val;
+			extra[key] = (JsonValue)val;
 		}
 
 		public string GetExtraSetting(string key)

@@ -73,9 +73,9 @@ namespace PrintTicketHelper
         /// <param name="option">选项</param>
         /// <returns>true</returns>
         [JsonRpcMethod]
-        public bool setSelectedOptionNested(JsonList feature, string option)
+        public bool setSelectedOptionNested(JsonValue feature, string option)
         {
-            // The JsonList path is passed straight through to the PrintTicket overload that walks
+            // The JsonValue path is passed straight through to the PrintTicket overload that walks
             // nested features; its shape is not checked here.
             printerTicket.SetSelectedOption(feature, option);
 
@@ -90,7 +90,7 @@ namespace PrintTicketHelper
         /// <param name="value">值</param>
         /// <returns>true</returns>
         [JsonRpcMethod]
-        public bool setNestedPropertyValue(JsonList features, string property, string value)
+        public bool setNestedPropertyValue(JsonValue features, string property, string value)
         {
             printerTicket.SetNestedPropertyValue(features, property, value);
 

@@ -46,35 +46,35 @@ namespace JBusType
         {
             switch(a_type)
             {
-                case json_t.STRING:
+                case json_t.String:
                 {
                     m_json = new JSON("");
                 } break;
-                case json_t.NUMBER:
+                case json_t.Number:
                 {
                     m_json = new JSON(0);
                 } break;
-                case json_t.NUMBER_FLOAT:
+                case json_t.NumberFloat:
                 {
                     m_json = new JSON(0.0);
                 } break;
-                case json_t.BOOL:
+                case json_t.Boolean:
                 {
                     m_json = new JSON(false);
                 } break;
-                case json_t.OBJECT:
+                case json_t.Object:
                 {
                     m_json = new JSON(new Dictionary<string, JSON>());
                 } break;
-                case json_t.ARRAY:
+                case json_t.Array:
                 {
                     m_json = new JSON(new List<JSON>());
                 } break;
-                case json_t.BYTES:
+                case json_t.Binary:
                     {
                         m_json = new JSON(new byte[0]);
                     } break;
-                case json_t.NULL:
+                case json_t.Null:
                 {
                     m_json = new JSON(null);
                 } break;
@@ -94,19 +94,19 @@ namespace JBusType
         {
             switch(m_json.getType())
             {
-                case json_t.STRING:
+                case json_t.String:
                     return m_json.asString();
-                case json_t.NUMBER:
+                case json_t.Number:
                     return m_json.asNumber();
-                case json_t.NUMBER_FLOAT:
+                case json_t.NumberFloat:
                     return m_json.asNumberFloat();
-                case json_t.BOOL:
+                case json_t.Boolean:
                     return m_json.asBool();
-                case json_t.OBJECT:
+                case json_t.Object:
                     return m_json.asObject();
-                case json_t.ARRAY:
+                case json_t.Array:
                     return m_json.asArray();
-                case json_t.BYTES:
+                case json_t.Binary:
                     return m_json.asBytes();
                 default:
                     throw new InvalidCastException();
@@ -127,10 +127,10 @@ namespace JBusType
         {
             switch(j.m_json.getType())
             {
-                case json_t.NULL:
+                case json_t.Null:
                     // A NULL converts to an empty byte array instead of throwing.
                     return new byte[0];
-                case json_t.BYTES:
+                case json_t.Binary:
                     return j.m_json.asBytes();
                 default:
                     throw new InvalidCastException();
@@ -142,9 +142,9 @@ namespace JBusType
         {
             switch (j.m_json.getType())
             {
-                case json_t.NULL:
+                case json_t.Null:
                     return 0;
-                case json_t.NUMBER:
+                case json_t.Number:
                     // The cast to byte is unchecked, so a number outside 0 to 255 wraps, for
                     // example 300 becomes 44.
                     return (byte)j.m_json.asNumber();
@@ -158,10 +158,10 @@ namespace JBusType
         {
             switch(j.m_json.getType())
             {
-                case json_t.NULL:
+                case json_t.Null:
                     // A NULL converts to an empty string; every other type except STRING throws.
                     return "";
-                case json_t.STRING:
+                case json_t.String:
                     return j.m_json.asString();
                 default:
                     throw new InvalidCastException();
@@ -174,7 +174,7 @@ namespace JBusType
         {
             switch(j.m_json.getType())
             {
-                case json_t.NUMBER:
+                case json_t.Number:
                 {
                     // The long value is cut down to int without a range check.
                     return (int)j.m_json.asNumber ();
@@ -193,7 +193,7 @@ namespace JBusType
         {
             switch (j.m_json.getType())
             {
-                case json_t.NUMBER:
+                case json_t.Number:
                     {
                         return j.m_json.asNumber();
                     }
@@ -209,11 +209,11 @@ namespace JBusType
         {
             switch (j.m_json.getType())
             {
-                case json_t.NUMBER:
+                case json_t.Number:
                     {
                         return j.m_json.asNumber();
                     }
-                case json_t.NUMBER_FLOAT:
+                case json_t.NumberFloat:
                     {
                         return j.m_json.asNumberFloat();
                     }
@@ -229,7 +229,7 @@ namespace JBusType
         {
             switch (j.m_json.getType())
             {
-                case json_t.BOOL:
+                case json_t.Boolean:
                     {
                         return j.m_json.asBool();
                     }
@@ -252,9 +252,9 @@ namespace JBusType
             { 
                 switch (m_json.getType())
                 {
-                    case json_t.ARRAY:
+                    case json_t.Array:
                         return new JsonValue(m_json.asArray()[a_idx]);
-                    case json_t.BYTES:
+                    case json_t.Binary:
 #pragma warning disable
                         return new JsonValue(unchecked((object)m_json.asBytes()[a_idx]));
 #pragma warning restore
@@ -267,12 +267,12 @@ namespace JBusType
             { 
                 switch (m_json.getType())
                 {
-                    case json_t.ARRAY:
+                    case json_t.Array:
                         {
                             m_json.asArray()[a_idx] = value;
                         }
                         break;
-                    case json_t.BYTES:
+                    case json_t.Binary:
                         {
                             // Setting a byte item goes through the byte conversion, so the value
                             // must be NUMBER or NULL, and NULL stores 0.
@@ -299,7 +299,7 @@ namespace JBusType
         {
             switch (m_json.getType())
             {
-                case json_t.OBJECT:
+                case json_t.Object:
                     {
                         return m_json.asObject().ContainsKey(a_key);
                     }
@@ -312,7 +312,7 @@ namespace JBusType
         {
             switch(m_json.getType())
             {
-                case json_t.OBJECT:
+                case json_t.Object:
                     {
                         JSON val = null;
                         // A key that is present with a null JSON is reported as missing, the same
@@ -330,12 +330,12 @@ namespace JBusType
         {
             switch (m_json.getType())
             {
-                case json_t.OBJECT:
-                case json_t.NULL:
+                case json_t.Object:
+                case json_t.Null:
                     {
                         // Adding a key to a NULL value first turns it into an empty OBJECT, so a
                         // null can be filled by key.
-                        if (m_json.getType() == json_t.NULL) { m_json = new JSON(json_t.OBJECT); }
+                        if (m_json.getType() == json_t.Null) { m_json = new JsonValue(json_t.Object); }
 
                         m_json.asObject()[a_key] = a_val;
                     }
@@ -350,7 +350,7 @@ namespace JBusType
         {
             switch (m_json.getType())
             {
-                case json_t.STRING:
+                case json_t.String:
                     {
                         return m_json.asString().Contains(a_val);
                     }
@@ -364,7 +364,7 @@ namespace JBusType
         {
             switch (m_json.getType())
             {
-                case json_t.ARRAY:
+                case json_t.Array:
                     {
                         foreach (JSON v in m_json.asArray())
                         {
@@ -389,11 +389,11 @@ namespace JBusType
         {
             switch (m_json.getType())
             {
-                case json_t.ARRAY:
+                case json_t.Array:
                     return m_json.asArray().Count;
-                case json_t.OBJECT:
+                case json_t.Object:
                     return m_json.asObject().Count;
-                case json_t.BYTES:
+                case json_t.Binary:
                     return m_json.asBytes().Count();
                 default:
                     throw new InvalidCastException();
@@ -406,7 +406,7 @@ namespace JBusType
             {
                 switch (m_json.getType())
                 {
-                    case json_t.OBJECT:
+                    case json_t.Object:
                         {
                             return new JsonValue(m_json.asObject()[a_key]);
                         }
@@ -431,10 +431,10 @@ namespace JBusType
             // ARRAY.
             if (m_json == null)
             {
-                m_json = new JsonValue(json_t.ARRAY);
+                m_json = new JsonValue(json_t.Array);
             }
             
-            if (getType() != json_t.ARRAY)
+            if (getType() != json_t.Array)
             {
                 throw new InvalidCastException(Encoding.UTF8.GetString(new byte[] { 0x46, 0x57, 0x20, 0x55, 0x53, 0x20, 0x4A, 0x53, 0x4F, 0x4E, 0x20, 0x43, 0x61, 0x73, 0x74, 0x20, 0x45, 0x72, 0x72, 0x6F, 0x72, 0x0D, }));
             }
@@ -470,13 +470,13 @@ namespace JBusType
         // Array - Splice
         public JsonValue splice(int start, int deleteCount, params object[] @params)
         {
-            if (getType() != json_t.ARRAY)
+            if (getType() != json_t.Array)
             {
                 throw new InvalidCastException(Encoding.UTF8.GetString(new byte[] { 0x46, 0x57, 0x20, 0x55, 0x53, 0x20, 0x4A, 0x53, 0x4F, 0x4E, 0x20, 0x43, 0x61, 0x73, 0x74, 0x20, 0x45, 0x72, 0x72, 0x6F, 0x72, 0x0D, }));
             }
             
-            JsonValue removedElements = new JsonValue(json_t.ARRAY);
-            JsonValue remaining = new JsonValue(json_t.ARRAY);
+            JsonValue removedElements = new JsonValue(json_t.Array);
+            JsonValue remaining = new JsonValue(json_t.Array);
 
             // if start < 0, index is the count back from the last item
             if (start < 0)
@@ -603,32 +603,32 @@ namespace JBusType
 
             switch (a_JSON.getType())
             {
-                case json_t.NULL:
+                case json_t.Null:
                     {
                         a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x6E, 0x75, 0x6c, 0x6c }));
                     }
                     break;
-                case json_t.STRING:
+                case json_t.String:
                     {
                         a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x22 }) + Escape(a_JSON.asString()) + Encoding.UTF8.GetString(new byte[] { 0x22 }));
                     }
                     break;
-                case json_t.NUMBER:
+                case json_t.Number:
                     {
                         a_sb.Append(a_JSON.asNumber());      
                     }
                     break;
-                case json_t.NUMBER_FLOAT:
+                case json_t.NumberFloat:
                     {
                         a_sb.Append(a_JSON.asNumberFloat());
                     }
                     break;
-                case json_t.BOOL:
+                case json_t.Boolean:
                     {
                         a_sb.Append(a_JSON.asBool() ? Encoding.UTF8.GetString(new byte[] { 0x74, 0x72, 0x75, 0x65 }) : Encoding.UTF8.GetString(new byte[] { 0x66, 0x61, 0x6C, 0x73, 0x65 }));
                     }
                     break;
-                case json_t.OBJECT:
+                case json_t.Object:
                     {
                         var obj = a_JSON.asObject();
                         if (obj.Count == 0)
@@ -674,7 +674,7 @@ namespace JBusType
                         }
                     }
                     break;
-                case json_t.ARRAY:
+                case json_t.Array:
                     {
                         var arr = a_JSON.asArray();
                         if (arr.Count == 0)
@@ -714,7 +714,7 @@ namespace JBusType
                         }
                     }
                     break;
-                case json_t.BYTES:
+                case json_t.Binary:
                     {
                         var arr = a_JSON.asBytes();
                         if (arr.Count() == 0)
@@ -830,7 +830,7 @@ namespace JBusType
                 {
                     case '{':
                         {
-                            JsonValue obj = new JsonValue(json_t.OBJECT);
+                            JsonValue obj = new JsonValue(json_t.Object);
                             NextToken();
                             if (m_ch != '}')
                             {
@@ -862,7 +862,7 @@ namespace JBusType
                                     // A list stays a byte list only while every item is a whole
                                     // number from 0 to 255, so "[1,2,300]" becomes an ARRAY and
                                     // "[1,2]" becomes BYTES.
-                                    if (isBytes && (item.getType() != json_t.NUMBER || (int)item < 0 || (int)item > 255))
+                                    if (isBytes && (item.getType() != json_t.Number || (int)item < 0 || (int)item > 255))
                                     {
                                         isBytes = false;
                                         if (bytes.Length > 0)

@@ -271,7 +271,7 @@ namespace RenneRa
             // wrapped in a new JsonValue.
             foreach (var p in func.GetMethodInfo().GetParameters().Select(i => i.ParameterType))
             {
-                if (index >= 0)
+                if (index >= 0 && index < a_params.Length)
                 {
                     // Arguments are converted in place, so the caller's array holds the converted
                     // values afterwards, and the log below shows them. Only JsonValue, int and
@@ -394,12 +394,12 @@ namespace RenneRa
         public JsonValue Handle(JsonValue Rpc, object RpcContext = null)
         {
             // response is a JSON object
-            JsonValue response = new JsonValue(json_t.JSON_OBJECT);
+            JsonValue response = new JsonValue(json_t.Object);
             // The result starts as JSON null, so a failed call still answers with the request id
             // and a null result next to the error.
             response[JSONRPC.RPC_VER] = JSONRPC.RPC_VER_STR;
             response[JSONRPC.RPC_ID] = Rpc[JSONRPC.RPC_ID];
-            response[JSONRPC.RPC_RES] = new JsonValue(json_t.JSON_NULL);
+            response[JSONRPC.RPC_RES] = new JsonValue(json_t.Null);
 
             // Parameters must be a positional array. They are turned into plain objects here, and
             // JCall converts them back to the types the method declares.
@@ -485,7 +485,7 @@ namespace RenneRa
                 // string.CompareTo uses the current culture.
                 pairs.Sort((a, b) => a.Key.CompareTo(b.Key));
 
-                JsonValue ret_json = new JsonValue(json_t.JSON_OBJECT);
+                JsonValue ret_json = new JsonValue(json_t.Object);
                 foreach (var p in pairs)
                 {
                     string class_name = "";
@@ -504,9 +504,9 @@ namespace RenneRa
                     }
 
                     if (!ret_json.ContainsKey(class_name))
-                        ret_json.Add(class_name, new JsonValue(json_t.JSON_OBJECT));
+                        ret_json.Add(class_name, new JsonValue(json_t.Object));
 
-                    JsonValue parameters = new JsonValue(json_t.JSON_ARRAY);
+                    JsonValue parameters = new JsonValue(json_t.Array);
                     var param_infos = p.Value.GetMethodInfo().GetParameters().Select(i => i.ParameterType);
                     // The first parameter is skipped, matching how JCall lines up arguments; types
                     // are listed by their ToString, e.g. "System.Int32".
@@ -535,7 +535,7 @@ namespace RenneRa
                 List<KeyValuePair<string, Delegate>> pairs = m_handler.Handlers.ToList();
                 pairs.Sort((a, b) => a.Key.CompareTo(b.Key));
 
-                JsonValue ret_json = new JsonValue(json_t.JSON_ARRAY);
+                JsonValue ret_json = new JsonValue(json_t.Array);
                 foreach (var p in pairs)
                 {
                     ret_json.push_back((JsonValue)p.Key);
@@ -554,7 +554,7 @@ namespace RenneRa
                 List<KeyValuePair<string, Delegate>> pairs = m_handler.Handlers.ToList();
                 pairs.Sort((a, b) => a.Key.CompareTo(b.Key));
 
-                JsonValue ret_json = new JsonValue(json_t.JSON_ARRAY);
+                JsonValue ret_json = new JsonValue(json_t.Array);
                 foreach (var p in pairs)
                 {
                     string[] names = p.Key.Split('.');
@@ -581,7 +581,7 @@ namespace RenneRa
                 List<KeyValuePair<string, JsonRpcService>> pairs = m_handler.Classes.ToList();
                 pairs.Sort((a, b) => a.Key.CompareTo(b.Key));
 
-                JsonValue ret_json = new JsonValue(json_t.JSON_ARRAY);
+                JsonValue ret_json = new JsonValue(json_t.Array);
                 foreach (var p in pairs)
                 {
                     if (!ret_json.Exists(p.Key))

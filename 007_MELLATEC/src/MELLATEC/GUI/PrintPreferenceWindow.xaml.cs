@@ -113,7 +113,7 @@ namespace MELLATEC.GUI
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isHeadless()
         {
-            JsonList json = AppConfig.loadAppMode();
+            JsonValue json = AppConfig.loadAppMode();
             if (json.ContainsKey(LocalizedText.StringTable.PgZGFWgMEx(4142)))
             {
                 var timestamp = json[LocalizedText.StringTable.PgZGFWgMEx(4142)].asObject();
