@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using RenneRa;
+using MELLATEC;
 
 namespace BiDiPrinterSdk
 {

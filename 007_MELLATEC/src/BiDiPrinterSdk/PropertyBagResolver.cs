@@ -15,7 +15,6 @@ using Microsoft.Samples.Printing.PrinterExtension.Types;
 using FWLogger;
 using FW5SDK;
 using RenneRa;
-using RenneRa.ExceptionHandling;
 using JBusType;
 using JBusCore;
 

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using System.IO;
 using Windows.Data.Xml.Dom;
 using System.Text;
-using Microsoft.Samples.Printing.PrinterExtension.Drivers;
-using FW5PrinterExtensionLibrary.Socket;
 
 namespace MELLATEC
 {
@@ -172,7 +170,7 @@ namespace MELLATEC
 
 			public Object getValuebyID(string id)
 			{
-				return new Object();
+				return AlviZoBiDiResolver.BidiResponseParser.getValuebyID(this._xmlDoc, id);
 			}
 
 			public void loadXml(string bidiResponse)

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Foundation;
 using FW5SDK;
 using RenneRa;
+using BiDiPrinterSdk;
 using System.IO;
 using Microsoft.Win32;
 using Microsoft.Samples.Printing.PrinterExtension;
@@ -71,17 +72,29 @@ namespace MELLATEC
             }
             bidiResolver = new AlviZoBiDiResolver(a_info);
             a_resolver.AddScheme(NlsString.ID_dev_ids_0, bidiResolver.resolveBiDi);
+            a_resolver.AddScheme(AlviZoBidiHttpResolver.protocolName().Replace("://", ""), new AlviZoBidiHttpResolver(GetMfpURL(this.PrinterName)).resolveBiDi);
         }
 
         [JsonRpcMethodAttribute] 
         public string GetPrinters()
         {
-            return "";
+            return Task.Run(() => new DeviceAppHelper().GetAllSupportedPrinters()).Result;
         }
 
+        /// <summary>
+        /// The printer's presentation URL from its device properties; empty when it has none.
+        /// </summary>
         [JsonRpcMethodAttribute] 
         public string GetMfpURL(string name)
         {
+            const string DEVINFOID_PRESENTATIONURL = "System.Devices.PresentationUrl";
+            var devices = Task.Run(async () => await Windows.Devices.Enumeration.DeviceInformation.FindAllAsync(
+                "System.Devices.Aep.PrinterName:=\"" + name + "\"", new[] { DEVINFOID_PRESENTATIONURL })).Result;
+            object url;
+            if (devices.Count > 0 && devices[0].Properties.TryGetValue(DEVINFOID_PRESENTATIONURL, out url) && url is string)
+            {
+                return (string)url;
+            }
             return "";
         }
     }
@@ -149,6 +162,11 @@ namespace MELLATEC
             }
         
             public Object getValuebyID (String id)
+            {
+                return getValuebyID(doc, id);
+            }
+
+            internal static Object getValuebyID (Windows.Data.Xml.Dom.XmlDocument doc, String id)
             {
                 var doclst = doc.GetElementsByTagName(NlsString.value_pair);
                 foreach (var oneNode in doclst)

@@ -8,8 +8,6 @@ using System.Xml.Linq;
 using System.IO;
 
 using Microsoft.Samples.Printing.PrinterExtension.Types;
-using Microsoft.Samples.Printing.PrinterExtension.Interfaces;
-using Microsoft.Samples.Printing.PrinterExtension.Helpers;
 
 using RenneRa;
 using JBusType;
@@ -377,12 +375,12 @@ namespace PrintTicketHelper
 				List<XElement> a_features_original = new List<XElement>();
 
 				XElement search_feature = cap;
-				foreach (string _feature in features)
+				foreach (JsonValue _feature in features)
 				{
-					XElement ret_feature = FindFeature(search_feature, ns + "Feature", _feature);
+					XElement ret_feature = FindFeature(search_feature, ns + "Feature", (string)_feature);
 					if (ret_feature == null)
 					{
-						throw new PrintTicketException("Print ticket does not contain the feature " + _feature + "!");
+						throw new PrintTicketException("Print ticket does not contain the feature " + (string)_feature + "!");
 					}
 					a_features_original.Add(ret_feature);
 					search_feature = ret_feature;

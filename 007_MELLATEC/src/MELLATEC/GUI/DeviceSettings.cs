@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using FW5SDK;
 using RenneRa;
+using BiDiPrinterSdk;
 using LocalizedText;
 using Microsoft.Samples.Printing.PrinterExtension.Types;
 
@@ -26,12 +27,12 @@ namespace MELLATEC.GUI
 
 		public DeviceSettings()
 		{
-			m_DSDK = new PrinterSdkService(base.SessionId, StringTable.GetString(4538));
+			m_DSDK = new PrinterSdkService(base.SessionId, StringTable.Get(4538));
 		}
 
 		public void initUI(DeviceSettingsWindow a_window)
 		{
-			base.initUI(a_window.HostPanel, (Window)a_window);
+			base.initUI(a_window.webControl, (Window)a_window);
 			m_window = a_window;
 			// Captured before any setVisible call so hiding the grid can restore the original
 			// background instead of leaving it white.
@@ -46,8 +47,8 @@ namespace MELLATEC.GUI
 		{
 			await initRpc(UIConfig.GetDriverPath());
 			await m_DSDK.initDSDK(null, Resolver);
-			ModuleLoader.GetInstance().load(StringTable.GetString(8998));
-			ModuleLoader.GetInstance().register(StringTable.GetString(9038), new object[] { SessionId, StringTable.GetString(9038) });
+			ModuleLoader.GetInstance().LoadLibrary(StringTable.Get(8998));
+			ModuleLoader.GetInstance().register(StringTable.Get(9038), new object[] { SessionId, StringTable.Get(9038) });
 		}
 
 		public override async void setVisible(bool a_visible)

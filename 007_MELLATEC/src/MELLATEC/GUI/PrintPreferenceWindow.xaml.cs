@@ -1,5 +1,4 @@
 using FW5SDK;
-using FW5SDK.Print;
 using MELLATEC.GUI;
 using Microsoft.Samples.Printing.PrinterExtension;
 using System;
@@ -11,21 +10,17 @@ using System.Windows.Media.Imaging;
 using System.Management;
 
 using System.ComponentModel;
-using FW5JBusCore;
 
 
 
 
 
-using JsonRpcCS;
 using JBusType;
 using System.Windows.Threading;
 
-using FW5SDK.MCSData;
 
 using Microsoft.Samples.Printing.PrinterExtension.Types;
 using System.Runtime.CompilerServices;
-using FW5SDK.Print.Desktop;
 
 namespace MELLATEC.GUI
 {
@@ -41,17 +36,17 @@ namespace MELLATEC.GUI
         public PrintPreferenceWindow()
         {
             InitializeComponent();
-            if (AppConfig.exists(LocalizedText.StringTable.PgZGFWgMEx(0)))
+            if (AppConfig.exists(LocalizedText.StringTable.Get(0)))
             {
-                PreferenceWindow.Title = (string)AppConfig.get(LocalizedText.StringTable.PgZGFWgMEx(0)) + LocalizedText.StringTable.PgZGFWgMEx(3972);
+                PreferenceWindow.Title = (string)AppConfig.get(LocalizedText.StringTable.Get(0)) + LocalizedText.StringTable.Get(3972);
             }
-            if (AppConfig.exists(LocalizedText.StringTable.PgZGFWgMEx(4012)))
+            if (AppConfig.exists(LocalizedText.StringTable.Get(4012)))
             {
-                PreferenceMainGrid.Background = (Brush)new BrushConverter().ConvertFrom((string)AppConfig.get(LocalizedText.StringTable.PgZGFWgMEx(4012)));
+                PreferenceMainGrid.Background = (Brush)new BrushConverter().ConvertFrom((string)AppConfig.get(LocalizedText.StringTable.Get(4012)));
             }
-            if (AppConfig.exists(LocalizedText.StringTable.PgZGFWgMEx(4048)))
+            if (AppConfig.exists(LocalizedText.StringTable.Get(4048)))
             {
-                PreferencesSplash.Source = new BitmapImage(new Uri((string)AppConfig.get(LocalizedText.StringTable.PgZGFWgMEx(4048))));
+                PreferencesSplash.Source = new BitmapImage(new Uri((string)AppConfig.get(LocalizedText.StringTable.Get(4048))));
             }
         }
 
@@ -106,7 +101,7 @@ namespace MELLATEC.GUI
             }
             else
             {
-                printerExtensionEventArgs.Request.Cancel(1, LocalizedText.StringTable.PgZGFWgMEx(4074));
+                printerExtensionEventArgs.Request.Cancel(1, LocalizedText.StringTable.Get(4074));
             }
         }
 
@@ -114,9 +109,9 @@ namespace MELLATEC.GUI
         public bool isHeadless()
         {
             JsonValue json = AppConfig.loadAppMode();
-            if (json.ContainsKey(LocalizedText.StringTable.PgZGFWgMEx(4142)))
+            if (json.ContainsKey(LocalizedText.StringTable.Get(4142)))
             {
-                var timestamp = json[LocalizedText.StringTable.PgZGFWgMEx(4142)].asObject();
+                var timestamp = json[LocalizedText.StringTable.Get(4142)].asObject();
                 var ltimestamp = Convert.ToInt64(timestamp.ToString());
                 // Milliseconds elapsed since the stored Unix-epoch timestamp (both in UTC), e.g.
                 // stored 1000 ms before now gives 1000.
@@ -126,9 +121,9 @@ namespace MELLATEC.GUI
                 // future (negative difference passes).
                 if (sub < 30000)
                 {
-                    if (json.ContainsKey(LocalizedText.StringTable.PgZGFWgMEx(4154)))
+                    if (json.ContainsKey(LocalizedText.StringTable.Get(4154)))
                     {
-                        if ((bool)json[LocalizedText.StringTable.PgZGFWgMEx(4154)].asObject())
+                        if ((bool)json[LocalizedText.StringTable.Get(4154)].asObject())
                         {
                             return true;
                         }
@@ -144,7 +139,7 @@ namespace MELLATEC.GUI
             bool result = await this.preferences.Initialize(eventArgs);
             if (!result)
             {
-                eventArgs.Request.Cancel(-2147023728, LocalizedText.StringTable.PgZGFWgMEx(8694));
+                eventArgs.Request.Cancel(-2147023728, LocalizedText.StringTable.Get(8694));
                 // When preference initialization fails, the request is cancelled and the whole
                 // application exits with code 1, not just this window.
                 Application.Current.Shutdown(1);

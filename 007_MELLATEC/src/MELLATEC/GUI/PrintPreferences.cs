@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using FWLogger;
+using BiDiPrinterSdk;
 using Microsoft.Samples.Printing.PrinterExtension;
-using Microsoft.Samples.Printing.PrinterExtension.WindowsSpoolerServices;
 
 namespace MELLATEC.GUI
 {
