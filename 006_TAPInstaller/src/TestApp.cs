@@ -15,10 +15,18 @@ using MELLATEC;
 using JBusCore;
 using StringResources;
 
+[assembly: BootstrapperApplication(typeof(TAP.Installer.App))]
+
 namespace TAP.Installer
 {
 	public class TestApp
 	{
+		[STAThread]
+		static void Main ()
+		{
+			PubRun ();
+		}
+
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static void PubRun ()
 		{
@@ -204,7 +212,7 @@ namespace TAP.Installer
 			//Initialize DSDK.
 			//wait the DSDK init here.
 			await mInstallerWindow.Initialize ();
-			var			dsdk = new DSDK (mInstallerWindow.InstallerCore.SessionId, "dsdk");
+			var			dsdk = new PrinterSdkService (mInstallerWindow.InstallerCore.SessionId, "dsdk");
 			await dsdk.initDSDK (null, mInstallerWindow.InstallerCore.Resolver);
 			var			handler = Handler.GetSessionHandler (mInstallerWindow.InstallerCore.SessionId);
 			// Each entry becomes a variable named "installProperties" + key, with no separator.
