@@ -17,13 +17,14 @@ namespace FW5SDK
     {
         private System.Windows.Forms.WebBrowser m_browser;
         private Window m_owner;
+        private TaskCompletionSource<bool> m_uiReady = new TaskCompletionSource<bool>();
 
         public string SessionId { get; private set; }
 
         public UrlResolver Resolver { get; private set; }
 
         /// <summary>
-        /// While false, closing the window is refused.
+        /// While false, closing the window is refused until the request is completed.
         /// </summary>
         public bool CanClose { get; set; }
 
@@ -34,6 +35,7 @@ namespace FW5SDK
             SessionId = Guid.NewGuid().ToString();
             Resolver = new UrlResolver(SessionId, "RESOLVER");
             Resolver.AddScheme(new FileResolver());
+            JsonRpcEventService.ForSession(SessionId);
         }
 
         public FWWindow(System.Windows.Forms.WebBrowser a_browser, Window a_owner) : this()
@@ -45,11 +47,12 @@ namespace FW5SDK
         {
             m_browser = a_browser;
             m_owner = a_owner;
+            m_uiReady.TrySetResult(true);
         }
 
         public void ClosingWindow(object sender, CancelEventArgs e)
         {
-            e.Cancel = !CanClose;
+            e.Cancel = !(CanClose || requestCompleted);
         }
 
         public void focusWindow()
@@ -75,34 +78,45 @@ namespace FW5SDK
         }
 
         /// <summary>
-        /// Gives the page its session (window.external.handle(request) answers a JSON-RPC request
-        /// text), then loads the page of the program's runtime folder and shows it once loaded.
+        /// Once initUI has run, gives the page its session (window.external.handle(request) answers
+        /// a JSON-RPC request text, ok() and cancel() press the buttons), then loads the page of the
+        /// program's runtime folder and shows it once loaded.
         /// </summary>
-        public Task initRpc(string a_path)
+        public async Task initRpc(string a_path)
         {
-            JsonRpcEventService.ForSession(SessionId);
             string l_page = Path.Combine(a_path, "..", "runtime", (string)AppConfig.get("resourcesUri"), "index.html");
-            return m_owner.Dispatcher.InvokeAsync(() =>
+            await m_uiReady.Task;
+            await m_owner.Dispatcher.InvokeAsync(() =>
             {
-                m_browser.ObjectForScripting = new PageBridge(SessionId);
+                m_browser.ObjectForScripting = new PageBridge(this);
                 m_browser.DocumentCompleted += (sender, e) => setVisible(true);
                 m_browser.Navigate(new Uri(Path.GetFullPath(l_page)));
-            }).Task;
+            });
         }
 
         [ComVisible(true)]
         public class PageBridge
         {
-            private string m_sessionId;
+            private FWWindow m_window;
 
-            public PageBridge(string a_sessionId)
+            public PageBridge(FWWindow a_window)
             {
-                m_sessionId = a_sessionId;
+                m_window = a_window;
             }
 
             public string handle(string a_request)
             {
-                return Handler.GetSessionHandler(m_sessionId).Handle(JsonValue.parse(a_request)).stringify(false);
+                return Handler.GetSessionHandler(m_window.SessionId).Handle(JsonValue.parse(a_request)).stringify(false);
+            }
+
+            public void ok()
+            {
+                m_window.OkButton_Click();
+            }
+
+            public void cancel()
+            {
+                m_window.CancelButton_Click();
             }
         }
     }

@@ -41,3 +41,35 @@ namespace Microsoft.Samples.Printing.PrinterExtension
         }
     }
 }
+
+namespace Microsoft.Samples.Printing.PrinterExtension
+{
+    /// <summary>
+    /// Why the print system started the extension.
+    /// </summary>
+    public static class PrinterExtensionReason
+    {
+        public static readonly Guid PrintPreferences = new Guid("EC8F261F-267C-469F-B5D6-3933023C29CC");
+    }
+
+    /// <summary>
+    /// Delivers the print system's driver events for one driver between EnableEvents and
+    /// DisableEvents; no print system runs here, so none arrives.
+    /// </summary>
+    public class PrinterExtensionManager
+    {
+        public event EventHandler<PrinterExtensionEventArgs> OnDriverEvent;
+
+        public Guid? EnabledDriver { get; private set; }
+
+        public void EnableEvents(Guid a_printerDriverId)
+        {
+            EnabledDriver = a_printerDriverId;
+        }
+
+        public void DisableEvents()
+        {
+            EnabledDriver = null;
+        }
+    }
+}
