@@ -83,7 +83,7 @@ namespace Systems.Tests
             var reloaded = new PrintTicketHelper.PrintTicket(args.Ticket, sid);
             reloaded.loadpt();
             reloaded.doload();
-            Assert.Equal("red", reloaded.GetExtraSetting("element://printticket/color"));
+            Assert.Equal("{\"color\":\"red\"}", reloaded.getExtra());
         }
 
         [Fact]

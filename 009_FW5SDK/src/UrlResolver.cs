@@ -47,7 +47,7 @@ namespace FW5SDK
                 m_schemes.Remove(a_scheme);
         }
 
-        public Stream open(string a_uri, ResolveOptions a_opt)
+        private Stream open(string a_uri, ResolveOptions a_opt)
         {
             Uri l_uri;
             Match l_scheme = Regex.Match(a_uri, "^([a-zA-Z][a-zA-Z0-9+.-]+):");

@@ -18,7 +18,7 @@ namespace BiDiPrinterSdk
 
 		public async Task<Stream> resolvePrintTicket (Uri a_uri, FW5SDK.UrlResolver.ResolveOptions a_opt)
 		{
-			var hash = a_uri.AbsoluteUri.Replace ("element://PrintTicket/", "");
+			var hash = a_uri.AbsolutePath.Substring (1);
 			return new ExtraSettingStream (m_printTicket, hash, a_opt);
 		}
 		
