@@ -31,13 +31,14 @@ namespace RenneRa
     /// </summary>
     public class JsonRpcException : Exception
     {
+        private object m_data;
+
         public int Code { get; private set; }
-        public object Data { get; private set; }
 
         public JsonRpcException(int a_code, string a_message, object a_data) : base(a_message)
         {
             Code = a_code;
-            Data = a_data;
+            m_data = a_data;
         }
 
         public JsonValue ToJson()
@@ -45,7 +46,7 @@ namespace RenneRa
             JsonValue l_error = new JsonValue(json_t.Object);
             l_error["code"] = Code;
             l_error["message"] = Message;
-            l_error["data"] = Data == null ? new JsonValue(json_t.Null) : new JsonValue(Data.ToString());
+            l_error["data"] = m_data == null ? new JsonValue(json_t.Null) : new JsonValue(m_data.ToString());
             return l_error;
         }
 

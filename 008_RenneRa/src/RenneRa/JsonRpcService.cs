@@ -11,8 +11,8 @@ namespace RenneRa
     /// </summary>
     public class JsonRpcService
     {
-        protected string m_sessionId;
-        protected string m_ns;
+        private string m_sessionId;
+        private string m_ns;
 
         public JsonRpcService(string a_sessionId = "", string a_ns = "", bool a_register = true, bool a_instanceable = false)
         {
