@@ -34,15 +34,19 @@ namespace Systems.Tests
             Assert.True((bool)h.JCall("PRINTTICKET.setPropertyValue", "ns:Watermark", "ns:WatermarkText", "DRAFT"));
             Assert.True((bool)h.JCall("PRINTTICKET.setPropertyValue", "ns:Density", "ns:Level", "3"));
             Assert.True((bool)h.JCall("PRINTTICKET.setParameterValue", "ns:JobName", "report"));
+            Assert.True((bool)h.JCall("PRINTTICKET.setParameterValue", "psk:JobCopiesAllDocuments", "2"));
             Assert.Equal("{}", (string)h.JCall("PRINTTICKET.getExtra"));
 
             JsonValue pt = JsonValue.parse((string)h.JCall("PRINTTICKET.getPrintTicketJSON"))["psf:PrintTicket"];
             JsonValue staple = pt["psf:Feature"][2]["psf:Feature"];
             Assert.Equal("ns:Staple", (string)staple["@name"]);
-            Assert.Equal("2", (string)staple["psf:Option"][1]["psf:Property"]["psf:Value"]["#text"]);
+            Assert.Equal("ns:On", (string)staple["psf:Option"]["@name"]);
+            Assert.Equal("2", (string)staple["psf:Option"]["psf:Property"]["psf:Value"]["#text"]);
             Assert.Equal("DRAFT", (string)pt["psf:Feature"][1]["psf:Option"]["psf:Property"]["psf:Value"]["#text"]);
             Assert.Equal("3", (string)pt["psf:Feature"][3]["psf:Property"]["psf:Value"]["#text"]);
-            Assert.Equal("report", (string)pt["psf:ParameterInit"]["psf:Value"]["#text"]);
+            Assert.Equal("report", (string)pt["psf:ParameterInit"][0]["psf:Value"]["#text"]);
+            Assert.Equal("2", (string)pt["psf:ParameterInit"][1]["psf:Value"]["#text"]);
+            Assert.Contains("xsd:integer", pt["psf:ParameterInit"][1]["psf:Value"].stringify(false));
         }
 
         [Theory]
@@ -79,6 +83,12 @@ namespace Systems.Tests
             var ticket = (PrintSchemaTicket)args.Ticket;
             Assert.Contains("__extra", ticket.Xml);
             Assert.Equal(1, ticket.XmlChangedCount);
+            var validated = new TaskCompletionSource<int>();
+            IPrintSchemaAsyncOperation validation = ticket.ValidateAsync();
+            validation.Completed += (a_sender, a_e) => validated.SetResult(a_e.StatusHResult);
+            validation.Start();
+            Assert.Same(validated.Task, await Task.WhenAny(validated.Task, Task.Delay(5000)));
+            Assert.Equal(PrintSchemaTicket.S_PT_NO_CONFLICT, await validated.Task);
 
             var reloaded = new PrintTicketHelper.PrintTicket(args.Ticket, sid);
             reloaded.loadpt();

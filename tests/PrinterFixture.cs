@@ -30,6 +30,7 @@ namespace Systems.Tests
             "</psf:Feature></psf:Feature>" +
             "<psf:Feature name=\"ns:Watermark\"><psf:Option name=\"ns:Text\"><psf:Property name=\"ns:WatermarkText\"><psf:Value>x</psf:Value></psf:Property></psf:Option></psf:Feature>" +
             "<psf:Feature name=\"ns:Density\"><psf:Property name=\"ns:Level\"><psf:Value>1</psf:Value></psf:Property></psf:Feature>" +
+            "<psf:ParameterDef name=\"psk:JobCopiesAllDocuments\"><psf:Property name=\"psf:DataType\"><psf:Value>xsd:integer</psf:Value></psf:Property></psf:ParameterDef>" +
             "</psf:PrintCapabilities>";
 
         public const string Ticket =

@@ -38,7 +38,7 @@ namespace Systems.Tests
             Assert.Equal("blue", resolver.getResource("pb://user/color"));
             Assert.Equal("M1", resolver.getResource("pb://driver/model"));
             Assert.True(resolver.setResource("pb://driver/model", "M2"));
-            Assert.Equal("M2", args.DriverProperties.GetString("/model"));
+            Assert.Equal("M2", resolver.getResource("pb://driver/model"));
 
             Assert.Equal("a4", resolver.getResource("pb://queue/jobTemplate/media/size"));
             Assert.Equal("2", resolver.getResource("pb://queue/jobTemplate/copies"));

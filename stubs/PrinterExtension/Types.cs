@@ -171,7 +171,7 @@ namespace Microsoft.Samples.Printing.PrinterExtension.Types
             return new PrintSchemaAsyncOperation(() =>
             {
                 if (l_source.m_written != null)
-                    Xml = Encoding.UTF8.GetString(l_source.m_written.ToArray());
+                    Xml = new StreamReader(new MemoryStream(l_source.m_written.ToArray())).ReadToEnd();
                 return 0;
             }, this);
         }

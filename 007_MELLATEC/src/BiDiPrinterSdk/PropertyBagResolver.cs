@@ -837,9 +837,6 @@ namespace BiDiPrinterSdk
 
                     try
                     {
-                        // Reads use only the last URI segment as the key, but Flush writes with
-                        // the full AbsolutePath, so a read and a write of the same URI can use
-                        // different keys.
                         string val = m_propBag.getString(m_uri.Segments.Last());
 
                         UTF8Encoding encoding = new UTF8Encoding();
@@ -869,7 +866,7 @@ namespace BiDiPrinterSdk
                             // The contents are read back through UrlResolver.FromStream. Unlike
                             // the queue stream, errors here are passed on to the caller.
                             string val = FW5SDK.UrlResolver.FromStream(this, false);
-                            m_propBag.setString(m_uri.AbsolutePath, val);
+                            m_propBag.setString(m_uri.Segments.Last(), val);
                         }
                     }
                     catch

@@ -416,10 +416,11 @@ namespace PrintTicketHelper
 						search_feature2 = temp_searchfeature;
 					}
 				}
-				// All Property elements at the target level are removed before the option holding
-				// the new value is added. Add copies an element that already has a parent, so the
-				// capabilities tree keeps its own copy.
+				// All Property elements and any earlier Option at the target level are removed, so
+				// the feature holds the one option with the new value. Add copies an element that
+				// already has a parent, so the capabilities tree keeps its own copy.
 				search_feature2.Elements(ns + "Property").Remove();
+				search_feature2.Elements(ns + "Option").Remove();
 				search_feature2.Add(ptTargetFeature);
 			} // end of lock
 		}
@@ -552,9 +553,8 @@ namespace PrintTicketHelper
 					string string_type = "xsd:string";
 					if (optFeature != null)
 					{
-						// Otherwise the type is read from the definition's "string" Property. If
-						// the definition has no such Property, this line throws.
-						string_type = FindFeature(optFeature, ns + "Property", "string").Element(ns + "Value").Value;
+						// Otherwise the type is read from the definition's psf:DataType Property.
+						string_type = FindFeature(optFeature, ns + "Property", "psf:DataType").Element(ns + "Value").Value;
 					}
 
 					ptFeature = new XElement(ns + "ParameterInit");
