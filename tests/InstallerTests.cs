@@ -124,6 +124,18 @@ namespace Systems.Tests
             Assert.Contains(heard, e => e.StartsWith("SetProperty ") && e.Contains("\"Target\":\"\\/srv\\/x\""));
             h.JCall("RESOLVER.setResource", "installer:///Nope", "v");
             Assert.False(engine.Variables.ContainsKey("Nope"));
+
+            var scheme = new WiXScheme(new WixInstaller((BootstrapperApplication)engine.Application, sid, "INSTALLER2"));
+            using (var reader = new StreamReader(scheme.Resolve(new Uri("installer:///Target"), UrlResolver.ResolveOptions.OpenIfExists | UrlResolver.ResolveOptions.ReadOnly).Result))
+                Assert.Equal("/srv/x", reader.ReadToEnd());
+            using (Stream stream = scheme.Resolve(new Uri("installer:///Target"), UrlResolver.ResolveOptions.CreateOrOpen).Result)
+            {
+                stream.Flush();
+                stream.SetLength(0);
+                stream.Write(System.Text.Encoding.UTF8.GetBytes("/b"), 0, 2);
+                stream.Flush();
+            }
+            Assert.Equal("/b", engine.Variables["Target"]);
         }
 
         [Fact]

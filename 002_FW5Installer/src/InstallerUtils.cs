@@ -343,19 +343,23 @@ namespace FW5Installer
         public bool removeDriver()
         {
             JSON.JCall("EVENT.Emit", "INSTALLERUTILS.removingDriver", m_driverName);
-            ServiceController scSpooler = new ServiceController("Spooler");
-            // The spooler is always cycled, or started if stopped, before removal, presumably to
-            // release files held by the driver; WaitForStatus blocks until the state is reached.
-            if (scSpooler.Status.Equals(System.ServiceProcess.ServiceControllerStatus.Stopped) || scSpooler.Status.Equals(System.ServiceProcess.ServiceControllerStatus.StopPending))
+            using (ServiceController scSpooler = new ServiceController("Spooler"))
             {
-                scSpooler.Start();
-			}
-			else
-            {
-				scSpooler.Stop();
-				scSpooler.WaitForStatus(ServiceControllerStatus.Stopped);
-				scSpooler.Start();
-				scSpooler.WaitForStatus(ServiceControllerStatus.Running);
+                // The spooler is always cycled, or started once stopped, before removal, presumably
+                // to release files held by the driver; WaitForStatus blocks until the state is reached.
+                if (scSpooler.Status.Equals(System.ServiceProcess.ServiceControllerStatus.Stopped) || scSpooler.Status.Equals(System.ServiceProcess.ServiceControllerStatus.StopPending))
+                {
+                    scSpooler.WaitForStatus(ServiceControllerStatus.Stopped);
+                    scSpooler.Start();
+                    scSpooler.WaitForStatus(ServiceControllerStatus.Running);
+                }
+                else
+                {
+                    scSpooler.Stop();
+                    scSpooler.WaitForStatus(ServiceControllerStatus.Stopped);
+                    scSpooler.Start();
+                    scSpooler.WaitForStatus(ServiceControllerStatus.Running);
+                }
             }
             if (isDriverInstalled())
             {
@@ -374,30 +378,32 @@ namespace FW5Installer
                     // names); any local printer on it makes the result false.
                     if (isDriverInstalled())
                     {
-                        ManagementObjectSearcher itemSearcher = new ManagementObjectSearcher(
-                            "SELECT * from Win32_Printer");
-
-                        // Get the results in the form of a collection, usually returns a ManagementObject
-                        foreach (ManagementObject queryObj in itemSearcher.Get())
+                        using (ManagementObjectSearcher itemSearcher = new ManagementObjectSearcher(
+                            "SELECT * from Win32_Printer"))
+                        using (ManagementObjectCollection printerObjects = itemSearcher.Get())
                         {
-                            try
+                            // Get the results in the form of a collection, usually returns a ManagementObject
+                            foreach (ManagementObject queryObj in printerObjects)
                             {
-                                // Skips WMI entries whose DriverName property cannot be read,
-                                // since the comparison below would throw.
-                                queryObj.GetPropertyValue("DriverName");
-                            }
-                            catch
-                            {
-                                continue;
-                            }
-                            if (queryObj.GetPropertyValue("DriverName").ToString() == m_driverName)
-                            {
-                                if (queryObj.GetPropertyValue("Name").ToString().Contains("\\"))
+                                try
                                 {
-                                    state = state && true;
+                                    // Skips WMI entries whose DriverName property cannot be read,
+                                    // since the comparison below would throw.
+                                    queryObj.GetPropertyValue("DriverName");
                                 }
-                                else
-                                    state = false;
+                                catch
+                                {
+                                    continue;
+                                }
+                                if (queryObj.GetPropertyValue("DriverName").ToString() == m_driverName)
+                                {
+                                    if (queryObj.GetPropertyValue("Name").ToString().Contains("\\"))
+                                    {
+                                        state = state && true;
+                                    }
+                                    else
+                                        state = false;
+                                }
                             }
                         }
                     }
@@ -414,14 +420,17 @@ namespace FW5Installer
 
             ObjectQuery query = new System.Management.ObjectQuery("SELECT * from Win32_PrinterDriver");
 
-            ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(scope, query);
-            foreach (ManagementObject queryObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(scope, query))
+            using (ManagementObjectCollection drivers = searcher.Get())
             {
-                // Prefix match: any driver whose name starts with m_driverName counts, including
-                // longer names.
-                if (queryObj.GetPropertyValue("Name").ToString().StartsWith(m_driverName))
+                foreach (ManagementObject queryObj in drivers)
                 {
-                    return true;
+                    // Prefix match: any driver whose name starts with m_driverName counts, including
+                    // longer names.
+                    if (queryObj.GetPropertyValue("Name").ToString().StartsWith(m_driverName))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -451,7 +460,7 @@ namespace FW5Installer
 
         private int runCommand(String fileName, String arguments)
         {
-            Process proc = new System.Diagnostics.Process(){
+            using (Process proc = new System.Diagnostics.Process(){
                 StartInfo = new System.Diagnostics.ProcessStartInfo(){
                     WindowStyle = ProcessWindowStyle.Hidden, // never showing, even with UseShellExecute=false
 		            RedirectStandardOutput = true, 
@@ -462,19 +471,21 @@ namespace FW5Installer
                     FileName = fileName,
                     Arguments = arguments
                     }
-                };
-            try
+                })
             {
-                proc.Start();
-                proc.WaitForExit();
+                try
+                {
+                    proc.Start();
+                    proc.WaitForExit();
+                }
+                catch
+                {
+                    // -1 signals that the process could not be started, kept apart from any real
+                    // exit code.
+                    return -1;
+                }
+                return proc.ExitCode;
             }
-            catch
-            {
-                // -1 signals that the process could not be started, kept apart from any real exit
-                // code.
-                return -1;
-            }
-            return proc.ExitCode;
 		}
 
         /// <summary>

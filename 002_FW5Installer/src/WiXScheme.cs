@@ -47,6 +47,7 @@ namespace FW5Installer
                         byte[] data = encoding.GetBytes(strResult);
     
                         Write(data, 0, data.Length);
+                        Position = 0;
                     }
                     catch
                     {
@@ -60,10 +61,16 @@ namespace FW5Installer
                 }
             }
 
+            public override void Write(byte[] a_buffer, int a_offset, int a_count)
+            {
+                base.Write(a_buffer, a_offset, a_count);
+                m_dirty = true;
+            }
+
             public override void Flush()
             {
-                // m_dirty is set only at construction, so the first Flush writes the property
-                // back, even unchanged, and later flushes do nothing.
+                // m_dirty is set at construction and by each write, so the first Flush writes the
+                // property back, even unchanged, and later flushes write only what changed since.
                 if (!m_dirty)
                     return;
                 try

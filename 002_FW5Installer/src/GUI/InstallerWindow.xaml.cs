@@ -91,9 +91,9 @@ namespace FW5Installer.GUI {
 
             m_bootstrapper = a_bootstrapper;
 
-            // Reads InstallerGrid's brush, not the configured splash brush that the window sets on
-            // InstallerMainGrid, so hiding the page restores whatever InstallerGrid held.
-            splashBackgroundColor = m_window.InstallerGrid.Background;
+            // The configured splash brush that the window set on InstallerMainGrid, which hiding the
+            // page restores.
+            splashBackgroundColor = m_window.InstallerMainGrid.Background;
 
             CanClose = true;
         }
@@ -107,7 +107,7 @@ namespace FW5Installer.GUI {
 
             m_window = a_window;
 
-            splashBackgroundColor = m_window.InstallerGrid.Background;
+            splashBackgroundColor = m_window.InstallerMainGrid.Background;
 
             CanClose = true;
         }
