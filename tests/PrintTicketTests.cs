@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
+using System.Xml.Linq;
+using BiDiPrinterSdk;
 using FW5SDK;
 using JBusType;
 using MELLATEC;
@@ -26,6 +29,7 @@ namespace Systems.Tests
             Assert.True((bool)h.JCall("PRINTTICKET.updateCapability"));
             Assert.True((bool)h.JCall("PRINTTICKET.setSelectedOption", "psk:PageMediaSize", "psk:NorthAmericaLetter"));
             Assert.Equal("psk:NorthAmericaLetter", (string)h.JCall("PRINTTICKET.getSelectedOption", "psk:PageMediaSize"));
+            Assert.True((bool)h.JCall("PRINTTICKET.setOptionByScoredProperty", "psk:PageMediaSize", "psk:MediaSizeWidth", "215900"));
             Assert.True((bool)h.JCall("PRINTTICKET.setOptionByScoredProperty", "psk:PageMediaSize", "psk:MediaSizeWidth", "210000"));
             Assert.Equal("psk:ISOA4", (string)h.JCall("PRINTTICKET.getSelectedOption", "psk:PageMediaSize"));
 
@@ -47,6 +51,10 @@ namespace Systems.Tests
             Assert.Equal("report", (string)pt["psf:ParameterInit"][0]["psf:Value"]["#text"]);
             Assert.Equal("2", (string)pt["psf:ParameterInit"][1]["psf:Value"]["#text"]);
             Assert.Contains("xsd:integer", pt["psf:ParameterInit"][1]["psf:Value"].stringify(false));
+
+            var bare = new PrintTicketHelper.PrintTicket(XElement.Parse(PrinterFixture.Capabilities), XElement.Parse("<psf:PrintTicket xmlns:psf=\"" + PrinterFixture.Psf + "\"/>"));
+            bare.SetPropertyValue("ns:Watermark", "ns:WatermarkText", "DRAFT");
+            Assert.Contains("DRAFT", bare.GetPrintTicketAsXNode().ToString());
         }
 
         [Theory]
@@ -77,6 +85,8 @@ namespace Systems.Tests
             Assert.Equal("", resolver.getResource("element://PrintTicket/color"));
             Assert.True(resolver.setResource("element://PrintTicket/color", "red"));
             Assert.Equal("red", resolver.getResource("element://PrintTicket/color"));
+            using (var reader = new StreamReader(new AlviZoPrintTicketResolver(sdk.m_pthelper).resolvePrintTicket(new Uri("element://PrintTicket/color"), UrlResolver.ResolveOptions.ReadOnly).Result))
+                Assert.Equal("red", reader.ReadToEnd());
 
             Handler.GetSessionHandler(sid).JCall("PRINTTICKET.updateCapability");
             sdk.m_pthelper.Commit();

@@ -23,7 +23,7 @@ namespace Systems.Tests
             "<psf:PrintCapabilities xmlns:psf=\"" + Psf + "\" xmlns:psk=\"k\" xmlns:ns=\"n\" version=\"1\">" +
             "<psf:Feature name=\"psk:PageMediaSize\">" +
             "<psf:Option name=\"psk:ISOA4\"><psf:ScoredProperty name=\"psk:MediaSizeWidth\"><psf:Value>210000</psf:Value></psf:ScoredProperty><psf:Property name=\"psk:DisplayName\"><psf:Value>A4</psf:Value></psf:Property></psf:Option>" +
-            "<psf:Option name=\"psk:NorthAmericaLetter\"><psf:ScoredProperty name=\"psk:MediaSizeWidth\"><psf:Value>215900</psf:Value></psf:ScoredProperty><psf:Property name=\"psk:DisplayName\"><psf:Value>Letter</psf:Value></psf:Property></psf:Option>" +
+            "<psf:Option name=\"psk:NorthAmericaLetter\"><psf:ScoredProperty name=\"psk:MediaSizeWidth\"><psf:Value>215900</psf:Value></psf:ScoredProperty></psf:Option>" +
             "</psf:Feature>" +
             "<psf:Feature name=\"psk:JobFinishing\"><psf:Feature name=\"ns:Staple\">" +
             "<psf:Option name=\"ns:On\"><psf:Property name=\"ns:Count\"><psf:Value>1</psf:Value></psf:Property></psf:Option><psf:Option name=\"ns:Off\" constrained=\"psk:None\"/>" +

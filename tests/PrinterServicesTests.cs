@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -53,7 +54,7 @@ namespace Systems.Tests
         {
             new JBusExtension(Handler.DefaultSessionId());
             JBusExtension.Store.Files[@"\\pipe\print\user.property_bag"] = "{\"lang\":\"en\"}";
-            foreach (string name in new[] { "P-one", "P-two" })
+            foreach (string name in new[] { "P-one", "P-two", "id-1" })
             {
                 var printer = new Printer();
                 printer.System["copies"] = name == "P-one" ? "1" : "5";
@@ -69,6 +70,9 @@ namespace Systems.Tests
             Assert.Equal("en", resolver.getResource("pb://user/lang"));
             Assert.True(resolver.setResource("pb://user/lang", "fr"));
             Assert.Equal("{\"lang\":\"fr\"}", JBusExtension.Store.Files[@"\\pipe\print\user.property_bag"]);
+            Assert.True(resolver.setResource("pb://driver/model", "M3"));
+            Assert.Equal("M3", resolver.getResource("pb://driver/model"));
+            Assert.Equal("{\"lang\":\"fr\",\"model\":\"M3\"}", JBusExtension.Store.Files[@"\\pipe\print\user.property_bag"]);
 
             Assert.Equal("P-one", resolver.getResource("pb://queue/jobTemplate/media"));
             Assert.Equal("1", resolver.getResource("pb://queue/cups-copies"));
@@ -77,7 +81,7 @@ namespace Systems.Tests
             Assert.True((bool)h.JCall("QPB.setPrinterContext", "P-two"));
             Assert.Equal("P-two", resolver.getResource("pb://queue/jobTemplate/media"));
             Assert.True((bool)h.JCall("QPB.setPrinterContextById", "id-1"));
-            Assert.Equal("", resolver.getResource("pb://queue/jobTemplate/media"));
+            Assert.Equal("id-1", resolver.getResource("pb://queue/jobTemplate/media"));
         }
 
         [Fact]
@@ -100,6 +104,9 @@ namespace Systems.Tests
             Assert.Equal(NlsString.Invalid_parameter, resolver.getResource("bidi:Printer.Bad"));
             Assert.Equal(NlsString.BiDi_processing_is_still_pending__try_again_later_, resolver.getResource("bidi:Printer.Later"));
             Assert.Equal(NlsString.BidiQueryGenericError + "-2147024846", resolver.getResource("bidi:Printer.Unknown"));
+            string[] answers = await Task.WhenAll(Enumerable.Range(0, 12).Select(i => Task.Run(() => resolver.getResource(i % 2 == 0 ? "bidi:Printer.Bad" : "bidi:Printer.Later"))));
+            for (int i = 0; i < answers.Length; i++)
+                Assert.Equal(i % 2 == 0 ? NlsString.Invalid_parameter : NlsString.BiDi_processing_is_still_pending__try_again_later_, answers[i]);
         }
 
         [Fact]
@@ -159,7 +166,7 @@ namespace Systems.Tests
 
         static PnpObject Container(string a_id, string a_state)
         {
-            return new PnpObject(PnpObjectType.DeviceContainer, " " + a_id + " 3", new Dictionary<string, object> { { "{1394B4FE-27EE-4A42-A52B-31B2D1D181A5} 2", new[] { a_state } } });
+            return new PnpObject(PnpObjectType.DeviceContainer, a_id, new Dictionary<string, object> { { "{1394B4FE-27EE-4A42-A52B-31B2D1D181A5} 2", new[] { a_state } } });
         }
 
         [Fact]
@@ -210,6 +217,7 @@ namespace Systems.Tests
             Assert.Equal("::1", (string)h.JCall("PRINTSPOOLER.getPortIPAddress", "::1"));
             JsonValue res = h.Handle(JsonValue.parse("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"PRINTSPOOLER.getPortType\",\"params\":[\"\"]}"));
             Assert.Equal(-32000, (int)res["error"]["code"]);
+            Assert.Equal(LocalizedText.StringTable.Get(606), (string)h.JCall("PRINTSPOOLER.DeleteCustomPaperSize", "A"));
         }
     }
 }

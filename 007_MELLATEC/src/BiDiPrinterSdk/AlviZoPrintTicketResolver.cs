@@ -35,8 +35,8 @@ namespace BiDiPrinterSdk
 			{
 				m_printTicket = a_printTicket;
 				m_hash = a_hash;
-				// Starts true so the first Flush writes the buffer back; later Flush calls do
-				// nothing.
+				// Starts true so the first Flush writes the buffer back; later Flush calls write
+				// only after another write.
 				m_flushed = true;
 				
 				// initialize cache
@@ -45,14 +45,21 @@ namespace BiDiPrinterSdk
 					var encoding = new UTF8Encoding(false);
 					byte[] bytes = encoding.GetBytes (json);
 					Write (bytes, 0, bytes.Length);
+					Position = 0;
 				} catch (Exception) {
 				}
+			}
+
+			public override void Write (byte[] a_buffer, int a_offset, int a_count)
+			{
+				base.Write (a_buffer, a_offset, a_count);
+				m_flushed = true;
 			}
 
 			[MethodImpl (MethodImplOptions.NoInlining)]
 			public override void Flush()
 			{
-				// Only the first Flush saves; writes after it are never stored.
+				// Saves what was written since the last Flush.
 				if ( m_flushed ) {
 					m_flushed = false;
 					

@@ -59,11 +59,10 @@ namespace BiDiPrinterSdk
                 var deviceId = deviceInfo.Properties[DEVINFOID_PRINTERID].ToString();
                 string[] deviceIdProperties = new[] { GuidString };
 
-                // The device id is wrapped with a leading space and a trailing " 3" to form the
-                // container id passed here.
+                // The device id is the container id passed here.
                 var device = await PnpObject.CreateFromIdAsync(
                     PnpObjectType.DeviceContainer,
-                    " " + deviceId + " 3",
+                    deviceId,
                     deviceIdProperties);
 
                 var devicePrinterOnLine = "System.Devices.Printer.OnLine";

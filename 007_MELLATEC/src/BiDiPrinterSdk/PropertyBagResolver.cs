@@ -426,7 +426,8 @@ namespace BiDiPrinterSdk
             /// <param name="a_uriPath">path of the property. eg. pbqueue://queuename/jobTemplate/PrintingPreferences/OrderOfPages</param>
             public override string getString(string a_uriPath)
             {
-                return m_propertyBag.GetString(a_uriPath);
+                // The driver bag's key is the path's last segment.
+                return m_propertyBag.GetString(a_uriPath.Split('/').Last());
             }
 
             /// <summary>
@@ -436,7 +437,7 @@ namespace BiDiPrinterSdk
             /// <param name="val">predefined value</param>
             public override void setString(string a_uriPath, string val)
             {
-                m_propertyBag.SetString(a_uriPath, val);
+                m_propertyBag.SetString(a_uriPath.Split('/').Last(), val);
             }
         }
 
@@ -589,11 +590,11 @@ namespace BiDiPrinterSdk
                 [JsonRpcMethod]
                 public bool setPrinterContextById(string id)
                 {
+                    m_printerName = id;
                     PrinterExtensionEventArgs printerContext = null;
                     m_resolver.RemoveScheme("pb");
-                    // No printer name is passed, so the id is not used, and the spooler loader is
-                    // built with a null name.
-                    m_pbr = new PropertyBagResolver(m_resolver, null, printerContext, handler.SessionId);
+                    // The id names the printer to the spooler loader and to write().
+                    m_pbr = new PropertyBagResolver(m_resolver, m_printerName, printerContext, handler.SessionId);
                     m_resolver.AddScheme(m_pbr);
 
                     m_qpbr = (QueuePropertyBagResolver)m_pbr.getHost("queue");
@@ -627,19 +628,19 @@ namespace BiDiPrinterSdk
                             {
                                 val = pair.value.stringify(false);
                             }
-                            // A failed set is recorded, and the loop then goes on to the next key.
-                            // The method returns false only when recording that failure itself
+                            // A failed set is logged, and the loop then goes on to the next key.
+                            // The method returns false only when logging that failure itself
                             // throws.
                             if (!(bool)bus.JCall("CUPS_InquirePrinterProperty", new List<JSON>() { m_printerName, pair.key, val}))
                             {
                                 wmiClass = "CUPS_InquirePrinterProperty " + m_printerName + " " + pair.key + " " + val + " 's set failed.";
                                 try
                                 {
-                                    this.handler.JCall("file_load_memory", wmiClass);
+                                    Logger.Error(wmiClass, @"MELLATEC\Properties\Resolvers\Print\PropertyBagResolver.cs", "write()", 640);
                                 }
                                 catch
                                 {
-                                    this.handler.JCall("Logger.debug", "file_load_memory  error: " + wmiClass);
+                                    this.handler.JCall("Logger.debug", "Logger.Error  error: " + wmiClass);
                                     return false;
                                 }
                             }
@@ -697,6 +698,7 @@ namespace BiDiPrinterSdk
                         UTF8Encoding encoding = new UTF8Encoding();
                         byte[] data = encoding.GetBytes(val);
                         this.Write(data, 0, data.Length);
+                        this.Position = 0;
                     }
                     catch (Exception)
                     {
@@ -707,6 +709,12 @@ namespace BiDiPrinterSdk
                     }
                 }
 
+                public override void Write(byte[] a_buffer, int a_offset, int a_count)
+                {
+                    base.Write(a_buffer, a_offset, a_count);
+                    m_dirty = true;
+                }
+
                 /// <summary>
                 /// Store cache Json object to Driver's property bag
                 /// </summary>
@@ -714,8 +722,9 @@ namespace BiDiPrinterSdk
                 {
                     try
                     {
-                        // m_dirty starts true and is cleared before writing, so only the first
-                        // Flush writes anything. A failing write is swallowed and is not retried.
+                        // m_dirty starts true, is set by each write and is cleared before writing,
+                        // so a Flush writes only what changed since the last one. A failing write
+                        // is passed on to the caller and is not retried.
                         if (m_dirty)
                         {
                             m_dirty = false;
@@ -730,6 +739,7 @@ namespace BiDiPrinterSdk
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
@@ -837,11 +847,12 @@ namespace BiDiPrinterSdk
 
                     try
                     {
-                        string val = m_propBag.getString(m_uri.Segments.Last());
+                        string val = m_propBag.getString(m_uri.AbsolutePath);
 
                         UTF8Encoding encoding = new UTF8Encoding();
                         byte[] data = encoding.GetBytes(val);
                         this.Write(data, 0, data.Length);
+                        this.Position = 0;
                     }
                     catch
                     {
@@ -850,6 +861,12 @@ namespace BiDiPrinterSdk
                             throw;
                         }
                     }
+                }
+
+                public override void Write(byte[] a_buffer, int a_offset, int a_count)
+                {
+                    base.Write(a_buffer, a_offset, a_count);
+                    m_dirty = true;
                 }
 
                 /// <summary>
@@ -863,10 +880,15 @@ namespace BiDiPrinterSdk
                         {
                             m_dirty = false;
 
-                            // The contents are read back through UrlResolver.FromStream. Unlike
+                            // The contents are read back through UrlResolver.FromStream. As in
                             // the queue stream, errors here are passed on to the caller.
                             string val = FW5SDK.UrlResolver.FromStream(this, false);
-                            m_propBag.setString(m_uri.Segments.Last(), val);
+                            m_propBag.setString(m_uri.AbsolutePath, val);
+
+                            // Without a printer context the driver settings live in the cache
+                            // loaded from the pipe file, which is saved back as the user stream does.
+                            if (m_propBag is LoadedPropertyBagProxy)
+                                RenneRa.Handler.GetSessionHandler(sessionId).JCall("file_save_memory", @"\\pipe\print\user.property_bag", ((LoadedPropertyBagProxy)m_propBag).getCache().stringify(false), "user.property_bag");
                         }
                     }
                     catch
@@ -944,6 +966,7 @@ namespace BiDiPrinterSdk
                         UTF8Encoding encoding = new UTF8Encoding();
                         byte[] data = encoding.GetBytes(val);
                         this.Write(data, 0, data.Length);
+                        this.Position = 0;
                     }
                     catch
                     {
@@ -952,6 +975,12 @@ namespace BiDiPrinterSdk
                             throw;
                         }
                     }
+                }
+
+                public override void Write(byte[] a_buffer, int a_offset, int a_count)
+                {
+                    base.Write(a_buffer, a_offset, a_count);
+                    m_dirty = true;
                 }
 
                 /// <summary>

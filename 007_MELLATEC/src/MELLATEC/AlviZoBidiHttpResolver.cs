@@ -146,6 +146,8 @@ namespace MELLATEC
 
 
 				var returnValue = await httpClient.PostAsync(uri, req.Content);
+				// An error status is not a BiDi reply, so its body is not returned as one.
+				returnValue.EnsureSuccessStatusCode();
 				var responseValue = await returnValue.Content.ReadAsStringAsync();
 
 

@@ -196,6 +196,9 @@ namespace MELLATEC
         // Tempory class to wrap up the BIDI response
         class BidiQueryStream : MemoryStream
         {
+            const int ResponseTimeout = 10000;
+            const int ERROR_TIMEOUT = -2147023436; // HRESULT_FROM_WIN32(ERROR_TIMEOUT)
+            static Dictionary<IPrinterQueue, SemaphoreSlim> queries = new Dictionary<IPrinterQueue, SemaphoreSlim>();
             IPrinterQueue queue;
             String responseValue;
             String queryString;
@@ -231,21 +234,40 @@ namespace MELLATEC
                 {
                     string response;
                     AutoResetEvent waiting = new AutoResetEvent(false);
-                    // Subscribes on every query and never unsubscribes, so a later response also
-                    // runs earlier handlers; each handler writes the same responseValue field.
-                    queue.OnBidiResponseReceived += (printerObj, queueArgs) =>
+                    // A response does not name its query, so one query at a time is in flight
+                    // on a queue, and its handler is detached once it is answered.
+                    EventHandler<PrinterQueueEventArgs> responseReceived = (printerObj, queueArgs) =>
                     {
                         responseValue = getBidiResponse(queueArgs);
                         
                         waiting.Set();
                     };
-                    // The handler is attached before the query is sent so a response raised
-                    // immediately is not missed.
-                    queue.SendBidiQuery(queryString);
-                    // Blocks a thread-pool thread, not the caller, until the response event fires;
-                    // with no response the wait never ends and the cancellation token is not
-                    // observed.
-                    await Task.Run(() => waiting.WaitOne());
+                    SemaphoreSlim oneQuery;
+                    lock (queries)
+                    {
+                        if (!queries.TryGetValue(queue, out oneQuery))
+                            queries[queue] = oneQuery = new SemaphoreSlim(1);
+                    }
+                    await oneQuery.WaitAsync(cancelationToken);
+                    try
+                    {
+                        // The handler is attached before the query is sent so a response raised
+                        // immediately is not missed.
+                        queue.OnBidiResponseReceived += responseReceived;
+                        queue.SendBidiQuery(queryString);
+                        // Blocks a thread-pool thread, not the caller, until the response event
+                        // fires, the query is cancelled or no response came in time.
+                        if (await Task.Run(() => WaitHandle.WaitAny(new WaitHandle[] { waiting, cancelationToken.WaitHandle }, ResponseTimeout)) != 0)
+                        {
+                            cancelationToken.ThrowIfCancellationRequested();
+                            responseValue = handleHResultError(ERROR_TIMEOUT);
+                        }
+                    }
+                    finally
+                    {
+                        queue.OnBidiResponseReceived -= responseReceived;
+                        oneQuery.Release();
+                    }
                     response = responseValue;
                     return response;
                 }

@@ -27,7 +27,7 @@ namespace MELLATEC
 	public class PrintSpooler : JsonRpcService
 	{
         private readonly JBusCore.JBusBridge mBus;
-        private JsonValue customSize;
+        private JsonValue customSize = new JsonValue(json_t.Array);
         private PrintTicketHelper.PrintTicket mPT;
         private string mRpcSessionId;
         private string mPortName;
@@ -78,20 +78,24 @@ namespace MELLATEC
 			// the existing ticket is refreshed instead, if there is one.
 			if (mPrinterName != null)
 			{
-				LocalPrintServer localPrintServer = new LocalPrintServer();
-				PrintQueueCollection pc = localPrintServer.GetPrintQueues();
-				var en = pc.GetEnumerator();
-				PrintQueue pq = null;
-				while (en.MoveNext())
+				using (LocalPrintServer localPrintServer = new LocalPrintServer())
+				using (PrintQueueCollection pc = localPrintServer.GetPrintQueues())
 				{
-					var printerItem = (PrintQueue)en.Current;
-					if (printerItem.Name == mPrinterName) { pq = printerItem; break; }
-				}
-				if (pq != null)
-				{
-					XElement cpxml = XElement.Load(pq.GetPrintCapabilitiesAsXml());
-					mPT = new PrintTicketHelper.PrintTicket(cpxml, cpxml);
-					need_update = false;
+					var en = pc.GetEnumerator();
+					PrintQueue pq = null;
+					while (en.MoveNext())
+					{
+						var printerItem = (PrintQueue)en.Current;
+						if (printerItem.Name == mPrinterName) { pq = printerItem; break; }
+						printerItem.Dispose();
+					}
+					if (pq != null)
+					{
+						XElement cpxml = XElement.Load(pq.GetPrintCapabilitiesAsXml());
+						pq.Dispose();
+						mPT = new PrintTicketHelper.PrintTicket(cpxml, cpxml);
+						need_update = false;
+					}
 				}
 			}
 			// With no printer match and no ticket, the result is an empty string rather than an
@@ -331,16 +335,17 @@ namespace MELLATEC
 
 			String query = String.Format(LocalizedText.StringTable.Get(1002), szTankName, szKeyName, szPortName);
 
-			ManagementObjectSearcher searcher = new ManagementObjectSearcher(szClassName, query);
-			ManagementObjectCollection os = searcher.Get();
-
-			foreach (ManagementObject mo in os)
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(szClassName, query))
+			using (ManagementObjectCollection os = searcher.Get())
 			{
-				foreach (PropertyData pd in mo.Properties)
+				foreach (ManagementObject mo in os)
 				{
-					if (pd.Name == szParam)
+					foreach (PropertyData pd in mo.Properties)
 					{
-						retData = pd;
+						if (pd.Name == szParam)
+						{
+							retData = pd;
+						}
 					}
 				}
 			}
@@ -456,12 +461,10 @@ namespace MELLATEC
 				if (pdInf != null)
 				{
 					string location = pdInf.Value.ToString();
-					// The Uri constructor throws on a value that is not an absolute URI, and
-					// nothing in this method catches it.
-					Uri wk_Location = new Uri(location);
-					// A location whose host is a name rather than an address yields an empty
-					// string.
-					if (IsIpAddress(wk_Location.Host)) { ipaddr = wk_Location.Host; }
+					// A value that is not an absolute URI, or whose host is a name rather than an
+					// address, yields an empty string.
+					Uri wk_Location;
+					if (Uri.TryCreate(location, UriKind.Absolute, out wk_Location) && IsIpAddress(wk_Location.Host)) { ipaddr = wk_Location.Host; }
 				}
 			}
 			return ipaddr;

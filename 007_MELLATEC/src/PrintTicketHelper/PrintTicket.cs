@@ -64,11 +64,13 @@ namespace PrintTicketHelper
 				return;
 
 			_cap = _pt.GetCapabilities();
-			Stream readCap = _cap.GetReadStream();
-			lock (_lock)
+			using (Stream readCap = _cap.GetReadStream())
 			{
-				cap = XElement.Load(readCap);
-				isCapabilityLoaded = true;
+				lock (_lock)
+				{
+					cap = XElement.Load(readCap);
+					isCapabilityLoaded = true;
+				}
 			}
 		}
 
@@ -77,7 +79,8 @@ namespace PrintTicketHelper
 			FWLogger.Logger.Performance("Wait Lock", "PrintTicket.loadpt", "PrintTicketHelper.cs", 188);
 			lock (_lock)
 			{
-				_printTicket = XElement.Load((Stream)_pt.GetReadStream());
+				using (Stream readPt = (Stream)_pt.GetReadStream())
+					_printTicket = XElement.Load(readPt);
 			}
 			FWLogger.Logger.Performance("Load Stream", "PrintTicket.loadpt", "PrintTicketHelper.cs", 193);
 		}
@@ -263,13 +266,12 @@ namespace PrintTicketHelper
 				{
 					throw new PrintTicketException("Print ticket does not contain the scored property " + scoredProperty + " and value " + value + "!");
 				}
-				// A copy keeps the capabilities document intact. The "constrained" marker and the
-				// Property child describe capability data, so they are stripped before the option
-				// goes into the ticket. The matched option must have a Property child, because
-				// Remove is called on it directly.
+				// A copy keeps the capabilities document intact. The "constrained" marker and any
+				// Property children describe capability data, so they are stripped before the
+				// option goes into the ticket.
 				newExtraOption = new XElement(newExtraOption);
 				newExtraOption.SetAttributeValue("constrained", null);
-				newExtraOption.Element(ns + "Property").Remove();
+				newExtraOption.Elements(ns + "Property").Remove();
 
 				XElement ptTrueFeature = FindFeature(_printTicket, ns + "Feature", feature);
 				if (ptTrueFeature != null)
@@ -359,6 +361,14 @@ namespace PrintTicketHelper
 						// stay as they were.
 						oOption.Add(new XElement(prop));
 						oFeature.Add(oOption);
+					}
+					else
+					{
+						// The feature is added with a copy of the option holding the property.
+						oFeature = new XElement(ns + "Feature");
+						oFeature.SetAttributeValue("name", feature);
+						oFeature.Add(new XElement(findScoreProp));
+						_printTicket.Add(oFeature);
 					}
 				}
 			} // end of lock

@@ -118,8 +118,8 @@ namespace MELLATEC.GUI
                 var sub = Convert.ToInt64((DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds) - ltimestamp;
                 // The headless flag counts only while the timestamp is under 30 seconds old. A
                 // stale or missing timestamp means not headless, and so does a timestamp in the
-                // future (negative difference passes).
-                if (sub < 30000)
+                // future (negative difference).
+                if (sub >= 0 && sub < 30000)
                 {
                     if (json.ContainsKey(LocalizedText.StringTable.Get(4154)))
                     {

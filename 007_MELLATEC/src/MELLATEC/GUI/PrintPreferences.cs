@@ -137,10 +137,11 @@ namespace MELLATEC.GUI
             }
             else
             {
-                MessageBox.Show(this, 
+                // Shown on the dispatcher thread too, since its owner is this window.
+                Dispatcher.Invoke(() => MessageBox.Show(this, 
                     UIStrings.INVALID_PRINT_TICKET_MSG,
                     UIStrings.INVALID_PRINT_TICKET_MSG_TITLE,
-                    MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxButton.OK, MessageBoxImage.Error));
             }
         }
 
