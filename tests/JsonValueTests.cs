@@ -1,4 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
 using JBusType;
 using Xunit;
 
@@ -11,6 +15,7 @@ namespace Systems.Tests
         [InlineData("[1,2,255]")]
         [InlineData("[-1,300,\"s\"]")]
         [InlineData("\"\\u00e9\\u0001\"")]
+        [InlineData("{\"k\\\"ey\":[1,null],\"n\":null}")]
         public void ParseStringifyRoundTrip(string a_text)
         {
             Assert.Equal(a_text.Replace("\\u00e9", "\u00e9"), JsonValue.parse(a_text).stringify(false));
@@ -27,6 +32,20 @@ namespace Systems.Tests
             Assert.Equal("{\r    \"a\": [\r        1,\r        \"b\"\r    ]\r}", JsonValue.parse("{\"a\":[1,\"b\"]}").stringify(true));
             Assert.Throws<System.Exception>(() => JsonValue.parse("\"open"));
             Assert.Throws<System.Exception>(() => JsonValue.parse("[1 2]"));
+            foreach (string cut in new[] { "-", "[1.", "{\"a\":2e", "[" })
+                Assert.True(Task.Run(() => Assert.ThrowsAny<Exception>(() => JsonValue.parse(cut))).Wait(5000), cut);
+            Assert.Equal(3.0, new JSON(3).asNumberFloat());
+
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("[2.5]", JsonValue.parse("[2.5]").stringify(false));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -40,6 +59,8 @@ namespace Systems.Tests
             JsonValue removed = arr.splice(-1, 1, "x", "y");
             Assert.Equal("[\"b\"]", removed.stringify(false));
             Assert.Equal("[\"a\",\"x\",\"y\"]", arr.stringify(false));
+            arr[2] = arr[0];
+            Assert.Equal("[\"a\",\"x\",\"a\"]", arr.stringify(false));
         }
 
         [Fact]

@@ -56,6 +56,17 @@ namespace Systems.Tests
             JsonValue ok = Handle(h, "{\"jsonrpc\":\"2.0\",\"id\":7,\"method\":\"CALC.add\",\"params\":[20,22]}");
             Assert.Equal("{\"jsonrpc\":\"2.0\",\"id\":7,\"result\":42}", ok.stringify(false));
             Assert.Equal("{\"a\":[1,\"x\"]}", ((JsonValue)h.JCall("CALC.echo", JsonValue.parse("{\"a\":[1,\"x\"]}"))).stringify(false));
+            Assert.Equal("p", new ArgumentNullException("p").GetPropertyValue("ParamName"));
+
+            FWLogger.Logger.Level = FWLogger.LogLevel.Info;
+            try
+            {
+                Assert.Equal("hello ", (string)h.JCall("CALC.greet", new object[] { null }));
+            }
+            finally
+            {
+                FWLogger.Logger.Level = FWLogger.LogLevel.Disabled;
+            }
         }
 
         [Theory]
@@ -64,6 +75,7 @@ namespace Systems.Tests
         [InlineData("\"CALC.add\",\"params\":[1]", -32602)]
         [InlineData("\"CALC.fail\",\"params\":[-32010]", -32010)]
         [InlineData("\"CALC.fail\",\"params\":[0]", -32603)]
+        [InlineData("\"CALC.add\",\"params\":[\"x\",1]", -32603)]
         public void HandleAnswersErrorCodes(string a_body, int a_code)
         {
             string sid = Guid.NewGuid().ToString();

@@ -172,11 +172,11 @@ namespace JBusType
         public IList<JSON> asArray() { return cfma9HSfI as IList<JSON>; }
         public double asDouble() { return (double)cfma9HSfI; }
         /// <summary>
-        /// Convert.ToInt64 accepts any stored numeric kind, including byte and uint. A ulong above
-        /// long.MaxValue throws OverflowException.
+        /// Convert.ToInt64 and Convert.ToDouble accept any stored numeric kind, including byte and
+        /// uint. ToInt64 throws OverflowException for a ulong above long.MaxValue.
         /// </summary>
         public long asNumber() { return Convert.ToInt64(cfma9HSfI); }
-        public double asNumberFloat() { return (double)cfma9HSfI; }
+        public double asNumberFloat() { return Convert.ToDouble(cfma9HSfI); }
         public byte[] asBytes() { return (byte[])cfma9HSfI; }
     }
 }

@@ -620,7 +620,7 @@ namespace JBusType
                     break;
                 case json_t.NumberFloat:
                     {
-                        a_sb.Append(a_JSON.asNumberFloat());
+                        a_sb.Append(a_JSON.asNumberFloat().ToString(CultureInfo.InvariantCulture));
                     }
                     break;
                 case json_t.Boolean:
@@ -648,18 +648,16 @@ namespace JBusType
 
                             foreach (var pair in obj)
                             {
-                                // Separators are chosen by comparing the value with the first
-                                // entry's value, so an entry whose value is the same reference as
-                                // the first one gets no comma before it.
-                                if (pair.Value != obj.First().Value)
+                                // Every entry but the first, known by its key, gets a comma before
+                                // it.
+                                if (pair.Key != obj.First().Key)
                                 {
                                     a_sb.Append(a_pretty ? Encoding.UTF8.GetString(new byte[] { 0x2c, 0x0D, }) : Encoding.UTF8.GetString(new byte[] { 0x2C }));
                                 }
 
                                 ta(a_curIndent + 1);
-                                // Keys are written as they are, without Escape, unlike string
-                                // values.
-                                a_sb.Append( Encoding.UTF8.GetString(new byte[] { 0x22 }) + pair.Key + Encoding.UTF8.GetString(new byte[] { 0x22, 0x3A }) + (a_pretty ? Encoding.UTF8.GetString(new byte[] { 0x20 }) : ""));
+                                // Keys are escaped like string values.
+                                a_sb.Append( Encoding.UTF8.GetString(new byte[] { 0x22 }) + Escape(pair.Key) + Encoding.UTF8.GetString(new byte[] { 0x22, 0x3A }) + (a_pretty ? Encoding.UTF8.GetString(new byte[] { 0x20 }) : ""));
                                 stringify(pair.Value, a_sb, a_pretty, a_curIndent + 1);
                             }
 
@@ -690,15 +688,16 @@ namespace JBusType
                                 a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x0D, }));
                             }
 
+                            bool first = true;
                             foreach (var item in arr)
                             {
-                                // The same check for arrays compares each item with the first item
-                                // by reference.
-                                if (item != arr.First())
+                                // Every item but the first gets a comma before it.
+                                if (!first)
                                 {
                                     a_sb.Append(a_pretty ? Encoding.UTF8.GetString(new byte[] { 0x2C, 0x0D }) : Encoding.UTF8.GetString(new byte[] { 0x2C }));
                                 }
 
+                                first = false;
                                 ta(a_curIndent + 1);
                                 stringify(item, a_sb, a_pretty, a_curIndent + 1);
                             }
@@ -853,8 +852,8 @@ namespace JBusType
                             JsonValue arr = default(JsonValue);
                             bool isBytes = true;
                             MemoryStream bytes = new MemoryStream();
-                            NextToken();
-                            if (m_ch != ']')
+                            // Text that ends here leaves m_ch on '[', which Expect then rejects.
+                            if (NextToken() && m_ch != ']')
                             {
                                 do
                                 {
@@ -915,9 +914,7 @@ namespace JBusType
                         return new JsonValue(false);
                     case 'n':
                         ParseNull();
-                        // A JSON null comes back as the default struct, whose inner JSON is null
-                        // rather than a NULL-typed JSON.
-                        return default(JsonValue);
+                        return new JsonValue(json_t.Null);
                     case '-':
                     case '0':
                     case '1':
@@ -937,12 +934,12 @@ namespace JBusType
                             {
                                 // The loop runs while digits follow and also steps over '.', 'e',
                                 // 'E', '+' and '-', so "1.5e-3" is read as one literal; any other
-                                // character ends it.
+                                // character, or the end of the text, ends it.
                                 if (NextToken() && char.IsDigit(m_ch))
                                 {
                                     continue;
                                 }
-                                if (m_ch != '.' && m_ch != 'e' && m_ch != 'E' && m_ch != '+' && m_ch != '-')
+                                if (m_pos == m_str.Length || (m_ch != '.' && m_ch != 'e' && m_ch != 'E' && m_ch != '+' && m_ch != '-'))
                                 {
                                     break;
                                 }

@@ -68,9 +68,9 @@ namespace RenneRa
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static object GetPropertyValue(this object instance, string propertyValue)
         {
-            // Throws NullReferenceException when the property is missing or only inherited, since
-            // GetDeclaredProperty returns null.
-            return instance.GetType().GetTypeInfo().GetDeclaredProperty(propertyValue).GetValue(instance);
+            // Inherited public properties are found too; a missing one throws
+            // NullReferenceException, since GetRuntimeProperty returns null.
+            return instance.GetType().GetRuntimeProperty(propertyValue).GetValue(instance);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

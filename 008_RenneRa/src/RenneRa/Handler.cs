@@ -98,18 +98,19 @@ namespace RenneRa
         /// <returns>instance of Handler</returns>
         public static Handler GetSessionHandler(string sessionId)
         {
-            // Rechecking under the lock stops two callers with the same new id from both adding
-            // it, and both dictionaries always gain the entry together. A null sessionId throws
+            // Every read and add is under the lock, so two callers with the same new id cannot both
+            // add it, and both dictionaries always gain the entry together. A null sessionId throws
             // from Dictionary.
-            if (!pins.ContainsKey(sessionId))
-                lock (pins)
-                    if (!pins.ContainsKey(sessionId))
-                    {
-                        pins.Add(sessionId, new Handler(sessionId));
-                        jBusInternalFunctions.Add(sessionId, new Handler.JBusSessionInfo(sessionId));
-                    }
+            lock (pins)
+            {
+                if (!pins.ContainsKey(sessionId))
+                {
+                    pins.Add(sessionId, new Handler(sessionId));
+                    jBusInternalFunctions.Add(sessionId, new Handler.JBusSessionInfo(sessionId));
+                }
 
-            return pins[sessionId];
+                return pins[sessionId];
+            }
         }
 
         /// <summary>
@@ -118,7 +119,8 @@ namespace RenneRa
         /// <returns>instance of Handler</returns>
         public static Handler GetSessionHandler()
         {
-            return pins[m_sessionId];
+            lock (pins)
+                return pins[m_sessionId];
         }
 
         /// <summary>
@@ -128,7 +130,8 @@ namespace RenneRa
         {
             get
             {
-                return pins[m_sessionId];
+                lock (pins)
+                    return pins[m_sessionId];
             }
         }
 
@@ -316,7 +319,7 @@ namespace RenneRa
                     if (sb.Length > 0)
                         sb.Append(" , ");
 
-                    var s = p.ToString();
+                    var s = Convert.ToString(p);
                     // Each argument is cut to 200 characters in the log; a 350-character string
                     // logs only its first 200.
                     sb.Append(s.Substring(0, (s.Length > 200) ? 200 : s.Length));
@@ -419,8 +422,9 @@ namespace RenneRa
             {
                 // These checks run in order and a later match overwrites the error set by an
                 // earlier one. A service's own JsonRpcException, found as the inner exception,
-                // therefore wins over the generic -32603 internal error. The codes are the
-                // JSON-RPC 2.0 ones for invalid params (-32602) and internal error (-32603).
+                // therefore wins over the generic -32603 internal error, which any other failure
+                // gets too. The codes are the JSON-RPC 2.0 ones for invalid params (-32602) and
+                // internal error (-32603).
                 if (Err is TargetParameterCountException)
                     response[JSONRPC.RPC_ERROR] = JsonRpcException.error(
                         -32602,
@@ -441,6 +445,8 @@ namespace RenneRa
                         JSONException.INTERNAL_ERROR,
                         Err.InnerException
                     );
+                else if (!response.ContainsKey(JSONRPC.RPC_ERROR))
+                    response[JSONRPC.RPC_ERROR] = JsonRpcException.error(-32603, JSONException.INTERNAL_ERROR, Err);
             }
 
             return response;
