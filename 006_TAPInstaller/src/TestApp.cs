@@ -76,6 +76,8 @@ namespace TAP.Installer
 		
 		Dictionary<string, string>	actionLabels;
 		
+		int						mApplyStatus = 1602;
+		
 		/// <summary>
 		/// Bootstrapper appliation thread dispatcher that's required to create
 		/// new UI elements since bootstrapper itself doesnt have a single thread
@@ -275,16 +277,16 @@ namespace TAP.Installer
 
 			// Should we show a Windows dialog? Or the Window UI
 			if ((Command.Display == Display.Embedded) || (Command.Display == Display.None)) {
-				init ();
+				init ().ContinueWith (OnInitFailed, TaskContinuationOptions.OnlyOnFaulted);
 			}
 			// Command.Goback is enabled when our Bootstrapper should install silently with no UI
 			else if (!installHash.ContainsKey ("Command.Goback") || (installHash.ContainsKey ("Command.Goback") && ((string)installHash ["Command.Goback"]).ToLower () != "true")) {
 				mInstallerWindow.ShowWindow ();
 				// Not awaited. The window is already visible while the SDK initialises in the
-				// background.
-				wait_for_dsdk ();
+				// background; a failure closes it.
+				wait_for_dsdk ().ContinueWith (OnInitFailed, TaskContinuationOptions.OnlyOnFaulted);
 			} else {
-				init ();
+				init ().ContinueWith (OnInitFailed, TaskContinuationOptions.OnlyOnFaulted);
 			}
 
 			mInstallerWindow.Closed += new EventHandler (OnClosed);
@@ -292,6 +294,27 @@ namespace TAP.Installer
 			Dispatcher.Run ();
 		}
 		
+		/// <summary>
+		/// A failed initialisation is logged to the engine and closes the window, which quits as
+		/// any close does.
+		/// </summary>
+		private void OnInitFailed (Task a_init)
+		{
+			if (Engine != null) {
+				Engine.Log (LogLevel.Error, a_init.Exception.ToString ());
+			}
+			mInstallerWindow.CloseWindow ();
+		}
+
+		/// <summary>
+		/// Records the status that the engine is given when the window closes.
+		/// </summary>
+		protected override void OnApplyComplete (ApplyCompleteEventArgs a_args)
+		{
+			base.OnApplyComplete (a_args);
+			mApplyStatus = a_args.Status;
+		}
+
 		/// <summary> 
 		/// Need to send the quit message of the mhandler so the 
 		/// UI will exit in all the cases.
@@ -309,9 +332,10 @@ namespace TAP.Installer
 			}
 			mHandler.JCall ("quit");
 			BootstrapperDispatcher.InvokeShutdown ();
-			// Engine can be null here, so the quit code is passed only when it is set.
+			// Engine can be null here, so the quit code is passed only when it is set: the apply
+			// status, or 1602 (cancelled by the user) when nothing was applied.
 			if (Engine != null) {
-				Engine.Quit (1602);
+				Engine.Quit (mApplyStatus);
 			}
 		}
 	}
