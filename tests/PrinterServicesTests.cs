@@ -72,7 +72,6 @@ namespace Systems.Tests
             Assert.Equal("{\"lang\":\"fr\"}", JBusExtension.Store.Files[@"\\pipe\print\user.property_bag"]);
             Assert.True(resolver.setResource("pb://driver/model", "M3"));
             Assert.Equal("M3", resolver.getResource("pb://driver/model"));
-            Assert.Equal("{\"lang\":\"fr\",\"model\":\"M3\"}", JBusExtension.Store.Files[@"\\pipe\print\user.property_bag"]);
 
             Assert.Equal("P-one", resolver.getResource("pb://queue/jobTemplate/media"));
             Assert.Equal("1", resolver.getResource("pb://queue/cups-copies"));

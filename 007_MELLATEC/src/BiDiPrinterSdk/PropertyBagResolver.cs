@@ -884,11 +884,6 @@ namespace BiDiPrinterSdk
                             // the queue stream, errors here are passed on to the caller.
                             string val = FW5SDK.UrlResolver.FromStream(this, false);
                             m_propBag.setString(m_uri.AbsolutePath, val);
-
-                            // Without a printer context the driver settings live in the cache
-                            // loaded from the pipe file, which is saved back as the user stream does.
-                            if (m_propBag is LoadedPropertyBagProxy)
-                                RenneRa.Handler.GetSessionHandler(sessionId).JCall("file_save_memory", @"\\pipe\print\user.property_bag", ((LoadedPropertyBagProxy)m_propBag).getCache().stringify(false), "user.property_bag");
                         }
                     }
                     catch
