@@ -108,7 +108,7 @@ namespace Systems.Tests
         }
 
         [Fact]
-        public void InstallerSchemeReadsAndWritesVariables()
+        public async System.Threading.Tasks.Task InstallerSchemeReadsAndWritesVariables()
         {
             string sid = Guid.NewGuid().ToString();
             var heard = new List<string>();
@@ -126,9 +126,9 @@ namespace Systems.Tests
             Assert.False(engine.Variables.ContainsKey("Nope"));
 
             var scheme = new WiXScheme(new WixInstaller((BootstrapperApplication)engine.Application, sid, "INSTALLER2"));
-            using (var reader = new StreamReader(scheme.Resolve(new Uri("installer:///Target"), UrlResolver.ResolveOptions.OpenIfExists | UrlResolver.ResolveOptions.ReadOnly).Result))
+            using (var reader = new StreamReader(await scheme.Resolve(new Uri("installer:///Target"), UrlResolver.ResolveOptions.OpenIfExists | UrlResolver.ResolveOptions.ReadOnly)))
                 Assert.Equal("/srv/x", reader.ReadToEnd());
-            using (Stream stream = scheme.Resolve(new Uri("installer:///Target"), UrlResolver.ResolveOptions.CreateOrOpen).Result)
+            using (Stream stream = await scheme.Resolve(new Uri("installer:///Target"), UrlResolver.ResolveOptions.CreateOrOpen))
             {
                 stream.Flush();
                 stream.SetLength(0);

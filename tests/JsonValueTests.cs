@@ -22,7 +22,7 @@ namespace Systems.Tests
         }
 
         [Fact]
-        public void ParseReadsTypesEscapesAndPrettyOutput()
+        public async Task ParseReadsTypesEscapesAndPrettyOutput()
         {
             Assert.Equal(json_t.Binary, JsonValue.parse("[1,2]").getType());
             Assert.Equal(json_t.Array, JsonValue.parse("[1,256]").getType());
@@ -33,7 +33,11 @@ namespace Systems.Tests
             Assert.Throws<System.Exception>(() => JsonValue.parse("\"open"));
             Assert.Throws<System.Exception>(() => JsonValue.parse("[1 2]"));
             foreach (string cut in new[] { "-", "[1.", "{\"a\":2e", "[" })
-                Assert.True(Task.Run(() => Assert.ThrowsAny<Exception>(() => JsonValue.parse(cut))).Wait(5000), cut);
+            {
+                Task parsing = Task.Run(() => Assert.ThrowsAny<Exception>(() => JsonValue.parse(cut)));
+                Assert.Same(parsing, await Task.WhenAny(parsing, Task.Delay(5000)));
+                await parsing;
+            }
             Assert.Equal(3.0, new JSON(3).asNumberFloat());
 
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;

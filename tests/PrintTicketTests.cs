@@ -85,7 +85,7 @@ namespace Systems.Tests
             Assert.Equal("", resolver.getResource("element://PrintTicket/color"));
             Assert.True(resolver.setResource("element://PrintTicket/color", "red"));
             Assert.Equal("red", resolver.getResource("element://PrintTicket/color"));
-            using (var reader = new StreamReader(new AlviZoPrintTicketResolver(sdk.m_pthelper).resolvePrintTicket(new Uri("element://PrintTicket/color"), UrlResolver.ResolveOptions.ReadOnly).Result))
+            using (var reader = new StreamReader(await new AlviZoPrintTicketResolver(sdk.m_pthelper).resolvePrintTicket(new Uri("element://PrintTicket/color"), UrlResolver.ResolveOptions.ReadOnly)))
                 Assert.Equal("red", reader.ReadToEnd());
 
             Handler.GetSessionHandler(sid).JCall("PRINTTICKET.updateCapability");
