@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using BurnStub;
 using FW5Installer;
 using FW5SDK;
@@ -108,7 +110,7 @@ namespace Systems.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task InstallerSchemeReadsAndWritesVariables()
+        public async Task InstallerSchemeReadsAndWritesVariables()
         {
             string sid = Guid.NewGuid().ToString();
             var heard = new List<string>();
@@ -132,7 +134,7 @@ namespace Systems.Tests
             {
                 stream.Flush();
                 stream.SetLength(0);
-                stream.Write(System.Text.Encoding.UTF8.GetBytes("/b"), 0, 2);
+                stream.Write(Encoding.UTF8.GetBytes("/b"), 0, 2);
                 stream.Flush();
             }
             Assert.Equal("/b", engine.Variables["Target"]);
