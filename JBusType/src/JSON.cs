@@ -9,14 +9,14 @@ namespace JBusType
         /// Maps an exact runtime type to its json_t kind. Lookup uses GetType(), so subclasses and
         /// other implementations fall through to the interface checks below.
         /// </summary>
-        readonly Dictionary<Type, int> gEYmX3www;
+        readonly Dictionary<Type, int> m_typeKinds;
 
-        object cfma9HSfI;
-        json_t NwfF1kmqp;
+        object m_value;
+        json_t m_type;
 
         public JSON()
         {
-            gEYmX3www = new Dictionary<Type, int>
+            m_typeKinds = new Dictionary<Type, int>
             {
                 { typeof(List<JSON>), (int)json_t.Array },
                 { typeof(IList<JSON>), (int)json_t.Array },
@@ -34,12 +34,12 @@ namespace JBusType
                 { typeof(byte), (int)json_t.Number }
             };
 
-            NwfF1kmqp = json_t.Null;
+            m_type = json_t.Null;
         }
 
         public JSON(object a_val)
         {
-            gEYmX3www = new Dictionary<Type, int>
+            m_typeKinds = new Dictionary<Type, int>
             {
                 { typeof(List<JSON>), (int)json_t.Array },
                 { typeof(IList<JSON>), (int)json_t.Array },
@@ -64,8 +64,8 @@ namespace JBusType
         {
             if (a_val == null)
             {
-                cfma9HSfI = null;
-                NwfF1kmqp = json_t.Null;
+                m_value = null;
+                m_type = json_t.Null;
                 return;
             }
 
@@ -76,22 +76,18 @@ namespace JBusType
             if (a_val is JSON)
             {
                 JSON other = a_val as JSON;
-                cfma9HSfI = other.cfma9HSfI;
-                NwfF1kmqp = other.NwfF1kmqp;
+                m_value = other.m_value;
+                m_type = other.m_type;
             }
-            else if (gEYmX3www.TryGetValue(a_val.GetType(), out type))
+            else if (m_typeKinds.TryGetValue(a_val.GetType(), out type))
             {
-                cfma9HSfI = a_val;
-                NwfF1kmqp = (json_t)type;
+                m_value = a_val;
+                m_type = (json_t)type;
             }
             else if (a_val is IDictionary<string, JSON>)
             {
-                cfma9HSfI = a_val;
-                NwfF1kmqp = json_t.Object;
-
-                IDictionary<string, JSON> dct = a_val as IDictionary<string, JSON>;
-
-                dct.Keys.Contains("");
+                m_value = a_val;
+                m_type = json_t.Object;
             }
             else if (a_val is IDictionary<string, string>)
             {
@@ -100,12 +96,8 @@ namespace JBusType
                 {
                     dict[kv.Key] = new JSON(kv.Value);
                 }
-                cfma9HSfI = dict;
-                NwfF1kmqp = json_t.Object;
-
-                IDictionary<string, JSON> dct = dict;
-
-                dct.Keys.Contains("");
+                m_value = dict;
+                m_type = json_t.Object;
             }
             else if (a_val is IDictionary<string, bool>)
             {
@@ -114,21 +106,13 @@ namespace JBusType
                 {
                     dict[kv.Key] = new JSON(kv.Value);
                 }
-                cfma9HSfI = dict;
-                NwfF1kmqp = json_t.Object;
-
-                IDictionary<string, JSON> dct = dict;
-
-                dct.Keys.Contains("");
+                m_value = dict;
+                m_type = json_t.Object;
             }
             else if (a_val is IList<JSON>)
             {
-                cfma9HSfI = a_val;
-                NwfF1kmqp = json_t.Array;
-
-                IList<JSON> lst = a_val as IList<JSON>;
-
-                _ = lst.Count;
+                m_value = a_val;
+                m_type = json_t.Array;
             }
             else if (a_val is Array)
             {
@@ -137,11 +121,8 @@ namespace JBusType
                 {
                     lst.Add(new JSON(((Array)a_val).GetValue(i)));
                 }
-                cfma9HSfI = lst;
-                NwfF1kmqp = json_t.Array;
-
-                var rand = lst;
-                _ = rand.Count;
+                m_value = lst;
+                m_type = json_t.Array;
             }
             else
             {
@@ -154,29 +135,29 @@ namespace JBusType
         public static implicit operator JSON(string a_val) { return new JSON(a_val); }
         public static implicit operator JSON(List<JSON> a_val) { return new JSON(a_val); }
 
-        public json_t getType() { return NwfF1kmqp; }
+        public json_t getType() { return m_type; }
         /// <summary>
         /// Returns "" only when the payload is null. For a non-string payload it returns null.
         /// </summary>
-        public string asString() { return cfma9HSfI == null ? "" : (cfma9HSfI as string); }
+        public string asString() { return m_value == null ? "" : (m_value as string); }
         /// <summary>
         /// The typed accessors unbox, so the stored type must match exactly. A boxed int read with
         /// asInt64() throws InvalidCastException.
         /// </summary>
-        public bool asBool() { return (bool)cfma9HSfI; }
-        public ulong asUInt64() { return (ulong)cfma9HSfI; }
-        public uint asUInt32() { return (uint)cfma9HSfI; }
-        public long asInt64() { return (long)cfma9HSfI; }
-        public int asInt32() { return (int)cfma9HSfI; }
-        public IDictionary<string, JSON> asObject() { return cfma9HSfI as IDictionary<string, JSON>; }
-        public IList<JSON> asArray() { return cfma9HSfI as IList<JSON>; }
-        public double asDouble() { return (double)cfma9HSfI; }
+        public bool asBool() { return (bool)m_value; }
+        public ulong asUInt64() { return (ulong)m_value; }
+        public uint asUInt32() { return (uint)m_value; }
+        public long asInt64() { return (long)m_value; }
+        public int asInt32() { return (int)m_value; }
+        public IDictionary<string, JSON> asObject() { return m_value as IDictionary<string, JSON>; }
+        public IList<JSON> asArray() { return m_value as IList<JSON>; }
+        public double asDouble() { return (double)m_value; }
         /// <summary>
         /// Convert.ToInt64 and Convert.ToDouble accept any stored numeric kind, including byte and
         /// uint. ToInt64 throws OverflowException for a ulong above long.MaxValue.
         /// </summary>
-        public long asNumber() { return Convert.ToInt64(cfma9HSfI); }
-        public double asNumberFloat() { return Convert.ToDouble(cfma9HSfI); }
-        public byte[] asBytes() { return (byte[])cfma9HSfI; }
+        public long asNumber() { return Convert.ToInt64(m_value); }
+        public double asNumberFloat() { return Convert.ToDouble(m_value); }
+        public byte[] asBytes() { return (byte[])m_value; }
     }
 }
