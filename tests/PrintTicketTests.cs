@@ -121,7 +121,7 @@ namespace Systems.Tests
             Assert.False(resolver.exists("pb://user/none"));
 
             string sid2 = Guid.NewGuid().ToString();
-            AppConfig.set(NlsString.DriverInfo_dll_functions_Printers, "Configured");
+            AppConfig.set(NlsString.PrinterName_setting, "Configured");
             var resolver2 = new UrlResolver(sid2, "RESOLVER");
             await PrinterFixture.Init(sid2, resolver2, null);
             Assert.Equal("Configured", (string)Handler.GetSessionHandler(sid2).JCall("DRIVER.getPrinterName"));

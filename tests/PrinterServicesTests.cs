@@ -63,7 +63,7 @@ namespace Systems.Tests
             }
             string sid = Guid.NewGuid().ToString();
             var resolver = new UrlResolver(sid, "RESOLVER");
-            AppConfig.set(NlsString.DriverInfo_dll_functions_Printers, "P-one");
+            AppConfig.set(NlsString.PrinterName_setting, "P-one");
             await PrinterFixture.Init(sid, resolver, null);
             Handler h = Handler.GetSessionHandler(sid);
 

@@ -37,9 +37,9 @@ namespace MELLATEC
             sessionId = a_sessionId;
             h = Handler.GetSessionHandler(sessionId);
             // With no configured printer the name stays empty rather than null.
-            if (AppConfig.exists(NlsString.DriverInfo_dll_functions_Printers))
+            if (AppConfig.exists(NlsString.PrinterName_setting))
             {
-                this.PrinterName = (string) AppConfig.get(NlsString.DriverInfo_dll_functions_Printers);
+                this.PrinterName = (string) AppConfig.get(NlsString.PrinterName_setting);
             }
             else
             {
@@ -50,10 +50,10 @@ namespace MELLATEC
         public async Task initDSDK(PrinterExtensionEventArgs a_info, UrlResolver a_resolver)
         {
             m_resolver = a_resolver;
-            m_listObjRef.Add(new DriverInfo(sessionId, this, NlsString.DSDK_initDSDK_something_went_wrong_));
+            m_listObjRef.Add(new DriverInfo(sessionId, this, NlsString.DriverInfo_ns));
             // The property-bag scheme is added first and in every case, ahead of the print-ticket
             // and BiDi schemes.
-            a_resolver.AddScheme(new PropertyBagResolver(m_resolver, (string)h.JCall(NlsString.DriverInfo_dll_functions_InternalName), a_info, sessionId));
+            a_resolver.AddScheme(new PropertyBagResolver(m_resolver, (string)h.JCall(NlsString.DriverInfo_getPrinterName), a_info, sessionId));
             // The print-ticket scheme is registered only when a print-ticket helper was set before
             // this call; otherwise the spooler is built from the printer name alone.
             if (m_pthelper == null)
@@ -68,10 +68,10 @@ namespace MELLATEC
 
                 printTicketHelper = new PrintTicketHelper.PrintTicketRpcService(m_pthelper, sessionId, NlsString.PrintTicketRpcService_ns);
                 ptResolver = new AlviZoPrintTicketResolver(m_pthelper);
-                a_resolver.AddScheme(NlsString.Spooler_OPEN_m_printer_queue, ptResolver.resolvePrintTicket);
+                a_resolver.AddScheme(NlsString.PrintTicket_scheme, ptResolver.resolvePrintTicket);
             }
             bidiResolver = new AlviZoBiDiResolver(a_info);
-            a_resolver.AddScheme(NlsString.ID_dev_ids_0, bidiResolver.resolveBiDi);
+            a_resolver.AddScheme(NlsString.BiDi_scheme, bidiResolver.resolveBiDi);
             a_resolver.AddScheme(AlviZoBidiHttpResolver.protocolName().Replace("://", ""), new AlviZoBidiHttpResolver(GetMfpURL(this.PrinterName)).resolveBiDi);
         }
 
@@ -112,9 +112,9 @@ namespace MELLATEC
             string bidiResponse;
             // The three replacements map these text fragments in the full URI to spaces before the
             // text is sent as the query.
-            string queryString = a_uri.AbsoluteUri.Replace(NlsString.__void__," ");
-            queryString = queryString.Replace(NlsString._b_for_by_byte__void_, " ");
-            queryString = queryString.Replace(NlsString.B_void__void__void, " ");
+            string queryString = a_uri.AbsoluteUri.Replace(NlsString.BiDi_schemePrefix," ");
+            queryString = queryString.Replace(NlsString.EncodedSpace, " ");
+            queryString = queryString.Replace(NlsString.FormEncodedSpace, " ");
             // Without a printer context no query can be sent, so an empty stream is returned
             // instead of failing.
             if (_printerContext != null)
@@ -147,7 +147,7 @@ namespace MELLATEC
 
             public string iFeelLucky()
             {
-                var docxcnm = doc.GetElementsByTagName(NlsString.value_pair);
+                var docxcnm = doc.GetElementsByTagName(NlsString.Schema_tag);
                 foreach (var oneNode in docxcnm)
                 {
                     foreach (var onerattr in oneNode.Attributes)
@@ -168,7 +168,7 @@ namespace MELLATEC
 
             internal static Object getValuebyID (Windows.Data.Xml.Dom.XmlDocument doc, String id)
             {
-                var doclst = doc.GetElementsByTagName(NlsString.value_pair);
+                var doclst = doc.GetElementsByTagName(NlsString.Schema_tag);
                 foreach (var oneNode in doclst)
                 {
                     foreach (var onerattr in oneNode.Attributes)

@@ -5,17 +5,17 @@ namespace MELLATEC
     /// </summary>
     public static class NlsString
     {
-        public const string DriverInfo_dll_functions_Printers = "PrinterName";
-        public const string DSDK_initDSDK_something_went_wrong_ = "DRIVER";
-        public const string DriverInfo_dll_functions_InternalName = "DRIVER.getPrinterName";
+        public const string PrinterName_setting = "PrinterName";
+        public const string DriverInfo_ns = "DRIVER";
+        public const string DriverInfo_getPrinterName = "DRIVER.getPrinterName";
         public const string PrintSpooler_ns = "PRINTSPOOLER";
         public const string PrintTicketRpcService_ns = "PRINTTICKET";
-        public const string Spooler_OPEN_m_printer_queue = "element";
-        public const string ID_dev_ids_0 = "bidi";
-        public const string __void__ = "bidi:";
-        public const string _b_for_by_byte__void_ = "%20";
-        public const string B_void__void__void = "+";
-        public const string value_pair = "Schema";
+        public const string PrintTicket_scheme = "element";
+        public const string BiDi_scheme = "bidi";
+        public const string BiDi_schemePrefix = "bidi:";
+        public const string EncodedSpace = "%20";
+        public const string FormEncodedSpace = "+";
+        public const string Schema_tag = "Schema";
         public const string Invalid_parameter = "Invalid parameter.";
         public const string Out_of_memory = "Out of memory.";
         public const string BIdi_response_is_not_supported_by_this_driver = "BIdi response is not supported by this driver.";
