@@ -98,7 +98,7 @@ namespace Systems.Tests
             var parser = new AlviZoBiDiResolver.BidiResponseParser();
             parser.loadXml(resolver.getResource("bidi:Printer.Status"));
             Assert.Equal("Ready", parser.getValuebyID("Summary"));
-            Assert.Equal("Ready", parser.iFeelLucky());
+            Assert.Equal("Ready", parser.getFirstValue());
             Assert.IsNotType<string>(parser.getValuebyID("Nothing"));
             Assert.Equal(NlsString.Invalid_parameter, resolver.getResource("bidi:Printer.Bad"));
             Assert.Equal(NlsString.BiDi_processing_is_still_pending__try_again_later_, resolver.getResource("bidi:Printer.Later"));

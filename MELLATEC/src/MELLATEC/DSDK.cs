@@ -25,7 +25,7 @@ namespace MELLATEC
         PrintTicketHelper.PrintTicketRpcService printTicketHelper;
         AlviZoBiDiResolver bidiResolver;
         string sessionId;
-        Handler h;
+        Handler handler;
         UrlResolver m_resolver;
         List<object> m_listObjRef = new List<object>();
 
@@ -35,7 +35,7 @@ namespace MELLATEC
             : base(a_sessionId, a_ns, true, false)
         {
             sessionId = a_sessionId;
-            h = Handler.GetSessionHandler(sessionId);
+            handler = Handler.GetSessionHandler(sessionId);
             // With no configured printer the name stays empty rather than null.
             if (AppConfig.exists(NlsString.PrinterName_setting))
             {
@@ -53,7 +53,7 @@ namespace MELLATEC
             m_listObjRef.Add(new DriverInfo(sessionId, this, NlsString.DriverInfo_ns));
             // The property-bag scheme is added first and in every case, ahead of the print-ticket
             // and BiDi schemes.
-            a_resolver.AddScheme(new PropertyBagResolver(m_resolver, (string)h.JCall(NlsString.DriverInfo_getPrinterName), a_info, sessionId));
+            a_resolver.AddScheme(new PropertyBagResolver(m_resolver, (string)handler.JCall(NlsString.DriverInfo_getPrinterName), a_info, sessionId));
             // The print-ticket scheme is registered only when a print-ticket helper was set before
             // this call; otherwise the spooler is built from the printer name alone.
             if (m_pthelper == null)
@@ -119,8 +119,8 @@ namespace MELLATEC
             // instead of failing.
             if (_printerContext != null)
             {
-                Stream s = new BidiQueryStream(_printerContext.Queue, queryString, a_opt);
-                await ((BidiQueryStream)s).ExecuteAsync();
+                var s = new BidiQueryStream(_printerContext.Queue, queryString, a_opt);
+                await s.ExecuteAsync();
                 return s;
             }
             else
@@ -145,14 +145,13 @@ namespace MELLATEC
                 doc = new Windows.Data.Xml.Dom.XmlDocument();
             }
 
-            public string iFeelLucky()
+            public string getFirstValue()
             {
-                var docxcnm = doc.GetElementsByTagName(NlsString.Schema_tag);
-                foreach (var oneNode in docxcnm)
+                var schemas = doc.GetElementsByTagName(NlsString.Schema_tag);
+                foreach (var oneNode in schemas)
                 {
-                    foreach (var onerattr in oneNode.Attributes)
+                    foreach (var attribute in oneNode.Attributes)
                     {
-                        var attr = onerattr.NodeValue;
                         // Returns the inner text of the first value pair that has at least one
                         // attribute; the attribute value itself is not used.
                         return oneNode.FirstChild.FirstChild.NodeValue as string;
@@ -168,17 +167,17 @@ namespace MELLATEC
 
             internal static Object getValuebyID (Windows.Data.Xml.Dom.XmlDocument doc, String id)
             {
-                var doclst = doc.GetElementsByTagName(NlsString.Schema_tag);
-                foreach (var oneNode in doclst)
+                var schemas = doc.GetElementsByTagName(NlsString.Schema_tag);
+                foreach (var oneNode in schemas)
                 {
-                    foreach (var onerattr in oneNode.Attributes)
+                    foreach (var attribute in oneNode.Attributes)
                     {
-                        var attr = onerattr.NodeValue as string;
+                        var attr = attribute.NodeValue as string;
                         // Matches by substring, so an id that is part of a longer attribute value
                         // also matches; the first match in document order wins.
-                        if (attr.Contains((String)id))
+                        if (attr.Contains(id))
                         {
-                            return (Object)oneNode.FirstChild.FirstChild.NodeValue;
+                            return oneNode.FirstChild.FirstChild.NodeValue;
                         }
                     }
                 }
@@ -232,7 +231,6 @@ namespace MELLATEC
             {
                 return AsyncInfo.Run<String>(async (cancelationToken) =>
                 {
-                    string response;
                     AutoResetEvent waiting = new AutoResetEvent(false);
                     // A response does not name its query, so one query at a time is in flight
                     // on a queue, and its handler is detached once it is answered.
@@ -268,8 +266,7 @@ namespace MELLATEC
                         queue.OnBidiResponseReceived -= responseReceived;
                         oneQuery.Release();
                     }
-                    response = responseValue;
-                    return response;
+                    return responseValue;
                 }
                 );
             }
