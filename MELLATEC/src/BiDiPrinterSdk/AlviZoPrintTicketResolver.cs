@@ -29,7 +29,7 @@ namespace BiDiPrinterSdk
 		{
 			PrintTicketHelper.PrintTicket m_printTicket;
 			string m_hash;
-			bool m_flushed;
+			bool m_dirty;
 			
 			public ExtraSettingStream (PrintTicketHelper.PrintTicket a_printTicket, string a_hash, FW5SDK.UrlResolver.ResolveOptions a_opt)
 			{
@@ -37,7 +37,7 @@ namespace BiDiPrinterSdk
 				m_hash = a_hash;
 				// Starts true so the first Flush writes the buffer back; later Flush calls write
 				// only after another write.
-				m_flushed = true;
+				m_dirty = true;
 				
 				// initialize cache
 				try {
@@ -53,15 +53,15 @@ namespace BiDiPrinterSdk
 			public override void Write (byte[] a_buffer, int a_offset, int a_count)
 			{
 				base.Write (a_buffer, a_offset, a_count);
-				m_flushed = true;
+				m_dirty = true;
 			}
 
 			[MethodImpl (MethodImplOptions.NoInlining)]
 			public override void Flush()
 			{
 				// Saves what was written since the last Flush.
-				if ( m_flushed ) {
-					m_flushed = false;
+				if ( m_dirty ) {
+					m_dirty = false;
 					
 					// ToArray copies the whole buffer whatever the current position.
 					byte[] bytes = ToArray ();

@@ -25,7 +25,7 @@ namespace MELLATEC
 
 		public async Task<Stream> resolveBiDi(Uri a_uri, FW5SDK.UrlResolver.ResolveOptions a_opt)
 		{
-			var queryString = a_uri.AbsoluteUri.Replace(MELLATEC.AlviZoBidiHttpResolver.protocolName(), "");
+			var queryString = a_uri.AbsoluteUri.Replace(protocolName(), "");
 			var i = queryString.LastIndexOf("/");
 			// With no slash left, the whole remainder is used as the query.
 			if (i != -1)
@@ -126,11 +126,10 @@ namespace MELLATEC
 				var httpClient = new HttpClient(handler);
 
 				// The query is placed into the form body as is, with no URL encoding.
-				string methodGetLessor = "method=GET&url=" + queryString + "&correlationID=00JU09761K2%2C00JU09761K2";
+				string formBody = "method=GET&url=" + queryString + "&correlationID=00JU09761K2%2C00JU09761K2";
 
 				var encoding = new System.Text.UTF8Encoding();
-				var bytes = new byte[encoding.GetByteCount(methodGetLessor)];
-				bytes = encoding.GetBytes(methodGetLessor);
+				var bytes = encoding.GetBytes(formBody);
 				var stream = new System.IO.MemoryStream(bytes);
 				var content = new System.Net.Http.StreamContent(stream);
 				var uri = this._presentationUrl;
