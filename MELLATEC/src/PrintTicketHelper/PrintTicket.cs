@@ -79,7 +79,7 @@ namespace PrintTicketHelper
 			FWLogger.Logger.Performance("Wait Lock", "PrintTicket.loadpt", "PrintTicketHelper.cs", 188);
 			lock (_lock)
 			{
-				using (Stream readPt = (Stream)_pt.GetReadStream())
+				using (Stream readPt = _pt.GetReadStream())
 					_printTicket = XElement.Load(readPt);
 			}
 			FWLogger.Logger.Performance("Load Stream", "PrintTicket.loadpt", "PrintTicketHelper.cs", 193);
@@ -118,8 +118,6 @@ namespace PrintTicketHelper
 					UTF8Encoding uTF8 = new UTF8Encoding();
 
 					byte[] bs = Convert.FromBase64String(extra_bin);
-					string src = uTF8.GetString(bs, 0, bs.Length);
-					bs = Convert.FromBase64String(extra_bin);
 					string sret = uTF8.GetString(bs, 0, bs.Length);
 					// Bad Base64, UTF-8 or JSON is swallowed by the catch below, and extra keeps
 					// the empty object set above.
@@ -216,7 +214,7 @@ namespace PrintTicketHelper
 		/// Returns the Option that directly holds a Property with this name, not the Property
 		/// itself.
 		/// </summary>
-		XElement find_prop_by_scoredprop(XElement el, string property)
+		XElement find_option_by_prop(XElement el, string property)
 		{
 			return (from e in el.Elements(ns + "Option")
 					from prop in e.Elements(ns + "Property")
@@ -306,7 +304,7 @@ namespace PrintTicketHelper
 				}
 
 				// find option holding the property
-				XElement findScoreProp = find_prop_by_scoredprop(ptFeature, property);
+				XElement findScoreProp = find_option_by_prop(ptFeature, property);
 				if (findScoreProp == null)
 				{
 					XElement prop = FindFeature(ptFeature, ns + "Property", property);
@@ -397,7 +395,7 @@ namespace PrintTicketHelper
 				}
 
 				// nested fearure
-				XElement ptTargetFeature = find_prop_by_scoredprop(a_features_original.Last(), property);
+				XElement ptTargetFeature = find_option_by_prop(a_features_original.Last(), property);
 				if (ptTargetFeature == null)
 				{
 					throw new PrintTicketException("PrintTicket capability document does not contain the property");
@@ -584,7 +582,7 @@ namespace PrintTicketHelper
 		/// </summary>
 		public void SetExtraSetting(string key, string val)
 		{
-			extra[key] = (JsonValue)val;
+			extra[key] = val;
 		}
 
 		public string GetExtraSetting(string key)

@@ -20,7 +20,7 @@ namespace PrintTicketHelper
         /// ticket, so changes made by one call are seen by later calls in the session.
         /// </summary>
         private PrintTicket printerTicket;
-        private Handler _h;
+        private Handler handler;
 
         /// <summary>
         /// JSON RPC服务，按需家参数
@@ -35,7 +35,7 @@ namespace PrintTicketHelper
             printerTicket = a_printTicket;
             // The handler is looked up once per service instance by session ID, so every call on
             // this service uses the handler of the session it was created for.
-            _h = Handler.GetSessionHandler(a_sessionID);
+            handler = Handler.GetSessionHandler(a_sessionID);
         }
 
         /// <summary>
@@ -61,9 +61,7 @@ namespace PrintTicketHelper
         [JsonRpcMethod]
         public string getSelectedOption(string feature)
         {
-            string result = printerTicket.GetSelectedOption(feature);
-
-            return result;
+            return printerTicket.GetSelectedOption(feature);
         }
 
         /// <summary>
@@ -149,7 +147,7 @@ namespace PrintTicketHelper
             // The ticket is serialized to XML text first and handed to the session handler's
             // "JBToXML" call with the "json" argument; the cast to string assumes that call
             // returns a string, and any other result type throws InvalidCastException here.
-            return (string)_h.JCall("JBToXML", printerTicket.GetPrintTicketAsXNode().ToString(),"json");
+            return (string)handler.JCall("JBToXML", printerTicket.GetPrintTicketAsXNode().ToString(),"json");
         }
 
         /// <summary>
