@@ -22,11 +22,8 @@ namespace BiDiPrinterSdk
         {
             var list = await GetAllSupportedPrinters();
 
-            // The result is already a string, so this cast always yields the same text.
-            var printerNameRaw = list as string;
-
             // The property bag receives the same JSON array text that the overload returns.
-            a_propbag.SetString("pnstr", printerNameRaw);
+            a_propbag.SetString("pnstr", list);
 
             return true;
         }
@@ -67,14 +64,14 @@ namespace BiDiPrinterSdk
 
                 var devicePrinterOnLine = "System.Devices.Printer.OnLine";
                 // The cast throws if the property holds something other than a string array.
-                var variable = (string[])device.Properties[GuidString];
-                if (null != variable)
+                var states = (string[])device.Properties[GuidString];
+                if (null != states)
                 {
-                    for (int i = 0; i < variable.Length; i++)
+                    for (int i = 0; i < states.Length; i++)
                     {
                         // A printer is listed once for each matching entry, so repeated entries
                         // add duplicate names.
-                        if (variable[i].Equals(devicePrinterOnLine))
+                        if (states[i].Equals(devicePrinterOnLine))
                         {
                             list.push_back(name);
                         }

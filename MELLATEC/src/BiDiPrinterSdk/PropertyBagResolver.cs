@@ -187,7 +187,7 @@ namespace BiDiPrinterSdk
                         string pipefileUPB = @"\\pipe\print\upb_" + m_printerName + @"_query";
                         try
                         {
-                            tmpUpb = handler.JCall("file_load_memory", (object)pipefileUPB);
+                            tmpUpb = handler.JCall("file_load_memory", pipefileUPB);
                         }
                         catch
                         {
@@ -608,7 +608,7 @@ namespace BiDiPrinterSdk
                 public bool write()
                 {
                     JBusBridge bus = new JBusBridge();
-                    string wmiClass = "";
+                    string errorMessage = "";
 
                     JsonValue queue = new JsonValue(json_t.Object);
 
@@ -633,14 +633,14 @@ namespace BiDiPrinterSdk
                             // throws.
                             if (!(bool)bus.JCall("CUPS_InquirePrinterProperty", new List<JSON>() { m_printerName, pair.key, val}))
                             {
-                                wmiClass = "CUPS_InquirePrinterProperty " + m_printerName + " " + pair.key + " " + val + " 's set failed.";
+                                errorMessage = "CUPS_InquirePrinterProperty " + m_printerName + " " + pair.key + " " + val + " 's set failed.";
                                 try
                                 {
-                                    Logger.Error(wmiClass, @"MELLATEC\Properties\Resolvers\Print\PropertyBagResolver.cs", "write()", 640);
+                                    Logger.Error(errorMessage, @"MELLATEC\Properties\Resolvers\Print\PropertyBagResolver.cs", "write()", 640);
                                 }
                                 catch
                                 {
-                                    this.handler.JCall("Logger.debug", "Logger.Error  error: " + wmiClass);
+                                    this.handler.JCall("Logger.debug", "Logger.Error  error: " + errorMessage);
                                     return false;
                                 }
                             }

@@ -32,7 +32,7 @@ namespace MELLATEC.GUI
 
 		public void initUI(DeviceSettingsWindow a_window)
 		{
-			base.initUI(a_window.webControl, (Window)a_window);
+			base.initUI(a_window.webControl, a_window);
 			m_window = a_window;
 			// Captured before any setVisible call so hiding the grid can restore the original
 			// background instead of leaving it white.
