@@ -22,7 +22,7 @@ namespace FW5Installer
         private string m_sessionId;
         private System.Threading.Mutex m_mutex;
         private string m_installerState;
-        private Handler JSON;
+        private Handler m_handler;
         private InstallerLogger m_logger;
         private JsonRpcEventClient m_eventClient;
 
@@ -36,7 +36,7 @@ namespace FW5Installer
         {
             m_sessionId = a_jsonrpcSessionId;
             m_driverName = a_driverName;
-            JSON = Handler.GetSessionHandler(m_sessionId);
+            m_handler = Handler.GetSessionHandler(m_sessionId);
             m_logger = InstallerLogger.InstallerLoggerInstance;
 
             if (Environment.Is64BitOperatingSystem)
@@ -98,8 +98,7 @@ namespace FW5Installer
         public string getPrinterList()
         {
             JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-            string str = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getPrinterList", new List<JSON>() { new JSON(m_driverName)});
-            return str;
+            return (string)bridge.JCall("JBUSPRINTINSTALLER.getPrinterList", new List<JSON>() { new JSON(m_driverName)});
         }
 
         /// <summary>
@@ -120,7 +119,7 @@ namespace FW5Installer
             Version fileVersion = getVersionFromINF(infPath);
             m_logger.Log("Installed driver version: " + fileVersion.ToString(), String.Empty);
             JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-            string driverStoreInfPath = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
+            string driverStoreInfPath = (string)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
             Version driverVersion = getVersionFromINF(driverStoreInfPath);
             m_logger.Log("Existing driver version: " + driverVersion.ToString(), String.Empty);
             if(driverVersion.ToString() == "0.0.0.0")
@@ -148,7 +147,7 @@ namespace FW5Installer
             } 
             m_logger.Log("Driver State: " + driverState, String.Empty); 
     
-            JsonValue printerNames = JsonValue.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PrinterName"));
+            JsonValue printerNames = JsonValue.parse((string)m_handler.JCall("RESOLVER.getResource","installer:///PrinterName"));
             bool printerState = true;
             // printerState stays true only if every configured printer name is already installed;
             // an empty name list leaves it true.
@@ -156,8 +155,8 @@ namespace FW5Installer
             {
                 printerState = isPrinterInstalled((string)printerNames[i]) && printerState;
             }
-            string packageState = (string)JsonValue.parse((string)JSON.JCall("INSTALLER.GetPackageState"))["Driver"];
-            string launchAction = (string)JSON.JCall("INSTALLER.GetLaunchAction");
+            string packageState = (string)JsonValue.parse((string)m_handler.JCall("INSTALLER.GetPackageState"))["Driver"];
+            string launchAction = (string)m_handler.JCall("INSTALLER.GetLaunchAction");
             m_logger.Log("Package state: " + packageState, string.Empty);  
             m_logger.Log("Launch state: " + launchAction, string.Empty); 
 
@@ -218,12 +217,12 @@ namespace FW5Installer
         [JsonRpcMethod]
         public bool installDriver()
         {
-			JSON.JCall("EVENT.Emit", "INSTALLERUTILS.installingDriver", m_driverName);
+			m_handler.JCall("EVENT.Emit", "INSTALLERUTILS.installingDriver", m_driverName);
             Process process = Process.GetCurrentProcess();
             string infPath = Path.GetDirectoryName(process.MainModule.FileName) + m_driverPath;
             // Without the bundled INF there is nothing to install from, so fail before running the
             // print tool.
-            if(!(bool)JSON.JCall("RESOLVER.exists", "file://" + infPath))
+            if(!(bool)m_handler.JCall("RESOLVER.exists", "file://" + infPath))
                 return false;
             string printUIPath = string.Format(@"{0}\\rundll32.exe", System.Environment.SystemDirectory);
             string arguments = string.Format ("printui.dll PrintUIEntry /ia /f \"{0}\" /m \"{1}\"", infPath, escapeArgument(m_driverName));
@@ -237,7 +236,7 @@ namespace FW5Installer
             {
                 Version fileVersion = getVersionFromINF(infPath);
                 JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-                string driverStoreInfPath = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
+                string driverStoreInfPath = (string)bridge.JCall("JBUSPRINTINSTALLER.getDriverStoreInfPath", new List<JSON>() { new JSON(m_driverName) });
                 Version driverVersion = getVersionFromINF(driverStoreInfPath);
                 if(fileVersion.ToString() == driverVersion.ToString() && isDriverInstalled())
                     return true;
@@ -257,24 +256,24 @@ namespace FW5Installer
         {
             Process process = Process.GetCurrentProcess();
             string infPath = Path.GetDirectoryName(process.MainModule.FileName) + m_driverPath;
-            if(!(bool)JSON.JCall("RESOLVER.exists", "file://" + infPath))
+            if(!(bool)m_handler.JCall("RESOLVER.exists", "file://" + infPath))
                 return false;
             bool state = true;
-            JsonValue printerNames = JsonValue.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PrinterName"));
-            JsonValue ports = JsonValue.parse((string)JSON.JCall("RESOLVER.getResource","installer:///PortName"));
+            JsonValue printerNames = JsonValue.parse((string)m_handler.JCall("RESOLVER.getResource","installer:///PrinterName"));
+            JsonValue ports = JsonValue.parse((string)m_handler.JCall("RESOLVER.getResource","installer:///PortName"));
             // The first port is the fallback; printers beyond the number of ports reuse the last
             // port assigned.
             string portName = (string)ports[0];
             
 			JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-            string defaultPrinterName = (string)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.getDefaultPrinter", new List<JSON>() {});
+            string defaultPrinterName = (string)bridge.JCall("JBUSPRINTINSTALLER.getDefaultPrinter", new List<JSON>() {});
             
             for(int i=0;i<printerNames.Count();i++)
             {
                 string printerName = (string)printerNames[i];
                 if(i < ports.Count())
                     portName = (string)ports[i];
-                JSON.JCall("EVENT.Emit", "INSTALLERUTILS.installingPrinter", printerName);
+                m_handler.JCall("EVENT.Emit", "INSTALLERUTILS.installingPrinter", printerName);
                 // Printers that already exist are left alone and do not affect the result.
                 if(isPrinterInstalled(printerName))
                     state = state && true;
@@ -283,7 +282,7 @@ namespace FW5Installer
                     string printUIPath = string.Format(@"{0}\\rundll32.exe", System.Environment.SystemDirectory);
                     string arguments = string.Format ("printui.dll PrintUIEntry /u /if /f \"{0}\" /z /m \"{1}\" /b \"{2}\" /r \"{3}\"", infPath, escapeArgument(m_driverName), escapeArgument(printerName), escapeArgument(portName));
                     state = (runCommand (printUIPath, arguments) == 0) && state;
-                    if((string)JSON.JCall("RESOLVER.getResource","installer:///SetAsDefaultPrinter") == "Y")
+                    if((string)m_handler.JCall("RESOLVER.getResource","installer:///SetAsDefaultPrinter") == "Y")
                     {
                         // Only the first configured printer can become default, and only when this
                         // run created it.
@@ -297,7 +296,7 @@ namespace FW5Installer
 
             // Runs even when no printer was added, re-applying the previous default; its failure
             // also fails the whole call.
-            state = (bool)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.setDefaultPrinter", new List<JSON>() { new JSON(defaultPrinterName) }) && state;
+            state = (bool)bridge.JCall("JBUSPRINTINSTALLER.setDefaultPrinter", new List<JSON>() { new JSON(defaultPrinterName) }) && state;
           
             return state;
         }
@@ -328,9 +327,9 @@ namespace FW5Installer
             bool state = true;
             foreach(JsonValue printerName in printers)
             {
-                JSON.JCall("EVENT.Emit", "INSTALLERUTILS.removingPrinter", printerName);
+                m_handler.JCall("EVENT.Emit", "INSTALLERUTILS.removingPrinter", printerName);
                 JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-                state = (bool)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.removePrinter", new List<JSON>() { new JSON((string)printerName) }) && state;
+                state = (bool)bridge.JCall("JBUSPRINTINSTALLER.removePrinter", new List<JSON>() { new JSON((string)printerName) }) && state;
             }
             return state;
 		}
@@ -342,7 +341,7 @@ namespace FW5Installer
         [JsonRpcMethod]
         public bool removeDriver()
         {
-            JSON.JCall("EVENT.Emit", "INSTALLERUTILS.removingDriver", m_driverName);
+            m_handler.JCall("EVENT.Emit", "INSTALLERUTILS.removingDriver", m_driverName);
             using (ServiceController scSpooler = new ServiceController("Spooler"))
             {
                 // The spooler is always cycled, or started once stopped, before removal, presumably
@@ -372,7 +371,7 @@ namespace FW5Installer
                     bool state = true;
 
                     JBusCore.JBusBridge bridge = new JBusCore.JBusBridge("XXXX");
-                    state = (bool)(JsonValue)bridge.JCall("JBUSPRINTINSTALLER.removeDriver", new List<JSON>() { new JSON(m_driverName) });
+                    state = (bool)bridge.JCall("JBUSPRINTINSTALLER.removeDriver", new List<JSON>() { new JSON(m_driverName) });
                     // If the driver still shows as installed, removal counts as done only when
                     // every printer on it has a name containing a backslash (connection-style
                     // names); any local printer on it makes the result false.
@@ -496,7 +495,7 @@ namespace FW5Installer
         [JsonRpcMethod]
         public bool isRunning()
         {
-            string state = (string)JSON.JCall("INSTALLER.GetLaunchDisplay");
+            string state = (string)m_handler.JCall("INSTALLER.GetLaunchDisplay");
             // Embedded launches skip the single-instance check and are never reported as already
             // running.
             if(state == "embedded")

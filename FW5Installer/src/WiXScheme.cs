@@ -41,7 +41,7 @@ namespace FW5Installer
                     // will crash the calling thread.
                     try
                     {
-                        string strResult = (string)m_installer.GetProperty(m_uri.AbsolutePath.Substring(1)); // skip the leading /
+                        string strResult = m_installer.GetProperty(m_uri.AbsolutePath.Substring(1)); // skip the leading /
 
                         Encoding encoding = new UTF8Encoding();
                         byte[] data = encoding.GetBytes(strResult);

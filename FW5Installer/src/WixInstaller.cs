@@ -28,7 +28,7 @@ namespace FW5Installer
 	/// </summary>
 	public class WixInstaller : JsonRpcService
 	{
-        Handler JSON;
+        Handler m_handler;
 
         public BootstrapperApplication Bootstrapper { get; private set; }
 
@@ -45,7 +45,7 @@ namespace FW5Installer
 
             // The event channel is looked up by session id, so events go to whichever handler owns
             // that session.
-            JSON = Handler.GetSessionHandler(a_jsonrpcSessionId);
+            m_handler = Handler.GetSessionHandler(a_jsonrpcSessionId);
 
             Bootstrapper.DetectRelatedBundle += new EventHandler<DetectRelatedBundleEventArgs>(DetectRelatedBundle);
             Bootstrapper.DetectPackageComplete += new EventHandler<DetectPackageCompleteEventArgs>(DetectPackageComplete);
@@ -84,7 +84,7 @@ namespace FW5Installer
                 j["Event"] = "SetProperty";
                 j["Time"] = DateTime.Now.ToString();
                 j[key] = val;
-                JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.SetProperty", j.stringify(false) });
+                m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.SetProperty", j.stringify(false) });
                 return true;
             }
             else
@@ -180,7 +180,7 @@ namespace FW5Installer
         {
             // Returns "-1" until ApplyComplete has run. After that it holds the engine's final
             // status code as text.
-            return (m_applyResult).ToString();
+            return m_applyResult.ToString();
         }
 
         [JsonRpcMethodAttribute("", "")]
@@ -239,7 +239,7 @@ namespace FW5Installer
             j["ProductCode"] = e.ProductCode;
             j["Result"] = e.Result.ToString();
             j["Version"] = e.Version.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectRelatedBundle", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectRelatedBundle", j.stringify(false) });
         }
 
         private void DetectPackageComplete(object sender, DetectPackageCompleteEventArgs e)
@@ -253,7 +253,7 @@ namespace FW5Installer
             // Detection results are stored as well as emitted, so GetPackageState can answer
             // without running detection again.
             m_packageState.Add(e.PackageId, e.State.ToString());
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectPackageComplete", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectPackageComplete", j.stringify(false) });
         }
 
         private void DetectRelatedMsiPackage(object sender, DetectRelatedMsiPackageEventArgs e)
@@ -266,7 +266,7 @@ namespace FW5Installer
             j["ProductCode"] = e.ProductCode;
             j["Result"] = e.Result.ToString();
             j["Version"] = e.Version.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectRelatedMsiPackage", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectRelatedMsiPackage", j.stringify(false) });
         }
 
         private void DetectMsiFeature(object sender, DetectMsiFeatureEventArgs e)
@@ -278,7 +278,7 @@ namespace FW5Installer
             j["PackageId"] = e.PackageId;
             j["Result"] = e.Result.ToString();
             j["State"] = e.State.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectMsiFeature", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectMsiFeature", j.stringify(false) });
         }
 
         private void DetectComplete(object sender, DetectCompleteEventArgs e)
@@ -287,7 +287,7 @@ namespace FW5Installer
             j["Event"] = "DetectComplete";
             j["Time"] = DateTime.Now.ToString();
             j["Status"] = e.Status;
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectComplete", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.DetectComplete", j.stringify(false) });
         }
 
         private void ExecuteMsiMessage(object sender, ExecuteMsiMessageEventArgs e)
@@ -308,7 +308,7 @@ namespace FW5Installer
             j["Message"] = e.Message;
             j["PackageId"] = e.PackageId;
             j["Result"] = e.Result.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecuteMsiMessage", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecuteMsiMessage", j.stringify(false) });
         }
 
         private void ExecuteComplete(object sender, ExecuteCompleteEventArgs e)
@@ -317,7 +317,7 @@ namespace FW5Installer
             j["Event"] = "ExecuteComplete";
             j["Time"] = DateTime.Now.ToString();
             j["Status"] = e.Status;
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecuteComplete", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecuteComplete", j.stringify(false) });
         }
 
         private void ExecuteFilesInUse(object sender, ExecuteFilesInUseEventArgs e)
@@ -331,7 +331,7 @@ namespace FW5Installer
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
             j["Result"] = e.Result.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecuteFilesInUse", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecuteFilesInUse", j.stringify(false) });
         }
 
         private void ExecutePackageBegin(object sender, ExecutePackageBeginEventArgs e)
@@ -345,7 +345,7 @@ namespace FW5Installer
             j["Time"] = DateTime.Now.ToString();
             j["PackageId"] = e.PackageId;
             j["Result"] = e.Result.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecutePackageBegin", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecutePackageBegin", j.stringify(false) });
         }
 
         private void ExecutePackageComplete(object sender, ExecutePackageCompleteEventArgs e)
@@ -359,7 +359,7 @@ namespace FW5Installer
             j["PackageId"] = e.PackageId;
             j["Result"] = e.Result.ToString();
             j["Status"] = e.Status;
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecutePackageComplete", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.ExecutePackageComplete", j.stringify(false) });
         }
 
         private void ExecuteProgress(object sender, ExecuteProgressEventArgs e)
@@ -374,7 +374,7 @@ namespace FW5Installer
             // Per-package progress is published as "INSTALLER.Progress", while the engine's
             // Progress callback is published as "INSTALLER.OverallProgress". Listeners subscribe
             // by these names, not by the handler names.
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.Progress", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.Progress", j.stringify(false) });
 
             // Here the cancel is applied after emitting, so the broadcast "Result" shows the
             // engine's value, not Cancel.
@@ -390,7 +390,7 @@ namespace FW5Installer
             j["OverallPercentage"] = e.OverallPercentage;
             j["ProgressPercentage"] = e.ProgressPercentage;
             j["Result"] = e.Result.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.OverallProgress", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.OverallProgress", j.stringify(false) });
 
             // Same ordering as ExecuteProgress: the event is emitted first, then the cancel result
             // is set for the engine.
@@ -404,7 +404,7 @@ namespace FW5Installer
             j["Event"] = "ApplyBegin";
             j["Time"] = DateTime.Now.ToString();
             j["Result"] = e.Result.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.ApplyBegin", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.ApplyBegin", j.stringify(false) });
         }
 
         private void ApplyComplete(object sender, ApplyCompleteEventArgs e)
@@ -417,7 +417,7 @@ namespace FW5Installer
             j["Time"] = DateTime.Now.ToString();
             j["Result"] = e.Result.ToString();
             j["Status"] = e.Status;
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.ApplyComplete", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.ApplyComplete", j.stringify(false) });
         }
 
         private void PlanBegin(object sender, PlanBeginEventArgs e)
@@ -427,7 +427,7 @@ namespace FW5Installer
             j["Time"] = DateTime.Now.ToString();
             j["PackageCount"] = e.PackageCount;
             j["Result"] = e.Result.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanBegin", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanBegin", j.stringify(false) });
         }
 
         private void PlanPackageBegin(object sender, PlanPackageBeginEventArgs e)
@@ -438,7 +438,7 @@ namespace FW5Installer
             j["PackageId"] = e.PackageId;
             j["Result"] = e.Result.ToString();
             j["State"] = e.State.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanPackageBegin", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanPackageBegin", j.stringify(false) });
         }
 
         private void PlanPackageComplete(object sender, PlanPackageCompleteEventArgs e)
@@ -450,7 +450,7 @@ namespace FW5Installer
             j["Rollback"] = e.Rollback.ToString();
             j["State"] = e.State.ToString();
             j["Status"] = e.Status;
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanPackageComplete", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanPackageComplete", j.stringify(false) });
         }
 
         private void PlanMsiFeature(object sender, PlanMsiFeatureEventArgs e)
@@ -462,7 +462,7 @@ namespace FW5Installer
             j["PackageId"] = e.PackageId;
             j["Result"] = e.Result.ToString();
             j["State"] = e.State.ToString();
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanMsiFeature", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanMsiFeature", j.stringify(false) });
         }
 
         private void PlanComplete(object sender, PlanCompleteEventArgs e)
@@ -474,8 +474,7 @@ namespace FW5Installer
             j["Event"] = "PlanComplete";
             j["Time"] = DateTime.Now.ToString();
             j["Status"] = e.Status;
-            m_planResult = e.Status;
-            JSON.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanComplete", j.stringify(false) });
+            m_handler.JCall("EVENT.Emit", new object[]{"INSTALLER.PlanComplete", j.stringify(false) });
         }
 
         #endregion
