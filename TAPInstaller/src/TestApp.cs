@@ -24,11 +24,11 @@ namespace TAP.Installer
 		[STAThread]
 		static void Main ()
 		{
-			PubRun ();
+			RunOnStaThread ();
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		static void PubRun ()
+		static void RunOnStaThread ()
 		{
 			// WPF windows need a single-threaded apartment, so the bootstrapper UI runs on its own
 			// STA thread. Join blocks the caller until Run returns, which happens once the
@@ -155,8 +155,8 @@ namespace TAP.Installer
 		private bool installFromCommandLine(JBusType.JsonValue o) {
 			// The returned string is used as a key into actionLabels, so it must match one of the
 			// keys built in the constructor.
-			string	readLicense = (string)mHandler.JCall ("installer.unregisterInstallProduct");
-			string	installString = (string)mHandler.JCall ("jvar.string", actionLabels [readLicense], "Text");
+			string	actionName = (string)mHandler.JCall ("installer.unregisterInstallProduct");
+			string	installString = (string)mHandler.JCall ("jvar.string", actionLabels [actionName], "Text");
 			mHandler.JCall ("installResult.setProperty", "UIstring", installString);
 			mHandler.JCall ("installer.acceptLicense");
 			mInstallerWindow.InstallerCore.OkButton_Click();
@@ -169,7 +169,7 @@ namespace TAP.Installer
 			Run ();
 		}
 
-		private static void OnWhatever (object sender, EventArgs e) {
+		private static void ShutdownDispatcher (object sender, EventArgs e) {
             BootstrapperDispatcher.InvokeShutdown();
 		}
 
@@ -240,31 +240,31 @@ namespace TAP.Installer
 			// Captured on the STA thread before any window exists. The Closed handlers shut this
 			// dispatcher down to end the loop started at the bottom of Run.
 			BootstrapperDispatcher = Dispatcher.CurrentDispatcher;
-			AppConfig.set (StringLookup.Get (578), (JBusType.JsonValue)StringLookup.Get (602));
-			AppConfig.set (StringLookup.Get (624), (JBusType.JsonValue)StringLookup.Get (646));
-			AppConfig.set (StringLookup.Get (686), (JBusType.JsonValue)StringLookup.Get (704));
-			AppConfig.set (StringLookup.Get (714), (JBusType.JsonValue)StringLookup.Get (756));
-			AppConfig.set (StringLookup.Get (796), (JBusType.JsonValue)StringLookup.Get (812));
+			AppConfig.set (StringLookup.Get (578), StringLookup.Get (602));
+			AppConfig.set (StringLookup.Get (624), StringLookup.Get (646));
+			AppConfig.set (StringLookup.Get (686), StringLookup.Get (704));
+			AppConfig.set (StringLookup.Get (714), StringLookup.Get (756));
+			AppConfig.set (StringLookup.Get (796), StringLookup.Get (812));
 			if (FWJsonRpcService.getUIThemeName () == StringLookup.Get (852)) {
-				AppConfig.set (StringLookup.Get (894), (JBusType.JsonValue)StringLookup.Get (930));
-				AppConfig.set (StringLookup.Get (948), (JBusType.JsonValue)StringLookup.Get (974));
+				AppConfig.set (StringLookup.Get (894), StringLookup.Get (930));
+				AppConfig.set (StringLookup.Get (948), StringLookup.Get (974));
 			} else if (FWJsonRpcService.getUIThemeName () == StringLookup.Get (1140)) {
-				AppConfig.set (StringLookup.Get (894), (JBusType.JsonValue)StringLookup.Get (1182));
-				AppConfig.set (StringLookup.Get (948), (JBusType.JsonValue)StringLookup.Get (1200));
+				AppConfig.set (StringLookup.Get (894), StringLookup.Get (1182));
+				AppConfig.set (StringLookup.Get (948), StringLookup.Get (1200));
 			} else {
-				AppConfig.set (StringLookup.Get (894), (JBusType.JsonValue)StringLookup.Get (1366));
-				AppConfig.set (StringLookup.Get (948), (JBusType.JsonValue)StringLookup.Get (1384));
+				AppConfig.set (StringLookup.Get (894), StringLookup.Get (1366));
+				AppConfig.set (StringLookup.Get (948), StringLookup.Get (1384));
 			}
-			AppConfig.set ("resourcesUri", (JBusType.JsonValue)StringLookup.Get (1544));
+			AppConfig.set ("resourcesUri", StringLookup.Get (1544));
 			var installer = new FW5Installer.GUI.Installer (this);
 			// App initialisation runs on the thread pool and is not awaited, so it can still be
 			// running while the window is built.
-			System.Threading.Tasks.Task.Run (() => installer.initAPP ());
+			Task.Run (() => installer.initAPP ());
 			mInstallerWindow = new InstallerWindow (this);
 			mInstallerWindow.setInstaller (installer);
 			// Closed handlers run in subscription order, so this one runs before OnClosed, which
 			// is added further down.
-			mInstallerWindow.Closed += OnWhatever;
+			mInstallerWindow.Closed += ShutdownDispatcher;
 			var resolver = new UrlResolver ("", "ding");
 			resolver.AddScheme (new FileResolver ());
 			// The .hson file takes precedence over the .json file. If neither exists, installHash
