@@ -255,9 +255,7 @@ namespace JBusType
                     case json_t.Array:
                         return new JsonValue(m_json.asArray()[a_idx]);
                     case json_t.Binary:
-#pragma warning disable
-                        return new JsonValue(unchecked((object)m_json.asBytes()[a_idx]));
-#pragma warning restore
+                        return new JsonValue(m_json.asBytes()[a_idx]);
                     default:
                         throw new IndexOutOfRangeException();
                         
@@ -593,7 +591,7 @@ namespace JBusType
         public bool stringify(JSON a_JSON, StringBuilder a_sb, bool a_pretty = false, int a_curIndent = 0)
         {
             // Indents with four spaces per level when pretty printing.
-            Action< int > ta = (curIndent) =>
+            Action< int > indent = (curIndent) =>
             {
                 if (a_pretty)
                 {
@@ -642,7 +640,7 @@ namespace JBusType
                             if (a_pretty)
                             {
                                 // Pretty output ends lines with a carriage return only, and
-                                // indents four spaces per level through ta.
+                                // indents four spaces per level through indent.
                                 a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x0D, }));
                             }
 
@@ -655,7 +653,7 @@ namespace JBusType
                                     a_sb.Append(a_pretty ? Encoding.UTF8.GetString(new byte[] { 0x2c, 0x0D, }) : Encoding.UTF8.GetString(new byte[] { 0x2C }));
                                 }
 
-                                ta(a_curIndent + 1);
+                                indent(a_curIndent + 1);
                                 // Keys are escaped like string values.
                                 a_sb.Append( Encoding.UTF8.GetString(new byte[] { 0x22 }) + Escape(pair.Key) + Encoding.UTF8.GetString(new byte[] { 0x22, 0x3A }) + (a_pretty ? Encoding.UTF8.GetString(new byte[] { 0x20 }) : ""));
                                 stringify(pair.Value, a_sb, a_pretty, a_curIndent + 1);
@@ -666,7 +664,7 @@ namespace JBusType
                                 a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x0D, }));
                             }
 
-                            ta(a_curIndent);
+                            indent(a_curIndent);
 
                             a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x7D }));
                         }
@@ -698,7 +696,7 @@ namespace JBusType
                                 }
 
                                 first = false;
-                                ta(a_curIndent + 1);
+                                indent(a_curIndent + 1);
                                 stringify(item, a_sb, a_pretty, a_curIndent + 1);
                             }
 
@@ -707,7 +705,7 @@ namespace JBusType
                                 a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x0D, }));
                             }
 
-                            ta(a_curIndent);
+                            indent(a_curIndent);
 
                             a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x5D }));
                         }
@@ -741,12 +739,10 @@ namespace JBusType
                                 }
                                 first = false;
 
-                                ta(a_curIndent + 1);
+                                indent(a_curIndent + 1);
 
-#pragma warning disable
-                                // Each byte is boxed and appended as its decimal text.
-                                a_sb.Append(unchecked((object)item));
-#pragma warning restore
+                                // Each byte is appended as its decimal text.
+                                a_sb.Append(item);
                             }
 
                             if (a_pretty)
@@ -754,7 +750,7 @@ namespace JBusType
                                 a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x0D, }));
                             }
 
-                            ta(a_curIndent);
+                            indent(a_curIndent);
 
                             a_sb.Append(Encoding.UTF8.GetString(new byte[] { 0x5D }));
                         }
@@ -775,7 +771,7 @@ namespace JBusType
         public string stringify(bool a_pretty = false)
         {
             StringBuilder builder = new StringBuilder(1024);
-            stringify((JSON)this, builder, a_pretty);
+            stringify(this, builder, a_pretty);
             return builder.ToString();
         }
 
@@ -875,7 +871,7 @@ namespace JBusType
                                                 // The bytes gathered so far are pushed ahead of the
                                                 // item that broke the pattern, which keeps the
                                                 // original order.
-                                                arr.push(new JsonValue((object)buffer[i]));
+                                                arr.push(new JsonValue(buffer[i]));
                                             }
                                         }
                                         bytes.Dispose();
