@@ -77,9 +77,7 @@ namespace RenneRa
         public static TypeInfo GetTypeInfo(this Type type)
         {
             // The cast relies on every runtime Type implementing IReflectableType.
-            System.Reflection.IReflectableType reflectableType = (System.Reflection.IReflectableType)((object)type);
-
-            return reflectableType.GetTypeInfo();
+            return ((IReflectableType)type).GetTypeInfo();
         }
     }
 }

@@ -20,7 +20,7 @@ namespace RenneRa
         /// <summary>
         /// Dictionary for Handler with a key value of SessionID attached with JavaScript client
         /// </summary>
-        private static Dictionary<string, Handler> pins = null;
+        private static Dictionary<string, Handler> sessionHandlers = null;
 
         /// <summary>
         /// Dictionary for JBusSessionInfo with a key value of SessionID attached with JavaScript client
@@ -64,8 +64,8 @@ namespace RenneRa
             // The default session id is a new GUID for each run of the app domain, and it is never
             // removed from either dictionary.
             m_sessionId = Guid.NewGuid().ToString();
-            pins = new Dictionary<string, Handler>();
-            pins.Add(m_sessionId, new Handler(m_sessionId));
+            sessionHandlers = new Dictionary<string, Handler>();
+            sessionHandlers.Add(m_sessionId, new Handler(m_sessionId));
             jBusInternalFunctions = new Dictionary<string, Handler.JBusSessionInfo>();
             jBusInternalFunctions.Add(m_sessionId, new Handler.JBusSessionInfo(m_sessionId));
         }
@@ -101,15 +101,15 @@ namespace RenneRa
             // Every read and add is under the lock, so two callers with the same new id cannot both
             // add it, and both dictionaries always gain the entry together. A null sessionId throws
             // from Dictionary.
-            lock (pins)
+            lock (sessionHandlers)
             {
-                if (!pins.ContainsKey(sessionId))
+                if (!sessionHandlers.ContainsKey(sessionId))
                 {
-                    pins.Add(sessionId, new Handler(sessionId));
+                    sessionHandlers.Add(sessionId, new Handler(sessionId));
                     jBusInternalFunctions.Add(sessionId, new Handler.JBusSessionInfo(sessionId));
                 }
 
-                return pins[sessionId];
+                return sessionHandlers[sessionId];
             }
         }
 
@@ -119,8 +119,8 @@ namespace RenneRa
         /// <returns>instance of Handler</returns>
         public static Handler GetSessionHandler()
         {
-            lock (pins)
-                return pins[m_sessionId];
+            lock (sessionHandlers)
+                return sessionHandlers[m_sessionId];
         }
 
         /// <summary>
@@ -130,8 +130,8 @@ namespace RenneRa
         {
             get
             {
-                lock (pins)
-                    return pins[m_sessionId];
+                lock (sessionHandlers)
+                    return sessionHandlers[m_sessionId];
             }
         }
 
@@ -218,11 +218,10 @@ namespace RenneRa
         /// <returns>Always false</returns>
         public bool Register(string key, Delegate handle)
         {
-            bool returncode = false;
             // Duplicate keys are ignored and the first registered delegate stays.
             if (!Handlers.ContainsKey(key))
                 Handlers.Add(key, handle);
-            return returncode;
+            return false;
         }
 
         /// <summary>
@@ -250,8 +249,7 @@ namespace RenneRa
         public JsonValue JCall(string a_method, params object[] a_params)
         {
             Delegate func = null;
-            bool bIs = Handlers.TryGetValue(a_method, out func);
-            if (!bIs)
+            if (!Handlers.TryGetValue(a_method, out func))
             {
                 // An exception has occurred: 
                 // You tried to call a function that is not registered with the dispatcher. 
@@ -412,11 +410,9 @@ namespace RenneRa
                 args[i] = Rpc[JSONRPC.RPC_PARAM][i].asObject();
             }
 
-            JsonValue r;
             try
             {
-                r = JCall((string)Rpc[JSONRPC.RPC_METHOD], args);
-                response[JSONRPC.RPC_RES] = r;
+                response[JSONRPC.RPC_RES] = JCall((string)Rpc[JSONRPC.RPC_METHOD], args);
             }
             catch (Exception Err)
             {
@@ -520,7 +516,7 @@ namespace RenneRa
                     {
                         foreach (var param in param_infos.Skip(1))
                         {
-                            parameters.push_back((JsonValue)param.ToString());
+                            parameters.push_back(param.ToString());
                         }
                     }
 
@@ -544,7 +540,7 @@ namespace RenneRa
                 JsonValue ret_json = new JsonValue(json_t.Array);
                 foreach (var p in pairs)
                 {
-                    ret_json.push_back((JsonValue)p.Key);
+                    ret_json.push_back(p.Key);
                 }
 
                 return ret_json.stringify(false);
@@ -570,7 +566,7 @@ namespace RenneRa
                     {
                         string c_name = names[0];
                         if (!ret_json.Exists(c_name))
-                            ret_json.push_back((JsonValue)c_name);
+                            ret_json.push_back(c_name);
                     }
                 }
 
@@ -591,7 +587,7 @@ namespace RenneRa
                 foreach (var p in pairs)
                 {
                     if (!ret_json.Exists(p.Key))
-                        ret_json.push_back((JsonValue)p.Key);
+                        ret_json.push_back(p.Key);
                 }
 
                 return ret_json.stringify(false);

@@ -1,4 +1,3 @@
-using RenneRa;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -13,12 +12,12 @@ namespace RenneRa
         /// <summary>
         /// 每个Module实例的构建类型
         /// </summary>
-        private Dictionary<string, System.Type> m_ModulelFactoryPool;
+        private Dictionary<string, System.Type> m_ModuleFactoryPool;
         private List<object> m_ModuleList;
 
         private ModuleLoader()
         {
-            m_ModulelFactoryPool = new Dictionary<string, System.Type>();
+            m_ModuleFactoryPool = new Dictionary<string, System.Type>();
             m_ModuleList = new List<object>();
         }
 
@@ -59,9 +58,9 @@ namespace RenneRa
                             var module_name = ((Net45Module)_attr).getName();
                             // The first library to register a module name keeps it; a later type
                             // with the same name is silently ignored.
-                            if (!this.m_ModulelFactoryPool.ContainsKey(module_name))
+                            if (!this.m_ModuleFactoryPool.ContainsKey(module_name))
                             {
-                                this.m_ModulelFactoryPool.Add(module_name, _type);
+                                this.m_ModuleFactoryPool.Add(module_name, _type);
                             }
                         }
                     }
@@ -75,11 +74,11 @@ namespace RenneRa
 
         public bool register(string a_className, params object[] a_params)
         {
-            foreach (KeyValuePair<string, Type> kvp in this.m_ModulelFactoryPool)
+            foreach (KeyValuePair<string, Type> kvp in this.m_ModuleFactoryPool)
             {
                 // Keys are unique, so at most one entry can match; when creation fails the loop
                 // finds no other entry and the call returns false.
-                if (kvp.Key.ToString() == a_className)
+                if (kvp.Key == a_className)
                 {
                     try
                     {
