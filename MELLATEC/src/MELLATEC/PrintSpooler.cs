@@ -159,11 +159,11 @@ namespace MELLATEC
 					}
 
                     JsonValue cs = new JsonValue(json_t.Object);
-                    cs[ LocalizedText.StringTable.Get(278) ] = (JsonValue)name;
-                    cs[ LocalizedText.StringTable.Get(446) ] = (JsonValue)psk;
-                    cs[ LocalizedText.StringTable.Get(466) ] = (JsonValue)width.ToString();
-                    cs[ LocalizedText.StringTable.Get(480) ] = (JsonValue)height.ToString();
-                    cs[ LocalizedText.StringTable.Get(496) ] = (JsonValue)units;
+                    cs[ LocalizedText.StringTable.Get(278) ] = name;
+                    cs[ LocalizedText.StringTable.Get(446) ] = psk;
+                    cs[ LocalizedText.StringTable.Get(466) ] = width.ToString();
+                    cs[ LocalizedText.StringTable.Get(480) ] = height.ToString();
+                    cs[ LocalizedText.StringTable.Get(496) ] = units;
                     customSize.push_back(cs);
 				}
 			}
@@ -197,7 +197,7 @@ namespace MELLATEC
 			string width = a_width.ToString();
 			string height = a_height.ToString();
 
-            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(548), new List<JSON>() { new JSON((object)a_name), new JSON((object)width), new JSON((object)height) } );
+            JsonValue result = mBus.JCall( LocalizedText.StringTable.Get(548), new List<JSON>() { new JSON(a_name), new JSON(width), new JSON(height) } );
             if( (bool)result )
             {
                 // Refreshes customSize so that later add or delete calls see the change.
@@ -225,7 +225,7 @@ namespace MELLATEC
                         unit = LocalizedText.StringTable.Get(542);
                     }
 
-                    JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(620), new List<JSON>() { new JSON((object)(a_name + unit)) } );
+                    JsonValue result = mBus.JCall( LocalizedText.StringTable.Get(620), new List<JSON>() { new JSON(a_name + unit) } );
                     if( (bool)result )
                     {
                         GetCustomPaperSizes();
@@ -241,7 +241,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string EnumForms(string formType="all")
 		{
-            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(666), new List<JSON>() { new JSON((object)formType) } );
+            JsonValue result = mBus.JCall( LocalizedText.StringTable.Get(666), new List<JSON>() { new JSON(formType) } );
             return (string)result;
         }
 
@@ -251,7 +251,7 @@ namespace MELLATEC
 		{
 			if (mPrinterName != null)
 			{
-                mBus.JCall( LocalizedText.StringTable.Get(710), new List<JSON>() { new JSON((object)mPrinterName) } );
+                mBus.JCall( LocalizedText.StringTable.Get(710), new List<JSON>() { new JSON(mPrinterName) } );
 				return LocalizedText.StringTable.Get(588);
 			}
 			return LocalizedText.StringTable.Get(606);
@@ -261,7 +261,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string EnumPorts()
 		{
-            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(772), new List<JSON>() );
+            JsonValue result = mBus.JCall( LocalizedText.StringTable.Get(772), new List<JSON>() );
             return (string)result;
         }
 
@@ -284,7 +284,7 @@ namespace MELLATEC
 
             else
             {
-                JsonValue bRc = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(848), new List<JSON>() { new JSON((object)portInfo) } );
+                JsonValue bRc = mBus.JCall( LocalizedText.StringTable.Get(848), new List<JSON>() { new JSON(portInfo) } );
                 if (!(bool)bRc)
                 {
                     // 作成に失敗
@@ -299,7 +299,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string DeletePort(string portName)
 		{
-            JsonValue bRc = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(894), new List<JSON>() { new JSON((object)portName) } );
+            JsonValue bRc = mBus.JCall( LocalizedText.StringTable.Get(894), new List<JSON>() { new JSON(portName) } );
             if (!(bool)bRc)
             {
                 // 削除に失敗
@@ -313,7 +313,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
 		public string GetPortInfo(string portName)
 		{
-            JsonValue result = (JsonValue)mBus.JCall( LocalizedText.StringTable.Get(940), new List<JSON>() { new JSON((object)portName) } );
+            JsonValue result = mBus.JCall( LocalizedText.StringTable.Get(940), new List<JSON>() { new JSON(portName) } );
             return (string)result;
         }
 
@@ -580,9 +580,7 @@ namespace MELLATEC
         [JsonRpcMethodAttribute("", "")]
         public bool openedFromCPanel( string handle )
         {
-			bool ret = false;
-            ret = (bool)(JsonValue)mBus.JCall( LocalizedText.StringTable.Get( 1704 ), new List<JSON>() { new JSON((object)handle) } );
-			return ret;
+            return (bool)mBus.JCall( LocalizedText.StringTable.Get( 1704 ), new List<JSON>() { new JSON(handle) } );
         }
 	}
 }
