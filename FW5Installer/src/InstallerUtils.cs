@@ -44,11 +44,11 @@ namespace FW5Installer
             else
                 m_driverPath = "\\Driver\\32bit\\eSc3m.inf";
             m_eventClient = new JsonRpcEventClient(m_sessionId);
-            addEventListners();
+            addEventListeners();
             m_logger.Log("***** SOLVIMEX Printer v4 log *****", String.Empty);	
         }
 
-        private void addEventListners()
+        private void addEventListeners()
         {
             m_eventClient.Listen("INSTALLER.ApplyComplete", onInstallerEvent);
             m_eventClient.Listen("INSTALLER.ApplyBegin", onInstallerEvent);

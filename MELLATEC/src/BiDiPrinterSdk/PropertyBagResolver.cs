@@ -484,7 +484,7 @@ namespace BiDiPrinterSdk
         {
             private JsonValue m_cacheJson;
             private PropertyLoader m_loader;
-            private PropertyBagProxy m_propFactory;
+            private PropertyBagProxy m_proxy;
             private QueuePropertyBagWriter m_propWriter;
             private PrinterExtensionEventArgs printerContext;
             
@@ -513,7 +513,7 @@ namespace BiDiPrinterSdk
                 // The writer registers itself as a JSON-RPC service in the "QPB" namespace. It
                 // holds this resolver so that write() can reach its cache.
                 this.m_propWriter = new QueuePropertyBagWriter(this,a_resolver, a_printerName, a_sessionId);
-                this.m_propFactory = new LoadedPropertyBagProxy(this.m_loader);
+                this.m_proxy = new LoadedPropertyBagProxy(this.m_loader);
             }
 
             /// <summary>
@@ -531,7 +531,7 @@ namespace BiDiPrinterSdk
             /// <param name="a_opt">Stream access control</param>
             public override async Task<Stream> Resolve(Uri a_uri, UrlResolver.ResolveOptions a_opt)
             {
-                return new QueuePropertyBagStream(a_uri, this.m_propFactory,a_opt);
+                return new QueuePropertyBagStream(a_uri, this.m_proxy,a_opt);
             }
 
             /// <summary>

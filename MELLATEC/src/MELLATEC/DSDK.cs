@@ -22,7 +22,7 @@ namespace MELLATEC
     
     public PrintTicketHelper.PrintTicket m_pthelper;
         AlviZoPrintTicketResolver ptResolver;
-        PrintTicketHelper.PrintTicketRpcService printTicketHelper;
+        PrintTicketHelper.PrintTicketRpcService printTicketService;
         AlviZoBiDiResolver bidiResolver;
         string sessionId;
         Handler handler;
@@ -66,7 +66,7 @@ namespace MELLATEC
                 m_pthelper.doload();
                 m_spooler = new PrintSpooler(m_pthelper, sessionId, NlsString.PrintSpooler_ns);
 
-                printTicketHelper = new PrintTicketHelper.PrintTicketRpcService(m_pthelper, sessionId, NlsString.PrintTicketRpcService_ns);
+                printTicketService = new PrintTicketHelper.PrintTicketRpcService(m_pthelper, sessionId, NlsString.PrintTicketRpcService_ns);
                 ptResolver = new AlviZoPrintTicketResolver(m_pthelper);
                 a_resolver.AddScheme(NlsString.PrintTicket_scheme, ptResolver.resolvePrintTicket);
             }

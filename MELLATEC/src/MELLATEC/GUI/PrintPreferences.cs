@@ -17,7 +17,7 @@ namespace MELLATEC.GUI
         //private, reference to the WPF page that contains the GUI
         private PrintPreferenceWindow m_window;
         //private, reference to the existing background.
-        private Brush g_savedBackground;
+        private Brush m_savedBackground;
 
         //PrintPreference constructor. Allocate a base FWWindow object
         public PrintPreferences()
@@ -33,7 +33,7 @@ namespace MELLATEC.GUI
         {
             base.initUI(a_window.PreferenceBrowser, a_window);
             m_window = a_window;
-            g_savedBackground = m_window.PreferenceMainGrid.Background;
+            m_savedBackground = m_window.PreferenceMainGrid.Background;
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace MELLATEC.GUI
                 {
                     m_window.PreferencesSplash.Visibility = Visibility.Visible;
                     m_window.PreferenceGrid.Visibility = Visibility.Collapsed;
-                    m_window.PreferenceMainGrid.Background = g_savedBackground;
+                    m_window.PreferenceMainGrid.Background = m_savedBackground;
                 }
             });
         }
