@@ -27,7 +27,6 @@ namespace TAP.Installer
 			RunOnStaThread ();
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static void RunOnStaThread ()
 		{
 			// WPF windows need a single-threaded apartment, so the bootstrapper UI runs on its own
@@ -40,12 +39,10 @@ namespace TAP.Installer
 			t.Join ();
 		}
 		
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public TestApp ()
 		{
 		}
 		
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static void Run ()  {
 			App					app = new App ();
 			
@@ -85,11 +82,9 @@ namespace TAP.Installer
 		/// </summary>
 		private static Dispatcher	bootstrapperDispatcher;
 		public static Dispatcher BootstrapperDispatcher {
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 			get {
 				return bootstrapperDispatcher;
 			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 			private set {
 				bootstrapperDispatcher = value;
 			}
@@ -97,17 +92,14 @@ namespace TAP.Installer
 		
 		private string			sessionId;
 		public string SessionId {
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 			get {
 				return sessionId;
 			}
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 			private set {
 				sessionId = value;
 			}
 		}
 		
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public App ()
 		{
 			installHash = new JBusType.JsonValue (JBusType.json_t.Object);
@@ -128,7 +120,6 @@ namespace TAP.Installer
 		/// </summary>
 		/// <param name="o"></param>
 		/// <returns></returns>
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool install_clicked (JBusType.JsonValue o)
 		{
 			// The previous registration is always dropped first, so each click leaves exactly one
@@ -151,7 +142,6 @@ namespace TAP.Installer
 			return true;
 		}
 	
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private bool installFromCommandLine(JBusType.JsonValue o) {
 			// The returned string is used as a key into actionLabels, so it must match one of the
 			// keys built in the constructor.
@@ -163,7 +153,6 @@ namespace TAP.Installer
 			return true;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void PubRun ()
 		{
 			Run ();
@@ -177,7 +166,6 @@ namespace TAP.Installer
 		/// Init the dsdk and the session handler, then register the installer
 		/// </summary>
 		/// <returns></returns>
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private async Task<bool> init() {
 			await wait_for_dsdk ();
 			SessionId = mInstallerWindow.InstallerCore.SessionId;
@@ -232,7 +220,6 @@ namespace TAP.Installer
 		/// <summary>
 		/// Create and show the install window
 		/// </summary>
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		protected override void Run ()
 		{
 			//Start the JBus bridge
@@ -319,7 +306,6 @@ namespace TAP.Installer
 		/// Need to send the quit message of the mhandler so the 
 		/// UI will exit in all the cases.
 		/// </summary>
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private void OnClosed (object sender, EventArgs e)
 		{
 			// Everything could crash if the SessionId becomes zero when we shutdown the app.

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Markup;
@@ -56,7 +55,6 @@ namespace BiDiPrinterSdk
 				m_dirty = true;
 			}
 
-			[MethodImpl (MethodImplOptions.NoInlining)]
 			public override void Flush()
 			{
 				// Saves what was written since the last Flush.

@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation;
 using System.Windows.Forms;
-using System.Runtime.CompilerServices;
 
 namespace MELLATEC
 {
@@ -33,7 +32,6 @@ namespace MELLATEC
         private string mPortName;
         private string mPrinterName;
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public PrintSpooler(
 			string a_printerName,
 			string a_jsonrpcSessionId = "",
@@ -50,7 +48,6 @@ namespace MELLATEC
 		/// This constructor leaves mPrinterName null, so GetCustomPaperSizes works from the given
 		/// ticket and DocumentProperties always reports the failure result.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
         public PrintSpooler(
 			PrintTicketHelper.PrintTicket a_pt,
             string a_jsonrpcSessionId = "",
@@ -67,7 +64,6 @@ namespace MELLATEC
 		/// Rebuilds customSize, which AddCustomPaperSize and DeleteCustomPaperSize search, so those
 		/// two see only what the last call here found.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		[JsonRpcMethod("", "")]
 		public string GetCustomPaperSizes()
 		{
@@ -170,7 +166,6 @@ namespace MELLATEC
             return customSize.stringify(false);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		[JsonRpcMethod("", "")]
 		public string AddCustomPaperSize(string a_name, float a_width, float a_height, string a_units)
 		{
@@ -209,7 +204,6 @@ namespace MELLATEC
             return LocalizedText.StringTable.Get(606);
         }
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		[JsonRpcMethodAttribute("", "")]
 		public string DeleteCustomPaperSize(string a_name)
 		{
@@ -237,7 +231,6 @@ namespace MELLATEC
             return LocalizedText.StringTable.Get(606);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [JsonRpcMethodAttribute("", "")]
 		public string EnumForms(string formType="all")
 		{
@@ -245,7 +238,6 @@ namespace MELLATEC
             return (string)result;
         }
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		[JsonRpcMethodAttribute("", "")]
 		public string DocumentProperties()
 		{
@@ -257,7 +249,6 @@ namespace MELLATEC
 			return LocalizedText.StringTable.Get(606);
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [JsonRpcMethodAttribute("", "")]
 		public string EnumPorts()
 		{
@@ -265,7 +256,6 @@ namespace MELLATEC
             return (string)result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [JsonRpcMethodAttribute("", "")]
 		public string CreatePort(string portInfo)
 		{
@@ -295,7 +285,6 @@ namespace MELLATEC
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [JsonRpcMethodAttribute("", "")]
 		public string DeletePort(string portName)
 		{
@@ -309,7 +298,6 @@ namespace MELLATEC
             return LocalizedText.StringTable.Get(836);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [JsonRpcMethodAttribute("", "")]
 		public string GetPortInfo(string portName)
 		{
@@ -321,7 +309,6 @@ namespace MELLATEC
 		/// Returns property szParam of the WMI objects matching the query, or null when nothing
 		/// matches. When several objects match, the last one wins.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private PropertyData QueryWmiProperty( string szClassName, string szTankName, string szKeyName, string szPortName, string szParam )
 		{
 			PropertyData retData = null;
@@ -353,7 +340,6 @@ namespace MELLATEC
 			return retData;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool IsIpAddress(string ip_address)
 		{
 			return IsIpv4Address(ip_address) || IsIpv6Address(ip_address);
@@ -363,7 +349,6 @@ namespace MELLATEC
 		/// HostName throws on input it cannot parse, which is reported as false rather than passed
 		/// on.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool IsIpv4Address(string ip4)
 		{
 			bool wk_ret = false;
@@ -382,7 +367,6 @@ namespace MELLATEC
 			return wk_ret;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool IsIpv6Address(string ip6)
 		{
 			bool wk_ret = false;
@@ -401,7 +385,6 @@ namespace MELLATEC
 			return wk_ret;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		[JsonRpcMethodAttribute("", "")]
 		public string getPortName()
 		{
@@ -423,7 +406,6 @@ namespace MELLATEC
 		/// Takes the address from the port name itself when it is one, otherwise from WMI. Returns
 		/// an empty string when neither gives one.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public string getIPPortIPAddress(string a_portName)
 		{
 			string ipaddr = "";
@@ -450,7 +432,6 @@ namespace MELLATEC
 		/// Only ports of the type that getPortType maps to 1280 are looked up here; every other
 		/// port yields an empty string.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private string GetLocationIPAddress( string szPortName )
 		{
 			string ipaddr = "";
@@ -474,7 +455,6 @@ namespace MELLATEC
 		/// The address taken from the port name or its WMI entry comes first; the location URI is
 		/// only the fallback.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		[JsonRpcMethodAttribute("", "")]
 		public string getPortIPAddress(string a_portName)
 		{
@@ -494,7 +474,6 @@ namespace MELLATEC
 		/// Reads the printer's WMI property 1394 as a bool and returns false when the printer is
 		/// not found.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private bool IsNetworkPrinter()
 		{
 			bool bOnline = false;
@@ -513,7 +492,6 @@ namespace MELLATEC
 		/// Prefix tests use the uppercased name, so they match only table prefixes that are
 		/// themselves upper case.
 		/// </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		[JsonRpcMethodAttribute("", "")]
 		public string getPortType(string a_portName)
 		{
@@ -576,7 +554,6 @@ namespace MELLATEC
 			return portType;
 		}
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [JsonRpcMethodAttribute("", "")]
         public bool openedFromCPanel( string handle )
         {

@@ -1,12 +1,10 @@
 using System;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace RenneRa
 {
     public static class ExtensionMethods
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static PropertyInfo GetProperty(this Type type, string propertyName)
         {
             // GetDeclared* sees only members declared on this type, not inherited ones, unlike
@@ -14,50 +12,42 @@ namespace RenneRa
             return type.GetTypeInfo().GetDeclaredProperty(propertyName);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static MethodInfo GetMethod(this Type type, string methodName)
         {
             // GetDeclaredMethod throws AmbiguousMatchException when the name is overloaded.
             return type.GetTypeInfo().GetDeclaredMethod(methodName);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsSubclassOf(this Type type, Type parentType)
         {
             return type.GetTypeInfo().IsSubclassOf(parentType);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsAssignableFrom(this Type type, Type parentType)
         {
             return type.GetTypeInfo().IsAssignableFrom(parentType.GetTypeInfo());
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsEnum(this Type type)
         {
             return type.GetTypeInfo().IsEnum;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsPrimitive(this Type type)
         {
             return type.GetTypeInfo().IsPrimitive;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Type GetBaseType(this Type type)
         {
             return type.GetTypeInfo().BaseType;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsGenericType(this Type type)
         {
             return type.GetTypeInfo().IsGenericType;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Type[] GetGenericArguments(this Type type)
         {
             // GenericTypeArguments is empty for an open generic definition, unlike
@@ -65,7 +55,6 @@ namespace RenneRa
             return type.GetTypeInfo().GenericTypeArguments;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static object GetPropertyValue(this object instance, string propertyValue)
         {
             // Inherited public properties are found too; a missing one throws
@@ -73,7 +62,6 @@ namespace RenneRa
             return instance.GetType().GetRuntimeProperty(propertyValue).GetValue(instance);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static TypeInfo GetTypeInfo(this Type type)
         {
             // The cast relies on every runtime Type implementing IReflectableType.

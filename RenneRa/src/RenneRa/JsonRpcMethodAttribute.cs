@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace RenneRa
 {
@@ -14,7 +13,6 @@ namespace RenneRa
         readonly string methodNamespace;
 
         // This is a positional argument
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public JsonRpcMethodAttribute(string jsonMethodName = "",
                                       string jsonMethodNamespace = "")
         {
@@ -26,13 +24,11 @@ namespace RenneRa
 
         public string JsonMethodName
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return methodName; }
         }
 
         public string JsonMethodNamespace
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return methodNamespace; }
         }
     }

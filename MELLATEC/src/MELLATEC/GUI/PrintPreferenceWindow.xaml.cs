@@ -20,7 +20,6 @@ using System.Windows.Threading;
 
 
 using Microsoft.Samples.Printing.PrinterExtension.Types;
-using System.Runtime.CompilerServices;
 
 namespace MELLATEC.GUI
 {
@@ -50,7 +49,6 @@ namespace MELLATEC.GUI
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void setPreference(PrintPreferences a_pref)
         {
             this.preferences = a_pref;
@@ -105,7 +103,6 @@ namespace MELLATEC.GUI
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool isHeadless()
         {
             JsonValue json = AppConfig.loadAppMode();
@@ -133,7 +130,6 @@ namespace MELLATEC.GUI
             return false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public async void Initialize(PrinterExtensionEventArgs eventArgs)
         {
             bool result = await this.preferences.Initialize(eventArgs);
@@ -146,7 +142,6 @@ namespace MELLATEC.GUI
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void CloseWindow()
         {
             // Closing is queued on the dispatcher rather than done inline, so it can be requested
@@ -154,7 +149,6 @@ namespace MELLATEC.GUI
             this.Dispatcher.BeginInvoke(new Action(CloseThis), new object[0]);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowWindow()
         {
             this.Show();
@@ -162,7 +156,6 @@ namespace MELLATEC.GUI
             preferences.focusWindow();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void CloseThis()
         {
             this.Close();
