@@ -1,8 +1,5 @@
 #pragma warning disable CS0108
 
-// Assembly 'FW5PrinterExtensionLibrary'
-
-
 namespace PrinterExtensionLib
 {
     using System;
