@@ -200,8 +200,7 @@ namespace FW5Installer
                             // DriverVer lines read "date,version"; the text after the first comma
                             // is parsed. With no comma, IndexOf gives -1 and the whole value after
                             // "DriverVer=" is parsed.
-                            Version infVersion = new Version(lineStr.Substring(lineStr.IndexOf(",") + 1));
-                            return infVersion;
+                            return new Version(lineStr.Substring(lineStr.IndexOf(",") + 1));
                         }
                     }
                 }

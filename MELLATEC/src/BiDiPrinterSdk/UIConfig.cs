@@ -16,8 +16,7 @@ namespace BiDiPrinterSdk
         public static string GetDriverPath()
         {
             // The folder is the one holding the running assembly, not a fixed driver location.
-            string sDriverPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            return sDriverPath;
+            return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
     }
 }

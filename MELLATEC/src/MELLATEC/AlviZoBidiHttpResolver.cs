@@ -140,8 +140,7 @@ namespace MELLATEC
 
 				// Ten seconds; a printer that does not answer in time makes PostAsync throw
 				// instead of hanging.
-				TimeSpan timeOut = TimeSpan.FromMilliseconds(10000);
-				httpClient.Timeout = timeOut;
+				httpClient.Timeout = TimeSpan.FromMilliseconds(10000);
 
 
 				var returnValue = await httpClient.PostAsync(uri, req.Content);

@@ -317,7 +317,7 @@ namespace JBusType
                         // as an absent key.
                         m_json.asObject().TryGetValue(a_key, out val);
                         a_value = val;
-                        return (val == null) ? false : true;
+                        return val != null;
                     }
                 default:
                     throw new InvalidCastException();
